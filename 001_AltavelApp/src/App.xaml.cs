@@ -1,0 +1,345 @@
+using System.CodeDom.Compiler;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows;
+using Microsoft.AspNetCore.Components.WebView.Wpf;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Web.WebView2.Core;
+using Altavel.Kern;
+using Altavel.Kern.Aufzeichnung;
+using Altavel.Oberflaeche.Dienste;
+
+namespace Altavel.App;
+
+public partial class App : Application
+{
+    Mutex? _laeuft;
+
+    /// <inheritdoc />
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+
+        _laeuft = new Mutex(false, "AltavelLaeuft");
+
+        if (Einstellungen.Laden(Einstellungen.Pfad).DienstMitAltavelAnhalten)
+        {
+            _ = Task.Run(Dienststeuerung.Starten);
+        }
+
+        List<string> startdateien = [.. e.Args.Where((a) => !a.StartsWith('-')).Select(Path.GetFullPath)];
+        string? startseite = e.Args.FirstOrDefault((a) => a.StartsWith("--seite=", StringComparison.OrdinalIgnoreCase))?["--seite=".Length..];
+        string? anruf = Argument("--anruf=");
+        string? sprosse = Argument("--sprosse=");
+        bool anhoeren = e.Args.Contains("--anhoeren");
+        string? verbindung = Argument("--verbindung=");
+        new MainWindow(startdateien, startseite, anruf, sprosse, anhoeren, verbindung, auftragNeu: Argument("--auftrag=") == "neu").Show();
+
+        string? Argument(string name) => e.Args.FirstOrDefault((e) => e.StartsWith(name, StringComparison.OrdinalIgnoreCase))?[name.Length..];
+    }
+
+    /// <inheritdoc />
+    protected override void OnExit(ExitEventArgs e)
+    {
+        if (Einstellungen.Laden(Einstellungen.Pfad).DienstMitAltavelAnhalten)
+        {
+            // Ist das hier unsere einzige Sitzung, kappen wir den Aufnahmedienst —
+            // eine zweite lässt ihren Dienst weiterlaufen
+            int andere = System.Diagnostics.Process.GetProcessesByName("Altavel")
+                .Count((p) => p.Id != Environment.ProcessId);
+            if (andere == 0)
+            {
+                Dienststeuerung.Anhalten();
+            }
+        }
+
+        _laeuft?.Dispose();
+        base.OnExit(e);
+    }
+}
+
+/// <summary>
+/// Liest Ordner, lässt speichern und öffnet Webseiten und Dateien — so weit die
+/// Oberfläche das braucht.
+/// </summary>
+public sealed class Dateiwahl : IDateiwahl, IFenster
+{
+    public Dateiwahl(Window besitzer) => _besitzer = besitzer;
+
+    readonly Window _besitzer;
+
+    /// <inheritdoc />
+    public Task<IReadOnlyList<string>> MitschnitteWaehlenAsync()
+    {
+        IReadOnlyList<string> ergebnis = [];
+        _besitzer.Dispatcher.Invoke(() =>
+        {
+            Microsoft.Win32.OpenFileDialog dialog = new()
+            {
+                Title = Sprache.T("Mitschnitte öffnen"),
+                Filter = Sprache.T("Mitschnitte und Chrome-Statistik") + " (*.pcapng;*.pcap;*.cap;*.gz;*.txt;*.json)|*.pcapng;*.pcap;*.cap;*.gz;*.txt;*.json|"
+                    + Sprache.T("Mitschnitt") + " (*.pcapng;*.pcap;*.cap)|*.pcapng;*.pcap;*.cap|"
+                    + Sprache.T("Statistik von Chrome") + " (webrtc_internals_dump, rtcstats_dump)|*.gz;*.txt;*.json|"
+                    + Sprache.T("Alle Dateien") + " (*.*)|*.*",
+                Multiselect = true,
+            };
+            if (dialog.ShowDialog(_besitzer) == true)
+            {
+                ergebnis = dialog.FileNames;
+            }
+        });
+        return Task.FromResult(ergebnis);
+    }
+
+    /// <inheritdoc />
+    public Task<string?> CsvWaehlenAsync()
+    {
+        string? ergebnis = null;
+        _besitzer.Dispatcher.Invoke(() =>
+        {
+            Microsoft.Win32.OpenFileDialog dialog = new()
+            {
+                Title = Sprache.T("Eigene Rufnummern laden"),
+                Filter = Sprache.T("CSV-Datei") + " (*.csv;*.txt)|*.csv;*.txt|" + Sprache.T("Alle Dateien") + " (*.*)|*.*",
+            };
+            if (dialog.ShowDialog(_besitzer) == true)
+            {
+                ergebnis = dialog.FileName;
+            }
+        });
+        return Task.FromResult(ergebnis);
+    }
+
+    /// <inheritdoc />
+    public Task<string?> LizenzWaehlenAsync()
+    {
+        string? ergebnis = null;
+        _besitzer.Dispatcher.Invoke(() =>
+        {
+            Microsoft.Win32.OpenFileDialog dialog = new()
+            {
+                Title = Sprache.T("Lizenzdatei einlesen"),
+                Filter = Sprache.T("Lizenzdatei") + " (*.lizenz)|*.lizenz|" + Sprache.T("Alle Dateien") + " (*.*)|*.*",
+            };
+            if (dialog.ShowDialog(_besitzer) == true)
+            {
+                ergebnis = dialog.FileName;
+            }
+        });
+        return Task.FromResult(ergebnis);
+    }
+
+    /// <inheritdoc />
+    public Task<string?> SpeichernAsync(string vorschlag, string art)
+    {
+        string? ergebnis = null;
+        _besitzer.Dispatcher.Invoke(() =>
+        {
+            Microsoft.Win32.SaveFileDialog dialog = new()
+            {
+                Title = art == "wav" ? Sprache.T("Ton speichern") : Sprache.T("Bericht speichern"),
+                FileName = vorschlag,
+                Filter = art == "wav" ? Sprache.T("Tondatei") + " (*.wav)|*.wav" : Sprache.T("PDF-Bericht") + " (*.pdf)|*.pdf",
+                AddExtension = true,
+                OverwritePrompt = true,
+            };
+            if (dialog.ShowDialog(_besitzer) == true)
+            {
+                ergebnis = dialog.FileName;
+            }
+        });
+        return Task.FromResult(ergebnis);
+    }
+
+    /// <inheritdoc />
+    public Task<string?> SchluesselWaehlenAsync(bool serverschluessel)
+    {
+        string? ergebnis = null;
+        _besitzer.Dispatcher.Invoke(() =>
+        {
+            Microsoft.Win32.OpenFileDialog dialog = new()
+            {
+                Title = serverschluessel ? Sprache.T("Serverschlüssel wählen") : Sprache.T("Schlüsselprotokoll wählen"),
+                Filter = serverschluessel
+                    ? Sprache.T("Privater Schlüssel") + " (*.pem;*.key;*.pfx;*.p12)|*.pem;*.key;*.pfx;*.p12|" + Sprache.T("Alle Dateien") + " (*.*)|*.*"
+                    : Sprache.T("Schlüsselprotokoll") + " (*.log;*.txt;*.keys;*.keylog)|*.log;*.txt;*.keys;*.keylog|" + Sprache.T("Alle Dateien") + " (*.*)|*.*",
+            };
+            if (dialog.ShowDialog(_besitzer) == true)
+            {
+                ergebnis = dialog.FileName;
+            }
+        });
+        return Task.FromResult(ergebnis);
+    }
+
+    /// <inheritdoc />
+    public Task<string?> OrdnerWaehlenAsync()
+    {
+        string? ergebnis = null;
+        _besitzer.Dispatcher.Invoke(() =>
+        {
+            Microsoft.Win32.OpenFolderDialog dialog = new()
+            {
+                Title = Sprache.T("Ordner mit Schlüsselprotokollen wählen"),
+            };
+            if (dialog.ShowDialog(_besitzer) == true)
+            {
+                ergebnis = dialog.FolderName;
+            }
+        });
+        return Task.FromResult(ergebnis);
+    }
+
+    /// <inheritdoc />
+    public void Beenden()
+    {
+        _besitzer.Dispatcher.BeginInvoke(() => System.Windows.Application.Current.Shutdown());
+    }
+
+    /// <inheritdoc />
+    public void SeiteOeffnen(string url)
+    {
+        if (Uri.TryCreate(url, UriKind.Absolute, out Uri? ziel) && ziel.Scheme == Uri.UriSchemeHttps)
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+        }
+    }
+
+    /// <inheritdoc />
+    public void DateiOeffnen(string pfad)
+    {
+        try
+        {
+            if (File.Exists(pfad))
+            {
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(pfad) { UseShellExecute = true });
+            }
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            // ohne Anwendung für den Dateityp
+        }
+    }
+}
+
+/// <summary>Tonspeicher einrichten, Dateien wählen und die Sicht anlegen.</summary>
+public partial class MainWindow : Window
+{
+    /// <summary>Legt die Sicht an und wählt die in den Argumenten verlangten Dateien.</summary>
+    /// <param name="startdateien">Dateien aus der Befehlszeile, werden nach dem Start gelesen.</param>
+    /// <param name="startseite">Die Seite des Hauptbereichs, mit der die Sitzung beginnt.</param>
+    /// <param name="anruf">Rang oder Kurzzeichen des Anrufs, der nach dem Laden geöffnet wird.</param>
+    /// <param name="sprosse">Nummer der zu öffnenden Sprosse der Ablaufleiter.</param>
+    /// <param name="anhoeren">Hört die angezeigte Fassung ab.</param>
+    public MainWindow(IReadOnlyList<string> startdateien, string? startseite = null, string? anruf = null, string? sprosse = null, bool anhoeren = false, string? verbindung = null, bool auftragNeu = false)
+    {
+        Zustand.TonOrdnerLeeren();
+
+        // Dateidialoge und Fensterdienste laufen über die WPF-Seite; der Zustand bekommt sie als Dienste.
+        Dateiwahl dienste = new(this);
+        _zustand = new Zustand(dienste, dienste);
+
+        ServiceCollection services = new();
+        _ = services.AddWpfBlazorWebView();
+        services.AddSingleton<IDateiwahl>(dienste);
+        services.AddSingleton<IFenster>(dienste);
+        services.AddSingleton(_zustand);
+        this.Resources.Add("Dienste", services.BuildServiceProvider());
+        InitializeComponent();
+
+        SourceInitialized += (_, _) => DunkleTitelleiste();
+        Ansicht.BlazorWebViewInitialized += (_, e) => Einrichten(e.WebView.CoreWebView2);
+        if (Enum.TryParse(startseite, ignoreCase: true, out Seite zielseite))
+        {
+            _zustand.Zeigen(zielseite);
+        }
+        if (auftragNeu)
+        {
+            Loaded += async (_, _) => await _zustand.AuftragNeuSobaldBereitAsync();
+        }
+        string[] argumente = Environment.GetCommandLineArgs();
+        string? Argument(string name) => argumente.FirstOrDefault((a) => a.StartsWith(name, StringComparison.OrdinalIgnoreCase))?[name.Length..];
+        if (Argument("--rechner=")?.Length > 0 || argumente.Contains("--kopplung=neu"))
+        {
+            Loaded += async (_, _) => await _zustand.StartwunschAsync(Argument("--rechner="), argumente.Contains("--kopplung=neu"), Argument("--adresse="), argumente.Contains("--arbeitsplaetze"));
+        }
+        if (startdateien.Count > 0)
+        {
+            Loaded += async (_, _) =>
+            {
+                await _zustand.LesenAsync(startdateien);
+                if (int.TryParse(verbindung, out int nummer)
+                    && _zustand.Bericht is { } bericht
+                    && (bericht.Verbindungen?.Count ?? 0) > 0)
+                {
+                    _zustand.VerbindungWaehlen(bericht.Verbindungen![Math.Clamp(nummer - 1, 0, bericht.Verbindungen.Count - 1)]);
+                }
+                if (anruf is null || _zustand.Bericht is not { Anrufe.Count: > 0 } geladen)
+                {
+                    return;
+                }
+                Anrufzeile zielanruf = int.TryParse(anruf, out int nr) ? geladen.Anrufe[Math.Clamp(nr - 1, 0, geladen.Anrufe.Count - 1)]
+                    : anruf == "tls" ? geladen.Anrufe.FirstOrDefault((a) => a.Treffer.Extern.Messages.Any((m) => m.Tls.Length > 0)) ?? geladen.Anrufe[0]
+                    : geladen.Anrufe.FirstOrDefault((a) => a.Urteil == Urteil.Vermittlung) ?? geladen.Anrufe.FirstOrDefault((a) => a.Urteil == Urteil.Offen) ?? geladen.Anrufe[0];
+                await _zustand.AnrufOeffnenAsync(zielanruf);
+                if (Enum.TryParse(startseite, ignoreCase: true, out Seite ziel))
+                {
+                    _zustand.Zeigen(ziel);
+                }
+                if (int.TryParse(sprosse, out int nr2) && _zustand.Leiter is { } leiter && nr2 >= 1 && nr2 <= leiter.Zeilen.Count)
+                {
+                    _zustand.SprosseWaehlen(leiter.Zeilen[nr2 - 1]);
+                }
+                if (anhoeren)
+                {
+                    await _zustand.AnhoerenAsync();
+                }
+            };
+        }
+    }
+
+    readonly Zustand _zustand;
+
+    void Einrichten(CoreWebView2 web)
+    {
+        web.Settings.AreDefaultContextMenusEnabled = false;
+        web.Settings.AreDevToolsEnabled = false;
+        web.Settings.IsZoomControlEnabled = false;
+        web.Settings.AreBrowserAcceleratorKeysEnabled = false;
+
+        Directory.CreateDirectory(Zustand.TonOrdner);
+        web.SetVirtualHostNameToFolderMapping("ton.altavel", Zustand.TonOrdner, CoreWebView2HostResourceAccessKind.Allow);
+
+        web.WebMessageReceived += async (_, a) =>
+        {
+            string? botschaft = null;
+            try { botschaft = a.TryGetWebMessageAsString(); }
+            catch (ArgumentException) { /* Botschaft ist kein Text */ }
+
+            if (botschaft is "altavel-dateien" && a.AdditionalObjects is { } dateien)
+            {
+                List<string> pfade = [.. dateien.OfType<CoreWebView2File>().Select((f) => f.Path).Where((p) => p.Length > 0)];
+                if (pfade.Count > 0)
+                {
+                    await _zustand.LesenAsync(pfade);
+                }
+            }
+        };
+    }
+
+    /// <summary>Macht die Titelleiste dunkel.</summary>
+    void DunkleTitelleiste()
+    {
+        nint hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+        int dunkel = 1;
+        // DWMWA_USE_IMMERSIVE_DARK_MODE
+        _ = DwmSetWindowAttribute(hwnd, 20, ref dunkel, sizeof(int));
+        // DWMWA_CAPTION_COLOR
+        int farbe = 0x1F1D1C;
+        _ = DwmSetWindowAttribute(hwnd, 35, ref farbe, sizeof(int));
+    }
+
+    [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
+    static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
+}
