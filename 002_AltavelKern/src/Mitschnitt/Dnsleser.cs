@@ -14,7 +14,7 @@ public sealed class Dnsleser
     public DnsPaket? Lesen(Transportpaket t)
     {
         // Only UDP on port 53 in either direction is treated as DNS.
-        if (t.Art != TransportArt.Udp || (t.Quellport != 53 && t.Zielport != 53)) return null;
+        if (t.Art != Transport.Udp || (t.Quellport != 53 && t.Zielport != 53)) return null;
         var d = t.Nutzlast;
         if (d.Length < 12) return null;
         ushort nr = (ushort)(d[0] << 8 | d[1]);

@@ -1,0 +1,11 @@
+namespace Altavel.Kern;
+
+/// <summary>Woher eine Anbieterauskunft stammt.</summary>
+public enum Anbieterart
+{
+    Unbekannt,
+    Regel,
+    Nachgeschlagen,
+    Intern,
+    Offen,
+}

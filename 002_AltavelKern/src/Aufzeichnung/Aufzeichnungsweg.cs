@@ -1,0 +1,9 @@
+namespace Altavel.Kern.Aufzeichnung;
+
+/// <summary>Womit ein Auftrag aufzeichnet.</summary>
+public enum Aufzeichnungsweg
+{
+    Auto,
+    Dumpcap,
+    PktMon,
+}

@@ -1,0 +1,9 @@
+namespace Altavel.Kern.Aufzeichnung;
+
+/// <summary>Was ein Auftrag mitschneidet.</summary>
+public enum Umfang
+{
+    NurSip,
+    Koepfe,
+    Voll,
+}

@@ -1,0 +1,177 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+
+namespace Altavel.Kern.Mitschnitt;
+
+/// <summary>
+/// Liest die Rahmen einer pcap- oder pcapng-Datei, auch gzip-gepackt. Ein abgeschnittener letzter
+/// Satz beendet das Lesen still: Ringdateien werden gelesen, während dumpcap noch schreibt.
+/// </summary>
+public static class Paketleser
+{
+    private const long UnixTicks = 621355968000000000;
+    private const uint Abschnittskopf = 0x0A0D0D0A;
+    private const uint Schnittstelle = 1;
+    private const uint AltesPaket = 2;
+    private const uint EinfachesPaket = 3;
+    private const uint ErweitertesPaket = 6;
+    private const uint Geheimnisse = 0x0000000A;
+
+    /// <summary>Die Rahmen der Datei, ab 1 gezählt; Geheimnisblöcke gehen an <paramref name="block"/>, bevor der nächste Rahmen kommt.</summary>
+    public static IEnumerable<Rohrahmen> Lesen(string datei, Action<uint, byte[]>? block = null)
+    {
+        using Stream roh = new FileStream(datei, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16);
+        byte[] anfang = new byte[4];
+        int gelesen = Fuellen(roh, anfang);
+        roh.Position = 0;
+        using Stream s = gelesen >= 2 && anfang[0] == 0x1F && anfang[1] == 0x8B ? new GZipStream(roh, CompressionMode.Decompress) : roh;
+        if (Fuellen(s, anfang) < 4) throw new InvalidDataException("Kein Mitschnitt: " + Path.GetFileName(datei));
+        uint magie = BinaryPrimitives.ReadUInt32LittleEndian(anfang);
+        IEnumerable<Rohrahmen> rahmen = magie == Abschnittskopf ? Pcapng(s, block)
+            : magie is 0xA1B2C3D4 or 0xD4C3B2A1 or 0xA1B23C4D or 0x4D3CB2A1 ? Pcap(s, anfang)
+            : throw new InvalidDataException("Kein Mitschnitt: " + Path.GetFileName(datei));
+        foreach (Rohrahmen r in rahmen) yield return r;
+    }
+
+    private static IEnumerable<Rohrahmen> Pcap(Stream s, byte[] magie)
+    {
+        bool gross = magie[0] == 0xA1;
+        uint wert = gross ? BinaryPrimitives.ReadUInt32BigEndian(magie) : BinaryPrimitives.ReadUInt32LittleEndian(magie);
+        long teiler = wert == 0xA1B23C4D ? 100 : 1; // Nanosekunden: 100 je Tick, sonst Mikrosekunden zu 10 Ticks
+        long faktor = wert == 0xA1B23C4D ? 1 : 10;
+        byte[] kopf = new byte[20];
+        if (Fuellen(s, kopf) < 20) yield break;
+        int linktyp = (int)(U32(kopf.AsSpan(16), gross) & 0x0FFFFFFF);
+        byte[] satz = new byte[16];
+        int nummer = 0;
+        while (Fuellen(s, satz) == 16)
+        {
+            long sekunden = U32(satz, gross);
+            long bruch = U32(satz.AsSpan(4), gross);
+            int laenge = (int)U32(satz.AsSpan(8), gross);
+            if (laenge < 0 || laenge > 1 << 26) yield break;
+            byte[] daten = new byte[laenge];
+            if (Fuellen(s, daten) < laenge) yield break;
+            yield return new Rohrahmen(++nummer, UnixTicks + sekunden * 10_000_000 + bruch * faktor / teiler, linktyp, daten);
+        }
+    }
+
+    private static IEnumerable<Rohrahmen> Pcapng(Stream s, Action<uint, byte[]>? block)
+    {
+        List<(int Linktyp, decimal TicksJeEinheit, long Versatz)> schnittstellen = [];
+        bool gross = false;
+        int nummer = 0;
+        byte[] kopf = new byte[8];
+        // Der Blocktyp des ersten Abschnittskopfs ist schon gelesen.
+        bool erster = true;
+        while (true)
+        {
+            if (erster)
+            {
+                BinaryPrimitives.WriteUInt32LittleEndian(kopf, Abschnittskopf);
+                if (Fuellen(s, kopf.AsSpan(4)) < 4) yield break;
+                erster = false;
+            }
+            else if (Fuellen(s, kopf) < 8) yield break;
+
+            uint typ = BinaryPrimitives.ReadUInt32LittleEndian(kopf);
+            if (typ == Abschnittskopf)
+            {
+                // Die Bytefolge des Abschnitts steht in der Magie gleich nach der Länge.
+                byte[] magie = new byte[4];
+                if (Fuellen(s, magie) < 4) yield break;
+                gross = magie[0] == 0x1A;
+                schnittstellen.Clear();
+            }
+            else if (gross)
+            {
+                typ = BinaryPrimitives.ReadUInt32BigEndian(kopf);
+            }
+            long gesamt = U32(kopf.AsSpan(4), gross);
+            int rest = (int)gesamt - (typ == Abschnittskopf ? 12 : 8);
+            if (gesamt < 12 || gesamt > 1 << 26 || rest < 4) yield break;
+            byte[] inhalt = new byte[rest];
+            if (Fuellen(s, inhalt) < rest) yield break;
+            ReadOnlySpan<byte> k = inhalt.AsSpan(0, rest - 4);
+
+            switch (typ)
+            {
+                case Schnittstelle when k.Length >= 8:
+                    schnittstellen.Add(SchnittstelleLesen(k, gross));
+                    break;
+                case ErweitertesPaket when k.Length >= 20:
+                case AltesPaket when k.Length >= 20:
+                {
+                    int nr = typ == AltesPaket ? U16(k, gross) : (int)U32(k, gross);
+                    ulong zeit = ((ulong)U32(k[4..], gross) << 32) | U32(k[8..], gross);
+                    int laenge = (int)U32(k[12..], gross);
+                    if (laenge < 0 || 20 + laenge > k.Length) yield break;
+                    var (linktyp, tje, versatz) = nr < schnittstellen.Count ? schnittstellen[nr] : (1, 10m, 0);
+                    long ticks = UnixTicks + versatz * 10_000_000 + (long)(zeit * tje);
+                    yield return new Rohrahmen(++nummer, ticks, linktyp, k.Slice(20, laenge).ToArray());
+                    break;
+                }
+                case EinfachesPaket when k.Length >= 4:
+                {
+                    int laenge = Math.Min((int)U32(k, gross), k.Length - 4);
+                    int linktyp = schnittstellen.Count > 0 ? schnittstellen[0].Linktyp : 1;
+                    yield return new Rohrahmen(++nummer, UnixTicks, linktyp, k.Slice(4, laenge).ToArray());
+                    break;
+                }
+                case Geheimnisse when k.Length >= 8:
+                {
+                    uint art = U32(k, gross);
+                    int laenge = (int)Math.Min(U32(k[4..], gross), (uint)(k.Length - 8));
+                    block?.Invoke(art, k.Slice(8, laenge).ToArray());
+                    break;
+                }
+            }
+        }
+    }
+
+    /// <summary>Linktyp, Ticks je Zeiteinheit (if_tsresol) und Sekundenversatz (if_tsoffset) einer Schnittstelle.</summary>
+    private static (int, decimal, long) SchnittstelleLesen(ReadOnlySpan<byte> k, bool gross)
+    {
+        int linktyp = U16(k, gross);
+        decimal tje = 10m; // Mikrosekunden
+        long versatz = 0;
+        int o = 8;
+        while (o + 4 <= k.Length)
+        {
+            int code = U16(k[o..], gross);
+            int laenge = U16(k[(o + 2)..], gross);
+            if (code == 0 || o + 4 + laenge > k.Length) break;
+            ReadOnlySpan<byte> wert = k.Slice(o + 4, laenge);
+            if (code == 9 && laenge >= 1)
+            {
+                int stellen = wert[0] & 0x7F;
+                decimal je = 1m;
+                for (int i = 0; i < stellen; i++) je *= (wert[0] & 0x80) != 0 ? 2 : 10;
+                tje = 10_000_000m / je;
+            }
+            else if (code == 14 && laenge >= 8)
+            {
+                versatz = gross ? BinaryPrimitives.ReadInt64BigEndian(wert) : BinaryPrimitives.ReadInt64LittleEndian(wert);
+            }
+            o += 4 + ((laenge + 3) & ~3);
+        }
+        return (linktyp, tje, versatz);
+    }
+
+    private static uint U32(ReadOnlySpan<byte> d, bool gross) => gross ? BinaryPrimitives.ReadUInt32BigEndian(d) : BinaryPrimitives.ReadUInt32LittleEndian(d);
+
+    private static ushort U16(ReadOnlySpan<byte> d, bool gross) => gross ? BinaryPrimitives.ReadUInt16BigEndian(d) : BinaryPrimitives.ReadUInt16LittleEndian(d);
+
+    /// <summary>Liest, bis der Puffer voll ist oder die Datei endet; gibt die Zahl der Bytes.</summary>
+    private static int Fuellen(Stream s, Span<byte> puffer)
+    {
+        int n = 0;
+        while (n < puffer.Length)
+        {
+            int r = s.Read(puffer[n..]);
+            if (r == 0) break;
+            n += r;
+        }
+        return n;
+    }
+}

@@ -1,0 +1,11 @@
+namespace Altavel.Kern.Verschluesselung;
+
+/// <summary>Massenverschlüsselung eines TLS-Verfahrens.</summary>
+public enum Chiffre
+{
+    Unbekannt,
+    AesGcm,
+    ChaCha20,
+    AesCbc,
+    TripleDesCbc,
+}

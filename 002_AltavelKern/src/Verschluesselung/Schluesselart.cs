@@ -1,0 +1,9 @@
+namespace Altavel.Kern.Verschluesselung;
+
+/// <summary>Art eines gespeicherten Schlüssels; als Zahl in schluessel.json.</summary>
+public enum Schluesselart
+{
+    Protokoll,
+    Ordner,
+    Serverschluessel,
+}
