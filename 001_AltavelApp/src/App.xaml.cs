@@ -281,7 +281,7 @@ public partial class MainWindow : Window
                 }
                 Anrufzeile zielanruf = int.TryParse(anruf, out int nr) ? geladen.Anrufe[Math.Clamp(nr - 1, 0, geladen.Anrufe.Count - 1)]
                     : anruf == "tls" ? geladen.Anrufe.FirstOrDefault((a) => a.Treffer.Extern.Messages.Any((m) => m.Tls.Length > 0)) ?? geladen.Anrufe[0]
-                    : geladen.Anrufe.FirstOrDefault((a) => a.Urteil == Urteil.Vermittlung) ?? geladen.Anrufe.FirstOrDefault((a) => a.Urteil == Urteil.Offen) ?? geladen.Anrufe[0];
+                    : geladen.Anrufe.FirstOrDefault((a) => a.Urteil == Urteil.Schlecht) ?? geladen.Anrufe.FirstOrDefault((a) => a.Urteil == Urteil.Maessig) ?? geladen.Anrufe[0];
                 await _zustand.AnrufOeffnenAsync(zielanruf);
                 if (Enum.TryParse(startseite, ignoreCase: true, out Seite ziel))
                 {

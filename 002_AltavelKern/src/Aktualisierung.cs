@@ -163,7 +163,7 @@ public static class Aktualisierung
     }
 
     // Anhänge wie „-preview” oder „+build” abschneiden.
-    private static string Saeubern(string version)
+    internal static string Saeubern(string version)
     {
         int ende = version.IndexOfAny(new[] { '-', '+' });
         // A dash or plus sign at position 0 does not cut anything, so such a string stays whole

@@ -16,10 +16,10 @@ public static class Qualitaetsbericht
 
     public static (string links, string rechts) Anzeigenummern(Anruftreffer t)
     {
-        // Only for Cisco calls are the numbers taken from the first INVITE; an empty From or To
-        // user falls back to the numbers of the hit. The country for formatting is the one
+        // Only for extension calls are the numbers taken from the first INVITE; an empty From or
+        // To user falls back to the numbers of the hit. The country for formatting is the one
         // matching the configured dialling code, else the first in the list.
-        if (t.Art != Telefoniedienst.Cisco) return (t.NummerA, t.NummerB);
+        if (t.Art != Anrufart.Nebenanschluss) return (t.NummerA, t.NummerB);
         var invite = t.Extern.Messages.FirstOrDefault(m => m.Method == "INVITE");
         var links = invite?.FromUser is { Length: > 0 } f ? f : t.NummerA;
         var rechts = invite?.ToUser is { Length: > 0 } o ? o : t.NummerB;
@@ -199,7 +199,7 @@ public static class Qualitaetsbericht
     /// (effective loss, bursts, longest gap, level, DSCP) appear only for streams measured there;
     /// the others show the receiver's RTCP loss and jitter.
     /// </summary>
-    public static IEnumerable<(string wert, string label)> Kennzahlen(Streamauswertung s)
+    public static IEnumerable<(string Wert, string Titel)> Kennzahlen(Streamauswertung s)
     {
         yield return (s.Pakete.ToString("N0", De), Sprache.T("Pakete"));
         yield return (VerlustText(s), s.AmServerGemessen ? Sprache.T("Verlust") : Sprache.T("Verlust beim Empfänger"));
@@ -359,10 +359,10 @@ public static class Qualitaetsbericht
         else if (s.Rueckmeldung is { Verlauf.Count: > 0 } g)
             foreach (var w in g.Verlauf)
             {
-                sb.Append($"<circle cx=\"{Z(X(w.zeit))}\" cy=\"{Z(oben + hohe - (Math.Clamp(w.jitterMs / max, 0, 1) * hohe))}\" r=\"2.2\" fill=\"#1565C0\"/>");
+                sb.Append($"<circle cx=\"{Z(X(w.Zeit))}\" cy=\"{Z(oben + hohe - (Math.Clamp(w.Jitter / max, 0, 1) * hohe))}\" r=\"2.2\" fill=\"#1565C0\"/>");
                 // The RTCP loss share is scaled so 10 reaches full height, and clamped to at least
                 // 5 % of the height so a small nonzero share stays visible.
-                if (w.anteil > 0) sb.Append($"<rect x=\"{Z(X(w.zeit))}\" y=\"{Z(oben + hohe - (Math.Clamp(w.anteil / 10, 0.05, 1) * hohe))}\" width=\"3\" height=\"{Z(Math.Clamp(w.anteil / 10, 0.05, 1) * hohe)}\" fill=\"#B5543C\" opacity=\"0.8\"/>");
+                if (w.Verlust > 0) sb.Append($"<rect x=\"{Z(X(w.Zeit))}\" y=\"{Z(oben + hohe - (Math.Clamp(w.Verlust / 10, 0.05, 1) * hohe))}\" width=\"3\" height=\"{Z(Math.Clamp(w.Verlust / 10, 0.05, 1) * hohe)}\" fill=\"#B5543C\" opacity=\"0.8\"/>");
             }
         sb.Append($"<text x=\"2\" y=\"{oben + 8}\" class=\"achse\">{max.ToString("N0", De)} ms</text>");
         sb.Append($"<text x=\"2\" y=\"{oben + hohe}\" class=\"achse\">0</text>");

@@ -110,7 +110,7 @@ public sealed class RtpStream : INotifyPropertyChanged
 
     /// Verlustsekunden: Sekunden, in denen Pakete fehlen (Zeitpunkt,
     /// Anzahl)
-    public List<(DateTime Sekunde, int Verloren)> Verlustsekunden { get; set; } = [];
+    public List<(DateTime Zeit, int Verloren)> Verlustsekunden { get; set; } = [];
 
     /// Anzahl vom Aufzeichnen verpasster Pakete (Aufnahmelücken)
     public int NichtAufgezeichnet { get; set; }

@@ -133,13 +133,16 @@ public sealed class Rufaufbau
             List<(DnsPaket, DnsPaket?)> worte = new();
 
             DateTime bis = klingeln;
-            // The chain is walked backwards from the INVITE, and each step moves bis to an earlier
-            // query, so the loop ends at the window start or when nothing earlier matches.
+            // The chain is walked backwards from the INVITE; each step takes a new answer or moves
+            // bis to an earlier query, so the loop ends at the window start or when nothing earlier
+            // matches.
             while (bis > von_)
             {
                 // An answer counts only if it arrived at most 25 ms before the current point,
                 // which links each step tightly to what it triggered.
-                DnsPaket? vorf = von.LastOrDefault(x => x.Zeit <= bis && (bis - x.Zeit).TotalMilliseconds <= 25);
+                // An answer already taken is skipped, so a query and answer in the same millisecond
+                // cannot be found again and again.
+                DnsPaket? vorf = von.LastOrDefault(x => x.Zeit <= bis && (bis - x.Zeit).TotalMilliseconds <= 25 && !worte.Any(w => w.Item2 == x));
                 DnsPaket? frag = vorf is null ? null : an.LastOrDefault(x =>
                     x.Name == vorf.Name && x.Typ == vorf.Typ && x.Ziel == vorf.Quelle
                     && x.Zeit <= vorf.Zeit && x.Zeit >= von_);

@@ -181,7 +181,7 @@ public sealed class Sipleiter
         rz("ptime", a?.Ptime is { } pa ? $"{pa} ms" : a != null ? "–" : "",
             b?.Ptime is { } pb ? $"{pb} ms" : b != null ? "–" : "");
         string td(SdpAngebot? s) => s == null ? "" :
-            s.Rtpmap.Any(r => r.Value.Art.Equals("telephone-event",
+            s.Rtpmap.Any(r => r.Value.Name.Equals("telephone-event",
                 StringComparison.OrdinalIgnoreCase)) ? "RFC 4733" : "–";
         rz("DTMF", td(a), td(b));
         return zeilen;

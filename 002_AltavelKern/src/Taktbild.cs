@@ -81,11 +81,11 @@ public sealed class Taktbild
                 // Order decides the colour: a capture gap wins over loss, loss (own or reported by
                 // the far end) over late packets, late over pause; only a second with packets and
                 // none of these passes.
-                Taktart art = ImMitschnittLoch(moment) ? Taktart.Aufzeichnungsluecke
+                Taktart art = ImMitschnittLoch(moment) ? Taktart.LueckeImMitschnitt
                     : ((w?.Verloren ?? 0) > 0) || gegenstelleStumm ? Taktart.Verlust
                     : (w?.ZuSpaet ?? 0) > 0 ? Taktart.ZuSpaet
-                    : w is null || w.Pakete == 0 || sendepausen.Any(p => moment.AddSeconds(1) > p.Zeit && moment <= p.Zeit.AddMilliseconds(p.DauerMs)) ? Taktart.Pause
-                    : Taktart.Bestanden;
+                    : w is null || w.Pakete == 0 || sendepausen.Any(p => moment.AddSeconds(1) > p.Zeit && moment <= p.Zeit.AddMilliseconds(p.DauerMs)) ? Taktart.Sendepause
+                    : Taktart.Gut;
                 r.Felder.Add(new Taktfeld(k, art, w?.Pakete ?? 0, w?.Verloren ?? 0, w?.ZuSpaet ?? 0, w?.JitterMax ?? 0, gegenstelleStumm));
             }
 
@@ -108,7 +108,7 @@ public sealed class Taktbild
                 // the row free of minor jitter.
                 if (l.Art == Lueckenart.Gestaut && l.DauerMs >= 150)
                     r.Marken.Add(new Taktmarke(sekunden, "stau", Sprache.T("Stau: {0:0} ms nichts, dann gebündelt", l.DauerMs)));
-                else if (l.Art == Lueckenart.Unterbruch && l.DauerMs >= 200)
+                else if (l.Art == Lueckenart.Verlust && l.DauerMs >= 200)
                     r.Marken.Add(new Taktmarke(sekunden, "unterbruch", Sprache.T("Unterbruch: {0:0} ms, {1} Pakete fehlen", l.DauerMs, l.VerlorenePakete)));
             }
             b.Reihen.Add(r);

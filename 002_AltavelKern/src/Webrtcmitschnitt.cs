@@ -72,7 +72,7 @@ public sealed class Webrtcverbindung
     /// <summary>
     /// Item2 holds the state text checked for "disconnected" and "failed".
     /// </summary>
-    public List<(DateTime Zeit, string Wert)> Zustaende { get; } = [];   // new, connecting, connected, failed …
+    public List<(DateTime Zeit, string Zustand)> Zustaende { get; } = [];   // new, connecting, connected, failed …
 
     /// <summary>SIP- oder Jingle-Anteil derselben Verbindung, falls eine Vermittlung dabei ist.</summary>
     public List<Sipnachricht> Sip { get; } = [];

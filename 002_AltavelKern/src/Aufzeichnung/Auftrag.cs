@@ -14,7 +14,7 @@ public sealed class Auftrag
     public string Name { get; set; } = "";
     public bool Ein { get; set; } = true;
 
-    public Aufzeichnungsweg Weg { get; set; } = Aufzeichnungsweg.Netzkarte;
+    public Aufzeichnungsweg Weg { get; set; } = Aufzeichnungsweg.Auto;
     public string Netzkarte { get; set; } = "";
     public string NetzkartenName { get; set; } = "";
     public Umfang Umfang { get; set; } = Umfang.Koepfe;

@@ -155,7 +155,7 @@ public sealed partial class Serverseite(Aufzeichner auf, Gegenstellen gegen, str
             Ok = true,
             Beweis = Kopplungscode.Beweis(offen.Code, "server", _eigen, pc),
             Rechnername = Environment.MachineName,
-            Stand = _auf.Stand(_version)
+            Stand = Stand()
         };
     }
 

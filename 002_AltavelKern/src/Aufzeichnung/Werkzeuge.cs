@@ -14,6 +14,9 @@ public static class Werkzeuge
     {
         get
         {
+            // Außerhalb von Windows liegt dumpcap im Suchpfad, etwa aus Debians wireshark-common.
+            if (!OperatingSystem.IsWindows())
+                return (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Select(d => Path.Combine(d, "dumpcap")).FirstOrDefault(File.Exists);
             var ordner = Wireshark.Ordner;
             return ordner is not null && File.Exists(Path.Combine(ordner, "dumpcap.exe"))
                 ? Path.Combine(ordner, "dumpcap.exe")
@@ -22,7 +25,8 @@ public static class Werkzeuge
     }
 
     public static string? DumpcapVersion
-        => Dumpcap is { } d ? FileVersionInfo.GetVersionInfo(d).ProductVersion : null;
+        => Dumpcap is not { } d ? null : OperatingSystem.IsWindows() ? FileVersionInfo.GetVersionInfo(d).ProductVersion
+            : System.Text.RegularExpressions.Regex.Match(Process.Start(new ProcessStartInfo(d, "-v") { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd(), @"\d+\.\d+\.\d+").Value;
 
     public static string PktMonPfad => System.IO.Path.Combine(Environment.SystemDirectory, "PktMon.exe");
     public static bool PktMon => OperatingSystem.IsWindows() && File.Exists(PktMonPfad);

@@ -19,8 +19,8 @@ public static class Mitschnittleser
         string datei, Schluesselbund? bund = null, List<Tlsverbindung>? tls = null)
     {
         // Works on an overlay of the key ring, so TLS keys found in the capture stay with this
-        // pass and do not leak into the shared ring.
-        var eigen = (bund ?? Schluesselbund.Aktuell).Ueberlagern();
+        // pass and do not leak into the shared ring; an overlay handed in is the pass's own.
+        var eigen = bund is { IstUeberlagerung: true } ? bund : (bund ?? Schluesselbund.Aktuell).Ueberlagern();
         var zerleger = new Zerleger();
         var stroeme = new TcpStroeme(eigen, Path.GetFileName(datei));
 
@@ -165,16 +165,20 @@ public static class Mitschnittleser
         var ids = callIds.ToHashSet(StringComparer.Ordinal);
         var medienports = ports.ToHashSet();
         var kapsel = new Webrtcerkennung();
-        var dtls = new Dtlssrtp(bund);
+        var dns = new Dnsleser();
+        var eigen = (bund ?? Schluesselbund.Aktuell).Ueberlagern();
+        var dtls = new Dtlssrtp(eigen);
 
         // Die Entkapselung sitzt vor der Auswertung; die Handshake-Pakete leitet sie an die DTLS-Aushandlung.
-        foreach (var (tp, n) in Durchgang(datei, bund))
+        foreach (var (tp, n) in Durchgang(datei, eigen))
         {
             var mp = tp;
             // UDP without signalling is unwrapped first; handshake packets go to DTLS, which can
             // hand keys to the SRTP decrypter, and packets the unwrapper consumes are skipped.
             if (n == null && tp.Art == Transport.Udp)
             {
+                // DNS vor dem INVITE gehört zum Rufaufbau.
+                if (dns.Lesen(tp) is { } antwort) { d.Dns.Add(antwort); continue; }
                 var roh = kapsel.Aufnehmen(tp, p => { dtls.Aufnehmen(p, srtp); });
                 if (roh == null) continue;
                 mp = roh;

@@ -253,7 +253,7 @@ public sealed partial class Zustand
         EinstellungenGeaendert(Sprache.T("Rufnummern: {0} (+{1})", Sprache.T(Land.Name), Land.Vorwahl));
     }
 
-    public void NetzHinzufuegen(string muster = "", string name = "", Netzrolle rolle = Netzrolle.Kunde)
+    public void NetzHinzufuegen(string muster = "", string name = "", Netzrolle rolle = Netzrolle.EigenesNetz)
     {
         Einstellungen.Netze.Add(new Netzeintrag { Muster = muster, Name = name, Rolle = rolle });
         EinstellungenGeaendert(muster.Length > 0 ? Sprache.T("{0} ({1}) eingetragen", name, muster) : "");
@@ -289,7 +289,7 @@ public sealed partial class Zustand
     {
         if (Bild is { Vorschlag.Length: > 0 } b)
         {
-            NetzHinzufuegen(b.Vorschlag, Sprache.T("Eigenes System"), Netzrolle.SbcIntern);
+            NetzHinzufuegen(b.Vorschlag, Sprache.T("Eigenes System"), Netzrolle.EigenesSystem);
         }
     }
 

@@ -39,7 +39,7 @@ public class Anrufseite : ComponentBase, IDisposable
 
         // The Chrome-only layout is chosen only when the call is WebRTC and statistics are
         // present. A WebRTC call without statistics falls through to the analysis layout below.
-        if (Z.Anruf.Art == Anrufart.Webrtc && Z.Anruf.Statistik is { } st)
+        if (Z.Anruf.Art == Anrufart.Chromestatistik && Z.Anruf.Statistik is { } st)
         {
             __builder.OpenElement(2, "div");
             __builder.AddAttribute(3, "class", "rumpf");
@@ -593,8 +593,8 @@ public class Anrufseite : ComponentBase, IDisposable
     /// </summary>
     internal static string Klasse(Schwere s) => s switch
     {
-        Schwere.Schlecht => "schlecht",
-        Schwere.Maessig => "maessig",
+        Schwere.Fehler => "schlecht",
+        Schwere.Warnung => "maessig",
         Schwere.Hinweis => "hinweis",
         _ => "gut",
     };
@@ -797,8 +797,8 @@ public class Anrufseite : ComponentBase, IDisposable
 
     /// <summary>Chromes Befunde als Klasse; ohne schweren Befund die Bewertung des MOS.</summary>
     private string ChromeKlasse(Webrtcverbindung st) =>
-        Z.ChromeBefunde.Any(b => b.Schwere == Schwere.Schlecht) ? "schlecht"
-        : Z.ChromeBefunde.Any(b => b.Schwere == Schwere.Maessig) ? "maessig"
+        Z.ChromeBefunde.Any(b => b.Schwere == Schwere.Fehler) ? "schlecht"
+        : Z.ChromeBefunde.Any(b => b.Schwere == Schwere.Warnung) ? "maessig"
         : Klasse(TraceEngine.RateMos(st.Mos.GetValueOrDefault()));
 
     /// <summary>Was diese Spur ist: Ton oder Bild, empfangen oder gesendet.</summary>

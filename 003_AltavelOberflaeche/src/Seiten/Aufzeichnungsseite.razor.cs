@@ -587,7 +587,7 @@ public class Aufzeichnungsseite : ComponentBase, IDisposable
             builder.CloseElement();
             builder.AddMarkupContent(307, "\n                        ");
             builder.OpenElement(308, "option");
-            builder.AddAttribute(309, "value", Updateart.Wartungsfenster);
+            builder.AddAttribute(309, "value", Updateart.Fenster);
             builder.AddContent(310, Sprache.T("nur im Wartungsfenster"));
             builder.CloseElement();
             builder.AddMarkupContent(311, "\n                        ");
@@ -597,7 +597,7 @@ public class Aufzeichnungsseite : ComponentBase, IDisposable
             builder.CloseElement();
             builder.CloseElement();
             // The day and time fields appear only for the maintenance-window mode.
-            if (w.Art == Updateart.Wartungsfenster)
+            if (w.Art == Updateart.Fenster)
             {
                 foreach (DayOfWeek tag in Wochentage)
                 {
@@ -1236,7 +1236,7 @@ public class Aufzeichnungsseite : ComponentBase, IDisposable
         builder.AddMarkupContent(671, "\n                ");
         builder.OpenElement(672, "span");
         builder.AddAttribute(673, "class", "umschalter links");
-        foreach (Umfang u in new[] { Umfang.NurSignalisierung, Umfang.MitMedienkoepfen, Umfang.Voll })
+        foreach (Umfang u in new[] { Umfang.NurSip, Umfang.Koepfe, Umfang.Voll })
         {
             builder.OpenElement(674, "button");
             builder.AddAttribute(675, "class", bearbeitet.Umfang == u ? "an" : "");
@@ -1267,7 +1267,7 @@ public class Aufzeichnungsseite : ComponentBase, IDisposable
             Z.Bearbeiten();
         }));
         builder.OpenElement(687, "option");
-        builder.AddAttribute(688, "value", Aufzeichnungsweg.Automatisch);
+        builder.AddAttribute(688, "value", Aufzeichnungsweg.Auto);
         builder.AddContent(689, Sprache.T("Automatisch"));
         builder.AddContent(690, " (");
         // The automatic option names the method it will actually use: dumpcap when a dumpcap
@@ -1371,7 +1371,7 @@ public class Aufzeichnungsseite : ComponentBase, IDisposable
         builder.CloseElement();
         builder.AddMarkupContent(749, "\n                        ");
         builder.OpenElement(750, "option");
-        builder.AddAttribute(751, "value", Zeitplanart.Wochentage);
+        builder.AddAttribute(751, "value", Zeitplanart.Woechentlich);
         builder.AddContent(752, Sprache.T("nach Wochentagen"));
         builder.CloseElement();
         builder.AddMarkupContent(753, "\n                        ");
@@ -1380,7 +1380,7 @@ public class Aufzeichnungsseite : ComponentBase, IDisposable
         builder.AddContent(756, Sprache.T("einmal bis"));
         builder.CloseElement();
         builder.CloseElement();
-        if (bearbeitet.Zeitplan.Art == Zeitplanart.Wochentage)
+        if (bearbeitet.Zeitplan.Art == Zeitplanart.Woechentlich)
         {
             foreach (DayOfWeek tag in Wochentage)
             {
@@ -1791,15 +1791,15 @@ public class Aufzeichnungsseite : ComponentBase, IDisposable
 
     private static string Umfangtext(Umfang u) => u switch
     {
-        Umfang.NurSignalisierung => Sprache.T("nur SIP"),
-        Umfang.MitMedienkoepfen  => Sprache.T("SIP + RTP-Köpfe"),
+        Umfang.NurSip => Sprache.T("nur SIP"),
+        Umfang.Koepfe  => Sprache.T("SIP + RTP-Köpfe"),
         _                        => Sprache.T("voll mit Ton"),
     };
 
     private static string Umfangtipp(Umfang u) => u switch
     {
-        Umfang.NurSignalisierung => Sprache.T("Anrufliste, SIP-Fehler, SIP-Leiter — ohne Qualitätswerte"),
-        Umfang.MitMedienkoepfen  => Sprache.T("Alle Qualitätswerte, kein Ton; etwa 45 % einer vollen Aufnahme (G.711). Nur über dumpcap"),
+        Umfang.NurSip => Sprache.T("Anrufliste, SIP-Fehler, SIP-Leiter — ohne Qualitätswerte"),
+        Umfang.Koepfe  => Sprache.T("Alle Qualitätswerte, kein Ton; etwa 45 % einer vollen Aufnahme (G.711). Nur über dumpcap"),
         _                        => Sprache.T("Alles, auch zum Anhören"),
     };
 

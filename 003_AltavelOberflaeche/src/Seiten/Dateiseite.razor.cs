@@ -9,10 +9,10 @@ public partial class Dateiseite : ComponentBase, IDisposable {
     [Inject] private Zustand Z { get; set; } = null!;
 
     /// <summary>Die Marke eines Anrufs, der nicht aus SIP stammt.</summary>
-    private static string Artname(Anrufzeile a) => a.Art == Anrufart.Chrome ? "Chrome" : "WebRTC";
+    private static string Artname(Anrufzeile a) => a.Art == Anrufart.Chromestatistik ? "Chrome" : "WebRTC";
 
     /// <summary>Was die Marke sagt — erkennbar ist, aus welcher Spur der Anruf stammt.</summary>
-    private static string Artitel(Anrufzeile a) => a.Art == Anrufart.Chrome
+    private static string Artitel(Anrufzeile a) => a.Art == Anrufart.Chromestatistik
         ? Sprache.T("Aus der Statistik von Chrome (chrome://webrtc-internals) — gemessen hat der Browser")
         : a.Streams.Any(s => s.Webrtc == "WebRTC über TURN")
           ? Sprache.T("WebRTC über ein TURN-Relais — ohne SIP im Mitschnitt, gemessen an den Medien")
@@ -20,7 +20,7 @@ public partial class Dateiseite : ComponentBase, IDisposable {
 
     /// <summary>Basis = alles außer dem Urteilsfilter — zu jeder Kachel die Zahl der Anrufe *in ihr*.</summary>
     private IEnumerable<Anrufzeile> Basis(Dateibericht b) {
-        var rede = b.Anrufe;
+        IEnumerable<Anrufzeile> rede = b.Anrufe;
         if (Z.Zielfilter is { } ziel) rede = rede.Where(a =>
             new[] { a.Treffer.Extern }.Concat(a.Treffer.WeitereBeine).Append(a.Treffer.Agent)
                 .OfType<SipDialog>().Any(d => ziel.CallIds.Contains(TraceEngine.CallIdShort(d.CallId))));

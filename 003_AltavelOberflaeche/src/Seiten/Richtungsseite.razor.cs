@@ -465,7 +465,7 @@ public class Richtungsseite : ComponentBase, IDisposable
     {
         // A call that was not answered and has no verdict is labelled as unanswered instead of
         // getting the bare dash.
-        return a.Urteil == Urteil.Unbekannt && !a.Angenommen
+        return a.Urteil == Urteil.Unbewertet && !a.Angenommen
             ? Sprache.T("Nicht angenommen")
             : Urteilstext(a.Urteil);
     }

@@ -39,7 +39,7 @@ public partial class Rtpseite : ComponentBase, IDisposable
         __builder.CloseComponent();
         // A WebRTC call with at least one browser sample shows only the browser strips and stops
         // here. Otherwise it falls through to the capture strips.
-        if (Z.Anruf.Art == Anrufart.WebRtc && Z.Anruf.Statistik is { } webrtc && webrtc.Spuren.Any(s => s.Verlauf.Count > 0))
+        if (Z.Anruf.Art == Anrufart.Chromestatistik && Z.Anruf.Statistik is { } webrtc && webrtc.Spuren.Any(s => s.Verlauf.Count > 0))
         {
             __builder.AddContent(2, ChromeVerlauf(webrtc));
             return;

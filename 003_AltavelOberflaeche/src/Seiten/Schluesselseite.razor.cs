@@ -271,7 +271,7 @@ public class Schluesselseite : ComponentBase, IDisposable
 
     private static string Artname(Schluesselart a) => a switch
     {
-        Schluesselart.Schluesselprotokoll => Sprache.T("Schlüsselprotokoll"),
+        Schluesselart.Protokoll => Sprache.T("Schlüsselprotokoll"),
         Schluesselart.Ordner              => Sprache.T("Ordner"),
         _                                 => Sprache.T("Serverschlüssel"),
     };
@@ -303,7 +303,7 @@ public class Schluesselseite : ComponentBase, IDisposable
     {
         if (e.Art != Schluesselart.Serverschluessel || Z.Bericht == null) return "0";
         var rsa = Z.Bericht.Verbindungen
-            .Where(v => v.Zustand == Tlszustand.Verschluesselt && v.Verfahren != null && v.Verfahren.Tausch != Schluesseltausch.Rsa)
+            .Where(v => v.Zustand == Tlszustand.SchluesselFehlt && v.Verfahren != null && v.Verfahren.Tausch != Schluesseltausch.Rsa)
             .ToList();
         if (rsa.Count == 0) return "0";
         var haeufig = rsa.GroupBy(v => v.Verfahren!.Tausch)

@@ -546,7 +546,7 @@ public class Uebersichtsseite : ComponentBase, IDisposable
     };
     private static string Artname(Zielart a) => a switch
     {
-        Zielart.Eigenes => Sprache.T("Eigenes Netz"),
+        Zielart.EigenesNetz => Sprache.T("Eigenes Netz"),
         Zielart.Intern => Sprache.T("Intern"),
         Zielart.Anbieter => Sprache.T("Anbieter"),
         _ => Sprache.T("Unbekannt"),

@@ -295,7 +295,7 @@ public class Verbindungsseite : ComponentBase, IDisposable
 
     /// <summary>Schlüssel fehlt, passt nicht oder der Handshake fehlt im Mitschnitt.</summary>
     private static int Fehlt(List<Tlsverbindung> l) => l.Count(v =>
-        v.Zustand is Tlszustand.SchluesselFehlt or Tlszustand.SchluesselFalsch or Tlszustand.Ohne);
+        v.Zustand is Tlszustand.SchluesselFehlt or Tlszustand.Fehlgeschlagen or Tlszustand.Unvollstaendig);
 
     private static int Abbruch(List<Tlsverbindung> l) => l.Count(v => v.Zustand == Tlszustand.Abgebrochen);
 
@@ -345,7 +345,7 @@ public class Verbindungsseite : ComponentBase, IDisposable
     private static string Klasse(Tlsverbindung v) => v.Zustand switch
     {
         Tlszustand.Entschluesselt => "ok",
-        Tlszustand.SchluesselFalsch or Tlszustand.Abgebrochen => "schlecht",
+        Tlszustand.Fehlgeschlagen or Tlszustand.Abgebrochen => "schlecht",
         _ => "neben"
     };
 
@@ -357,18 +357,18 @@ public class Verbindungsseite : ComponentBase, IDisposable
     {
         Tlszustand.Entschluesselt => Sprache.T("entschlüsselt"),
         Tlszustand.SchluesselFehlt => Sprache.T("Schlüssel fehlt"),
-        Tlszustand.SchluesselFalsch => Sprache.T("Schlüssel passt nicht"),
-        Tlszustand.Ohne => Sprache.T("ohne Handshake"),
+        Tlszustand.Fehlgeschlagen => Sprache.T("Schlüssel passt nicht"),
+        Tlszustand.Unvollstaendig => Sprache.T("ohne Handshake"),
         _ => v.Alarm is { Code: > 0 } a ? Sprache.T("abgebrochen ({0})", a.Code) : Sprache.T("abgebrochen"),
     };
 
     /// <summary>Die Erklärung zum Zustand einer Verbindung.</summary>
     private static string Grund(Tlsverbindung v) => v.Zustand switch
     {
-        Tlszustand.SchluesselFehlt => v.Verfahren?.Tausch == Schluesseltausch.EphemererDh
+        Tlszustand.SchluesselFehlt => v.Verfahren?.Tausch == Schluesseltausch.Rsa
             ? Sprache.T("Schlüsselprotokoll oder Serverschlüssel fehlt") : Sprache.T("Nur ein Schlüsselprotokoll hilft (Schlüsseltausch ohne Serverschlüssel)"),
-        Tlszustand.SchluesselFalsch => Sprache.T("Ein Schlüssel war da, passt aber nicht zu dieser Verbindung"),
-        Tlszustand.Ohne => Sprache.T("Der Mitschnitt beginnt mitten in der Verbindung — ohne Handshake keine Entschlüsselung"),
+        Tlszustand.Fehlgeschlagen => Sprache.T("Ein Schlüssel war da, passt aber nicht zu dieser Verbindung"),
+        Tlszustand.Unvollstaendig => Sprache.T("Der Mitschnitt beginnt mitten in der Verbindung — ohne Handshake keine Entschlüsselung"),
         Tlszustand.Abgebrochen => v.Alarm is null
             ? Sprache.T("Handshake nicht zu Ende — keine Antwort oder Verbindung getrennt")
             : Sprache.T("Handshake mit Alarm abgebrochen"),
