@@ -25,7 +25,7 @@ public static class Webrtcanrufe
             .ToDictionary(g => g.Key, g => g.Count(), StringComparer.Ordinal);
         // Nach dem Dateinamen, nicht nach dem Pfad: kamen die Mitschnitte zweimal,
         // ist der zweite nicht weniger da, weil der andere Pfad durch die Eingaben läuft.
-        var dateiJeName = dateien.GroupBy(Path.GetFileName)
+        var dateiJeName = dateien.GroupBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key ?? "", g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         // Endpunktpaare, ungerichtet.
