@@ -1,26 +1,137 @@
+using System.Buffers.Binary;
 using Altavel.Kern;
 using Altavel.Oberflaeche.Dienste;
+using NAudio.Codecs;
+using NAudio.Wave;
 
 namespace Altavel.Tests;
 
 public class AnrufanalyseTests
 {
-    [Fact]
-    public void Erkunden()
+    private static readonly Dateibericht Beispielbericht = Anrufliste.Lesen(Beispiel.Pfade);
+
+    private static string Ordner() => Path.Combine(Path.GetTempPath(), "altavel-" + Guid.NewGuid().ToString("N"));
+
+    /// <summary>Ein Anruf von 10.0.0.1 an 10.0.0.10, zwei Sekunden Ton in beide Richtungen im gegebenen Codec.</summary>
+    private static Dateibericht Anruf(int pt, string rtpmap, Func<int, byte[]> rahmen, bool mitTon = true)
     {
-        Dateibericht b = Anrufliste.Lesen(Beispiel.Pfade);
-        foreach (var z in b.Anrufe)
+        string Sdp(string ip, int port) => $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP {pt}\r\na=rtpmap:{pt} {rtpmap}\r\n";
+        string Nachricht(string kopf, string cseq, string? sdp = null) =>
+            $"{kopf}\r\nFrom: <sip:0441112233@10.0.0.1>;tag=1\r\nTo: <sip:0449998877@10.0.0.10>\r\nCall-ID: codec-1\r\nCSeq: {cseq}\r\n"
+            + (sdp is null ? "Content-Length: 0\r\n\r\n" : $"Content-Type: application/sdp\r\nContent-Length: {sdp.Length}\r\n\r\n{sdp}");
+        var bau = new Mitschnittbau()
+            .Udp(100, "10.0.0.1", 5060, "10.0.0.10", 5060, System.Text.Encoding.ASCII.GetBytes(Nachricht("INVITE sip:0449998877@10.0.0.10 SIP/2.0", "1 INVITE", Sdp("10.0.0.1", 4000))))
+            .Udp(101, "10.0.0.10", 5060, "10.0.0.1", 5060, System.Text.Encoding.ASCII.GetBytes(Nachricht("SIP/2.0 200 OK", "1 INVITE", Sdp("10.0.0.10", 6000))));
+        for (int i = 0; mitTon && i < 100; i++)
         {
-            var a = Anrufanalyse.Erstellen(z.Treffer, b.Mitschnitte);
-            Console.WriteLine($"== {a.Urteil} | {a.Zusammenfassung} | {a.Hinweis} | {a.Schluss} | MOS {a.Mos} | {a.Bewertung} luecken {a.Aufzeichnungsluecken.Count}");
-            foreach (var bein in a.Beine) Console.WriteLine($"  Bein {bein.Titel} {bein.Nummern} {bein.Gegenstelle} {bein.Zuordnung} in={bein.Hinein?.Pakete} out={bein.Hinaus?.Pakete}");
-            foreach (var s in a.Streams) Console.WriteLine($"  {s.Zeichen} {s.Titel} {s.Quelle}->{s.Ziel} {s.Codec} {s.Pakete} verl {s.VerlustProzent:0.0} jit {s.JitterMittelMs:0.0} mos {s.Mos:0.00} {s.Bewertung} spielbar {s.Spielbar}");
-            foreach (var f in a.AlleBefunde) Console.WriteLine($"  Befund {f.Schwere} {f.Titel} {f.Messung} {f.Stream} {f.ZeitpunkteText}");
-            var leiter = Sipleiter.Bauen(a); Console.WriteLine($"  Leiter {leiter.Zeilen.Count}");
-            var takt = Taktbild.Bauen(a); Console.WriteLine($"  Takt {takt.Reihen.Count} {string.Join(",", takt.Reihen.Select(r => r.Felder.Count(f => f.Art == Taktart.Verlust)))}");
-            var dir = Path.Combine(Path.GetTempPath(), "wavtest" + Guid.NewGuid());
-            foreach (var w in a.WavSchreiben(dir)) Console.WriteLine($"  wav {Path.GetFileName(w)} {new FileInfo(w).Length}");
-            var html = Qualitaetsbericht.AlsHtml(a); Console.WriteLine($"  html {html.Length}");
+            foreach (var (von, vp, nach, np, ssrc) in new[] { ("10.0.0.1", 4000, "10.0.0.10", 6000, 1u), ("10.0.0.10", 6000, "10.0.0.1", 4000, 2u) })
+            {
+                byte[] rtp = new byte[12];
+                rtp[0] = 0x80; rtp[1] = (byte)pt;
+                BinaryPrimitives.WriteUInt16BigEndian(rtp.AsSpan(2), (ushort)i);
+                BinaryPrimitives.WriteUInt32BigEndian(rtp.AsSpan(4), (uint)(160 * i));
+                BinaryPrimitives.WriteUInt32BigEndian(rtp.AsSpan(8), ssrc);
+                bau.Udp(101.1 + 0.02 * i, von, vp, nach, np, [.. rtp, .. rahmen(i)]);
+            }
         }
+        bau.Udp(104, "10.0.0.1", 5060, "10.0.0.10", 5060, System.Text.Encoding.ASCII.GetBytes(Nachricht("BYE sip:0449998877@10.0.0.10 SIP/2.0", "2 BYE")));
+        string datei = Ordner() + ".pcap";
+        File.WriteAllBytes(datei, bau.Pcap());
+        return Anrufliste.Lesen([datei]);
+    }
+
+    [Fact]
+    public void Anruf_mit_Verlust_zum_Server_gibt_Beine_Streams_Mos_Urteil_und_Befunde()
+    {
+        var zeile = Beispielbericht.Anrufe[1];
+
+        var a = Anrufanalyse.Erstellen(zeile.Treffer, Beispielbericht.Mitschnitte);
+
+        Assert.Equal(["Kunde", "Nebenstelle 202"], a.Beine.Select(b => b.Titel));
+        Assert.Equal(Zuordnung.Messton, a.Beine[1].Zuordnung);
+        Assert.Equal(4, a.Streams.Count);
+        var kunde = a.Streams[0];
+        Assert.Equal(Streamrolle.KundeZumServer, kunde.Rolle);
+        Assert.Equal(26, kunde.Verloren);
+        Assert.True(kunde.JitterMittelMs > 0);
+        Assert.Equal(kunde.Mos, a.Mos);
+        Assert.Equal(QualityRating.Poor, a.Bewertung);
+        Assert.Equal("Schlecht — Verlust in Schüben (①)", a.Urteil);
+        Assert.Contains(a.AlleBefunde, b => b.Schwere == Schwere.Fehler && b.Stream == "①" && b.Zeitpunkte.Count > 0);
+        Assert.Equal("Kunde legt auf · normal", a.Schluss);
+
+        var neu = Anrufanalyse.AusDaten(a.Treffer, a.Daten!);
+        Assert.Equal((a.Urteil, a.Mos, a.Zusammenfassung), (neu.Urteil, neu.Mos, neu.Zusammenfassung));
+    }
+
+    [Fact]
+    public void Leiter_Taktbild_und_Bericht_des_Anrufs()
+    {
+        var a = Anrufanalyse.Erstellen(Beispielbericht.Anrufe[1].Treffer, Beispielbericht.Mitschnitte);
+
+        var leiter = Sipleiter.Bauen(a);
+        Assert.Equal(13, leiter.Zeilen.Count);
+        Assert.Equal(Enumerable.Range(1, 13), leiter.Zeilen.Select(z => z.Nummer));
+        Assert.Equal("INVITE", leiter.Zeilen[0].Nachricht.Methode);
+        Assert.True(leiter.Zeilen.Zip(leiter.Zeilen.Skip(1)).All(p => p.First.Zeit <= p.Second.Zeit));
+        var vergleich = Sipleiter.Vergleich(leiter.Zeilen[0].Nachricht, leiter.Zeilen.First(z => z.Nachricht.Status == "200" && z.Bein == 0).Nachricht);
+        Assert.Contains(vergleich, z => z.Angebot.Contains("PCMA"));
+
+        var takt = Taktbild.Bauen(a);
+        Assert.Equal(4, takt.Reihen.Count);
+        Assert.True(takt.Reihen[0].Felder.Count(f => f.Art == Taktart.Verlust) >= 3);
+        Assert.DoesNotContain(takt.Reihen[2].Felder, f => f.Art == Taktart.Verlust);
+
+        string html = System.Net.WebUtility.HtmlDecode(Qualitaetsbericht.AlsHtml(a));
+        Assert.Contains("Schlecht — Verlust in Schüben (①)", html);
+        Assert.Contains("8,7 %", html);
+    }
+
+    [Fact]
+    public void Wav_je_Richtung_und_das_Gespraech_in_Stereo()
+    {
+        var a = Anrufanalyse.Erstellen(Beispielbericht.Anrufe[0].Treffer, Beispielbericht.Mitschnitte);
+
+        var dateien = a.WavSchreiben(Ordner());
+
+        Assert.Equal(5, dateien.Count);
+        foreach (var s in a.Streams) Assert.Single(dateien, d => Path.GetFileName(d).Contains($"_{s.Nummer}_"));
+        using var stereo = new WaveFileReader(Assert.Single(dateien, d => d.Contains("_Gespraech_")));
+        Assert.Equal((8000, 2), (stereo.WaveFormat.SampleRate, stereo.WaveFormat.Channels));
+        Assert.InRange(stereo.TotalTime.TotalSeconds, 6, 6.3);
+    }
+
+    [Fact]
+    public void G722_spielt_mit_16_kHz_G729_ohne_Decoder_und_ein_Anruf_ohne_Rtp()
+    {
+        var g722 = new G722Codec();
+        var zustand = new G722CodecState(64000, G722Flags.None);
+        Dateibericht b = Anruf(9, "G722/8000", i =>
+        {
+            short[] ton = Enumerable.Range(0, 320).Select(k => (short)(8000 * Math.Sin((i * 320 + k) * 2 * Math.PI * 440 / 16000))).ToArray();
+            byte[] aus = new byte[160];
+            g722.Encode(zustand, aus, ton, ton.Length);
+            return aus;
+        });
+        var a = Anrufanalyse.Erstellen(b.Anrufe[0].Treffer, b.Mitschnitte);
+        var dateien = a.WavSchreiben(Ordner());
+        Assert.Equal(3, dateien.Count);
+        using (var mono = new WaveFileReader(dateien[0]))
+        {
+            Assert.Equal((16000, 1), (mono.WaveFormat.SampleRate, mono.WaveFormat.Channels));
+            Assert.InRange(mono.TotalTime.TotalSeconds, 1.9, 2.2);
+        }
+
+        b = Anruf(18, "G729/8000", _ => new byte[20]);
+        a = Anrufanalyse.Erstellen(b.Anrufe[0].Treffer, b.Mitschnitte);
+        Assert.Equal(2, a.Streams.Count);
+        Assert.All(a.Streams, s => Assert.False(s.Spielbar));
+        Assert.Empty(a.WavSchreiben(Ordner()));
+
+        b = Anruf(8, "PCMA/8000", _ => [], mitTon: false);
+        a = Anrufanalyse.Erstellen(b.Anrufe[0].Treffer, b.Mitschnitte);
+        Assert.Empty(a.Streams);
+        Assert.Contains(a.Befunde, f => f.Titel == "Kein RTP im Mitschnitt");
+        Assert.Equal("Ohne Bewertung — keine Auffälligkeiten", a.Urteil);
     }
 }
