@@ -100,7 +100,7 @@ public sealed class Zielzeile
 /// <summary>
 /// Ein Ziel, wie es beschriftet im Bild gezeichnet wird.
 /// </summary>
-public sealed record Sitzplatz(Zielzeile Ziel, string Beschriftung, double X, double Y, double Radius,
+public sealed record Sitzplatz(Zielzeile? Ziel, string Beschriftung, double X, double Y, double Radius,
                                Urteil Urteil, Zielart Art, int Weitere);
 
 /// <summary>
