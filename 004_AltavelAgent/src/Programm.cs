@@ -1,0 +1,36 @@
+using Altavel.Kern.Aufzeichnung;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace Altavel.Agent;
+
+/// <summary>
+/// Der Aufzeichnungsdienst: unter Windows ein Dienst, sonst ein Programm in der Konsole.
+/// Befehle: --einrichten, --koppeln CODE, --port N, --entfernen, --still; unter dem Namen eines
+/// Server- oder Arbeitsplatz-Installers richtet er sich mit Code und Port aus dem Namen ein.
+/// </summary>
+public static class Programm
+{
+    public const string Dienstname = "AltavelAgent";
+
+    public static async Task<int> Main(string[] args)
+    {
+        string ordner = Aufzeichner.Datenordner;
+        if (Einrichtung.Lesen(args, Environment.ProcessPath) is { } einrichtung)
+        {
+            return Einrichtung.Ausfuehren(einrichtung, ordner);
+        }
+        var builder = Host.CreateApplicationBuilder(args);
+        builder.Services.AddWindowsService(o => o.ServiceName = Dienstname);
+        builder.Services.AddHostedService(_ => new Dienst(ordner));
+        await builder.Build().RunAsync();
+        return 0;
+    }
+
+    /// <summary>Der laufende Dienst.</summary>
+    private sealed class Dienst(string ordner) : BackgroundService
+    {
+        protected override Task ExecuteAsync(CancellationToken abbruch)
+            => Lauf.AusfuehrenAsync(ordner, true, Console.Error.WriteLine, abbruch);
+    }
+}
