@@ -46,6 +46,7 @@ public sealed class Sammelstelle(string ordner)
     {
         lock (_sperre)
         {
+            Directory.CreateDirectory(ordner);
             if (tage <= 0 || hoechstens <= 0)
             {
                 File.Delete(Offen);

@@ -1,0 +1,120 @@
+using System.Net.Http;
+using System.Security.Cryptography;
+using Altavel.Agent;
+using Altavel.Kern.Aufzeichnung;
+
+namespace Altavel.Tests;
+
+[Collection("Umgebung")]
+public class ArbeitsplatzTests
+{
+    [Fact]
+    public async Task Arbeitsplatz_liefert_Anrufe_ein_bis_er_ausgetragen_wird()
+    {
+        string ordner = Umgebung.Einrichten();
+        string serverOrdner = Path.Combine(ordner, "Server"), pcOrdner = Path.Combine(ordner, "Pc"), apOrdner = Path.Combine(ordner, "Ap");
+        var serverAusweis = Ausweis.LadenOderAnlegen(Directory.CreateDirectory(serverOrdner).FullName);
+        var gegen = new Gegenstellen(serverOrdner);
+        using var auf = new Aufzeichner(Path.Combine(serverOrdner, "auftraege.json"));
+        var sammel = new Sammelstelle(Path.Combine(serverOrdner, "Arbeitsplaetze")) { Fingerabdruck = Ausweis.Fingerabdruck(serverAusweis) };
+        var seite = new Serverseite(auf, gegen, sammel.Fingerabdruck, "0.9.0") { Sammel = sammel };
+        int port = AufzeichnungTests.FreierPort();
+        using var ende = new CancellationTokenSource();
+        var lauscher = Netz.LauschenAsync(port, serverAusweis, seite.VerarbeitenAsync, _ => { }, ende.Token);
+
+        // Der PC koppelt und gibt einen Sammelcode für zwei Plätze aus.
+        var pc = new Abholer(Directory.CreateDirectory(pcOrdner).FullName, Ausweis.LadenOderAnlegen(pcOrdner));
+        string kopplung = Kopplungscode.Neu();
+        gegen.CodeSetzen(kopplung, DateTime.UtcNow);
+        pc.KopplungBeginnen("Sammler", "127.0.0.1", port, kopplung);
+        await pc.TaktAsync(CancellationToken.None);
+        var r = Assert.Single(pc.Rechner);
+        var code = await pc.WeiterleitenAsync(r.Kennung, new Dienstanfrage { Befehl = "Sammelcode", Tage = 7, Hoechstens = 2 });
+        Assert.True(code.Ok && code.Code is not null && code.BisUtc > DateTime.UtcNow.AddDays(6));
+
+        // Ein falscher Code wird abgewiesen und gezählt.
+        var fremd = new Agenteinstellungen { Sammler = "127.0.0.1", Sammlerport = port, Sammelcode = Kopplungscode.Neu() };
+        string chrome = Directory.CreateDirectory(Environment.GetEnvironmentVariable("ALTAVEL_CHROME_ABLAGE")!).FullName;
+        File.WriteAllText(Path.Combine(chrome, "chrome_20261213-090000.txt"), "{\"PeerConnections\":{}}");
+        File.WriteAllText(Path.Combine(chrome, "chrome_20261213-091000.txt"), "{\"PeerConnections\":{}}");
+        File.WriteAllText(Path.Combine(chrome, "chrome_20261213-092000.teil"), "laeuft noch");
+        await Lauf.LiefernAsync(Path.Combine(ordner, "Fremd"), Ausweis.LadenOderAnlegen(Directory.CreateDirectory(Path.Combine(ordner, "Fremd")).FullName), fremd, CancellationToken.None);
+        Assert.Empty(fremd.Geliefert);
+        Assert.Equal(1, sammel.Code(DateTime.UtcNow)!.Fehlversuche);
+
+        var ap = new Agenteinstellungen { Sammler = "127.0.0.1", Sammlerport = port, Sammelcode = code.Code };
+        var apAusweis = Ausweis.LadenOderAnlegen(Directory.CreateDirectory(apOrdner).FullName);
+        await Lauf.LiefernAsync(apOrdner, apAusweis, ap, CancellationToken.None);
+        Assert.Equal(2, ap.Geliefert.Count);
+        var platz = Assert.Single(seite.Stand().Arbeitsplaetze);
+        Assert.Equal((2, 2), (platz.Anrufe, platz.AnrufeHeute));
+        Assert.Equal(1, sammel.Code(DateTime.UtcNow)!.Rest);
+
+        // Der PC holt die Anrufe der Arbeitsplätze wie eine Aufnahme.
+        await pc.RechnerAbholenAsync(r, CancellationToken.None);
+        var geholt = Directory.GetFiles(pc.EingangVon(r, sammel.Auftrag));
+        Assert.Equal(2, geholt.Length);
+        Assert.All(geholt, f => Assert.StartsWith($"chrome_{platz.Kurz}_", Path.GetFileName(f)));
+
+        // Ausgetragen: die nächste Datei kommt nicht mehr an.
+        Assert.True((await pc.WeiterleitenAsync(r.Kennung, new Dienstanfrage { Befehl = "ArbeitsplatzEntfernen", Kennung = platz.Fingerabdruck })).Ok);
+        File.WriteAllText(Path.Combine(chrome, "chrome_20261213-093000.txt"), "{}");
+        await Lauf.LiefernAsync(apOrdner, apAusweis, ap, CancellationToken.None);
+        Assert.Equal(2, ap.Geliefert.Count);
+        Assert.Empty(seite.Stand().Arbeitsplaetze);
+        ende.Cancel();
+        await lauscher;
+    }
+
+    [Fact]
+    public void Arbeitsplatzinstaller_nur_fuer_Namen_und_IPv4()
+    {
+        string code = Kopplungscode.Neu();
+        Assert.Equal($"Altavel-Arbeitsplatz-sbc01.firma.local-{code}-p5000.exe", Arbeitsplatzinstaller.Dateiname("sbc01.firma.local", code, 5000));
+        Assert.Equal(("10.0.0.10", code, Netz.Port), Arbeitsplatzinstaller.Lesen(Arbeitsplatzinstaller.Dateiname("10.0.0.10", code, Netz.Port)));
+        Assert.Null(Arbeitsplatzinstaller.Dateiname("fe80::1", code, Netz.Port));
+    }
+
+    private static async Task<(Fernupdate Update, string? Fehler)> Annehmen(byte[] inhalt, long laenge, string sha, string version, Func<bool> laeuftEtwas)
+    {
+        var update = new Fernupdate(AufzeichnungTests.Ordner(), laeuftEtwas);
+        string? fehler = await update.AnnehmenAsync(new MemoryStream(inhalt), laenge, version, sha, new Wartung(), "0.9.0", CancellationToken.None);
+        return (update, fehler);
+    }
+
+    [Fact]
+    public async Task Fernupdate_nimmt_nur_eine_neuere_vollstaendige_Fassung_und_wartet_auf_die_Aufnahme()
+    {
+        byte[] neu = [1, 2, 3, 4, 5];
+        string sha = Convert.ToHexString(SHA256.HashData(neu));
+        bool aufnahme = true;
+
+        var (update, fehler) = await Annehmen(neu, neu.Length, sha, "0.9.1", () => aufnahme);
+        Assert.Null(fehler);
+        update.Takt(DateTime.Now);
+        Assert.Equal(("0.9.1", "wartet"), update.Lesen());
+
+        Assert.Equal("Übertragung abgebrochen", (await Annehmen(neu, 9, sha, "0.9.1", () => false)).Fehler);
+        Assert.Equal("Falsche Länge", (await Annehmen(neu, 0, sha, "0.9.1", () => false)).Fehler);
+        Assert.Equal("Prüfsumme passt nicht", (await Annehmen(neu, neu.Length, new string('0', 64), "0.9.1", () => false)).Fehler);
+        Assert.Equal("Nicht neuer als die laufende Fassung", (await Annehmen(neu, neu.Length, sha, "0.8.9", () => false)).Fehler);
+    }
+
+    [Fact]
+    public async Task Installerangebot_liefert_seine_Datei_mit_der_genannten_Pruefsumme()
+    {
+        string datei = Path.Combine(AufzeichnungTests.Ordner(), "Altavel.Agent.exe");
+        File.WriteAllBytes(datei, RandomNumberGenerator.GetBytes(100_000));
+        string code = Kopplungscode.Neu();
+        using var angebot = new Installerangebot(datei, Serverinstaller.Dateiname("Box", code, Netz.Port), code, 0, TimeSpan.FromMinutes(1));
+        using var http = new HttpClient();
+
+        byte[] geholt = await http.GetByteArrayAsync($"http://127.0.0.1:{angebot.LauschPort}{angebot.Pfad}");
+
+        Assert.Contains(code, angebot.Pfad);
+        Assert.Equal(angebot.Sha256, Convert.ToHexString(SHA256.HashData(geholt)));
+        Assert.Equal(File.ReadAllBytes(datei), geholt);
+        var fehlt = await http.GetAsync($"http://127.0.0.1:{angebot.LauschPort}/anderes.exe");
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, fehlt.StatusCode);
+    }
+}
