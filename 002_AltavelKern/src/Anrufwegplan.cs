@@ -104,7 +104,7 @@ public static class Anrufwegplan
     /// wären sonst die Wörter „eingehend" und „ausgehend" zweier Pfeile zusammen
     /// ein unlesbarer Streifen geworden.
     /// </summary>
-    public sealed record Pfeil(double X1, double X2, double Y, Streamauswertung Stream, bool TextUnten);
+    public sealed record Pfeil(double X1, double X2, double Y, Streamauswertung? Stream, bool TextUnten);
 
     /// <summary>Die Kästen und Pfeile; <see cref="Hoehe"/> ist die Zeichenfläche.</summary>
     public sealed record Plan(List<Kasten> Kaesten, List<Pfeil> Pfeile, double Hoehe);
