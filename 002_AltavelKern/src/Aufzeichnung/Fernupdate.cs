@@ -30,24 +30,7 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
         if (laenge <= 0 || laenge > 1L << 30) return "Falsche Länge";
         Directory.CreateDirectory(ordner);
         string teil = Neu + ".teil";
-        await using (FileStream f = new(teil, FileMode.Create, FileAccess.Write))
-        {
-            byte[] puffer = new byte[65536];
-            long rest = laenge;
-            while (rest > 0)
-            {
-                int n = await strom.ReadAsync(puffer.AsMemory(0, (int)Math.Min(puffer.Length, rest)), abbruch);
-                if (n <= 0) break;
-                await f.WriteAsync(puffer.AsMemory(0, n), abbruch);
-                rest -= n;
-            }
-            if (rest > 0)
-            {
-                f.Close();
-                File.Delete(teil);
-                return "Übertragung abgebrochen";
-            }
-        }
+        if (!await EmpfangenAsync(strom, laenge, teil, abbruch)) return "Übertragung abgebrochen";
         string? fehler = !string.Equals(Pruefsumme(teil), sha256, StringComparison.OrdinalIgnoreCase) ? "Prüfsumme passt nicht"
             : !Fassung.Neuer(version, laufendeVersion) ? "Nicht neuer als die laufende Fassung" : null;
         if (fehler is not null)
@@ -61,6 +44,25 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
             Schreiben(new Lauf { Version = version, Zustand = "wartet", Regel = regel });
         }
         return null;
+    }
+
+    /// <summary>Liest genau so viele Bytes aus dem Strom in die Datei; endet er früher, ist die Datei wieder weg.</summary>
+    internal static async Task<bool> EmpfangenAsync(Stream strom, long laenge, string datei, CancellationToken abbruch)
+    {
+        long rest = laenge;
+        await using (FileStream f = new(datei, FileMode.Create, FileAccess.Write))
+        {
+            byte[] puffer = new byte[65536];
+            while (rest > 0)
+            {
+                int n = await strom.ReadAsync(puffer.AsMemory(0, (int)Math.Min(puffer.Length, rest)), abbruch);
+                if (n <= 0) break;
+                await f.WriteAsync(puffer.AsMemory(0, n), abbruch);
+                rest -= n;
+            }
+        }
+        if (rest > 0) File.Delete(datei);
+        return rest == 0;
     }
 
     /// <summary>Die angenommene Fassung und wie weit sie ist: "wartet", "spielt ein", "fehlgeschlagen: …".</summary>

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Altavel.Kern.Aufzeichnung;
@@ -111,33 +110,11 @@ public sealed class Sammelstelle(string ordner)
         string ziel = Path.Combine(ordner, $"chrome_{kurz}_{string.Concat(name.Select(z => char.IsLetterOrDigit(z) || z is '-' or '_' ? z : '-'))}.gz");
         Directory.CreateDirectory(ordner);
         string teil = ziel + ".teil";
-        using (SHA256 sha = SHA256.Create())
+        if (!await Fernupdate.EmpfangenAsync(strom, a.Laenge, teil, abbruch)) return new Netzantwort { Ok = false, Fehler = "Übertragung abgebrochen" };
+        if (!string.Equals(Fernupdate.Pruefsumme(teil), a.Sha256, StringComparison.OrdinalIgnoreCase))
         {
-            await using (FileStream f = new(teil, FileMode.Create, FileAccess.Write))
-            {
-                byte[] puffer = new byte[65536];
-                long rest = a.Laenge;
-                while (rest > 0)
-                {
-                    int n = await strom.ReadAsync(puffer.AsMemory(0, (int)Math.Min(puffer.Length, rest)), abbruch);
-                    if (n <= 0) break;
-                    await f.WriteAsync(puffer.AsMemory(0, n), abbruch);
-                    sha.TransformBlock(puffer, 0, n, null, 0);
-                    rest -= n;
-                }
-                if (rest > 0)
-                {
-                    f.Close();
-                    File.Delete(teil);
-                    return new Netzantwort { Ok = false, Fehler = "Übertragung abgebrochen" };
-                }
-            }
-            sha.TransformFinalBlock([], 0, 0);
-            if (!string.Equals(Convert.ToHexString(sha.Hash!), a.Sha256, StringComparison.OrdinalIgnoreCase))
-            {
-                File.Delete(teil);
-                return new Netzantwort { Ok = false, Fehler = "Prüfsumme passt nicht" };
-            }
+            File.Delete(teil);
+            return new Netzantwort { Ok = false, Fehler = "Prüfsumme passt nicht" };
         }
         File.Move(teil, ziel, true);
 

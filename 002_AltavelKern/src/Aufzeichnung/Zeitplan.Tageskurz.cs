@@ -6,7 +6,7 @@ public sealed partial class Zeitplan
 {
     /// <summary>
     /// Die Wochentage kurz, ab Montag: drei und mehr Tage am Stück als Spanne ("Mo–Fr"), die
-    /// übrigen einzeln ("Mo, Mi, Sa–So" wird "Mo, Mi, Sa, So").
+    /// übrigen einzeln ("Mo, Mi, Sa, So").
     /// </summary>
     private static string Tageskurz(List<DayOfWeek> tage, CultureInfo kultur)
     {
