@@ -9,13 +9,11 @@ namespace Altavel.App;
 /// </summary>
 public static class Dienststeuerung
 {
-    public const string Dienstname = "AltavelAgent";
-
     public static void Starten()
     {
         try
         {
-            using ServiceController dienst = new(Dienstname);
+            using ServiceController dienst = new(Altavel.Agent.Programm.Dienstname);
             if (dienst.Status is ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending) dienst.Start();
         }
         catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception or PlatformNotSupportedException) { }
@@ -25,7 +23,7 @@ public static class Dienststeuerung
     {
         try
         {
-            using ServiceController dienst = new(Dienstname);
+            using ServiceController dienst = new(Altavel.Agent.Programm.Dienstname);
             if (dienst.CanStop) dienst.Stop();
         }
         catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception or PlatformNotSupportedException) { }

@@ -9,7 +9,7 @@ namespace Altavel.Kern.Aufzeichnung;
 /// </summary>
 public static class Dienstverbindung
 {
-    public const string Name = "Altavel.Aufzeichnung";
+    private const string Name = "Altavel.Aufzeichnung";
 
     /// <summary>Fragt den Dienst; null, wenn er nicht rechtzeitig antwortet.</summary>
     public static async Task<Dienstantwort?> SendenAsync(Dienstanfrage anfrage, int millisekunden, CancellationToken abbruch = default)
