@@ -191,7 +191,8 @@ public sealed class Anrufanalyse
                     : Sprache.T("Der Empfänger meldet {0:0.0} % Verlust (RTCP).", verlust),
                 Ursache = Sprache.T("Auf dieser Strecke gehen Pakete verloren: volle Leitung, WLAN oder ein überlasteter Router."),
             };
-            b.Zeitpunkte.AddRange(s.Verluste.OrderByDescending(v => v.Anzahl).Take(10).Select(v => v.Beginn).Order());
+            // Die zehn Sekunden mit dem meisten Verlust, der Zeit nach.
+            b.Zeitpunkte.AddRange(s.Verlauf.Where(x => x.Verloren > 0).OrderByDescending(x => x.Verloren).Take(10).Select(x => x.Zeit).Order());
             yield return b;
         }
         double jitter = s.AmServerGemessen ? s.JitterMittelMs : s.Rueckmeldung?.JitterMittelMs ?? 0;
