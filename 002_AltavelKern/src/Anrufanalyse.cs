@@ -83,9 +83,9 @@ public sealed class Anrufanalyse
     private static string Medienserver(Anruftreffer t)
         => t.Server.Length > 0 ? t.Server : t.Extern.Messages.FirstOrDefault(m => m.Method == "INVITE")?.Destination ?? "";
 
-    /// <summary>Die Medienports, die der Server in diesem Dialog im SDP angibt.</summary>
+    /// <summary>Die Medienports des Servers in diesem Dialog: aus dem SDP, bei WebRTC ohne SIP aus den Medien.</summary>
     private static IEnumerable<int> Serverports(SipDialog d, string server)
-        => d.Messages.Where(m => m.Source == server && m.SdpPort > 0).Select(m => m.SdpPort).Distinct();
+        => d.MediaEndpoints.Where(e => e.Ip == server && e.Port > 0).Select(e => e.Port).Distinct();
 
     private void BeinMessen(SipDialog d, string server, Mediendaten daten)
     {
