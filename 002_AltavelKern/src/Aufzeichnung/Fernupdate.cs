@@ -77,7 +77,7 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
         lock (_sperre)
         {
             if (LaufLesen() is not { Zustand: "wartet" } lauf || !Erlaubt(lauf.Regel, jetzt) || laeuftEtwas()) return;
-            lauf.Zustand = Einspielen();
+            lauf.Zustand = Einspielen(lauf.Version);
             Schreiben(lauf);
         }
     }
@@ -90,7 +90,7 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
     /// Unter Windows hält ein Hilfsskript den Dienst an, tauscht die Programmdatei und startet ihn
     /// wieder; läuft die neue nicht an, läuft wieder die alte.
     /// </summary>
-    private string Einspielen()
+    private string Einspielen(string version)
     {
         if (!OperatingSystem.IsWindows() || Environment.ProcessPath is not { } programm)
             return "fehlgeschlagen: Fernupdate nur für den Windows-Dienst";
@@ -104,7 +104,7 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
             "sc query AltavelAgent | find \"RUNNING\" >nul && exit /b 0",
             ":alt",
             $"copy /y \"{programm}.alt\" \"{programm}\" >nul",
-            $"echo {{\"Version\":\"\",\"Zustand\":\"fehlgeschlagen: Die neue Fassung startete nicht — die alte läuft wieder\"}} > \"{Statusdatei}\"",
+            $"echo {{\"Version\":\"{version}\",\"Zustand\":\"fehlgeschlagen: Die neue Fassung startete nicht — die alte läuft wieder\"}} > \"{Statusdatei}\"",
             "sc start AltavelAgent >nul"));
         Process.Start(new ProcessStartInfo("cmd.exe", $"/c \"{skript}\"") { UseShellExecute = false, CreateNoWindow = true });
         return "spielt ein";
