@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 
@@ -37,12 +36,10 @@ public sealed class Installerangebot : IDisposable
 
     public string Sha256 { get; }
 
-    /// <summary>Die IPv4-Adressen dieses Rechners, ohne Loopback.</summary>
-    public static IEnumerable<string> Adressen() => NetworkInterface.GetAllNetworkInterfaces()
-        .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-        .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-        .Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork)
-        .Select(u => u.Address.ToString())
+    /// <summary>Die IPv4-Adressen der Netzwerkkarten dieses Rechners.</summary>
+    public static IEnumerable<string> Adressen() => Aufzeichner.Netzkarten()
+        .SelectMany(k => k.Adressen.Split(", "))
+        .Where(a => IPAddress.TryParse(a, out IPAddress? ip) && ip.AddressFamily == AddressFamily.InterNetwork)
         .Distinct();
 
     private async Task BedienenAsync()

@@ -25,8 +25,14 @@ public static class Werkzeuge
     }
 
     public static string? DumpcapVersion
-        => Dumpcap is not { } d ? null : OperatingSystem.IsWindows() ? FileVersionInfo.GetVersionInfo(d).ProductVersion
-            : System.Text.RegularExpressions.Regex.Match(Process.Start(new ProcessStartInfo(d, "-v") { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd(), @"\d+\.\d+\.\d+").Value;
+        => Dumpcap is not { } d ? null : OperatingSystem.IsWindows() ? FileVersionInfo.GetVersionInfo(d).ProductVersion : VersionImPfad.Value;
+
+    /// <summary>Die Version aus «dumpcap -v», einmal je Prozess gefragt: der Stand wird alle zwei Sekunden gebaut.</summary>
+    private static readonly Lazy<string?> VersionImPfad = new(() =>
+    {
+        using Process p = Process.Start(new ProcessStartInfo(Dumpcap!, "-v") { RedirectStandardOutput = true })!;
+        return System.Text.RegularExpressions.Regex.Match(p.StandardOutput.ReadToEnd(), @"\d+\.\d+\.\d+").Value;
+    });
 
     public static string PktMonPfad => System.IO.Path.Combine(Environment.SystemDirectory, "PktMon.exe");
     public static bool PktMon => OperatingSystem.IsWindows() && File.Exists(PktMonPfad);

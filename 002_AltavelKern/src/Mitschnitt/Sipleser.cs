@@ -8,8 +8,9 @@ namespace Altavel.Kern.Mitschnitt;
 /// </summary>
 public static class Sipleser
 {
-    private static readonly string[] Methoden =
-        ["INVITE", "ACK", "BYE", "CANCEL", "REGISTER", "OPTIONS", "PRACK", "SUBSCRIBE", "NOTIFY", "PUBLISH", "INFO", "REFER", "MESSAGE", "UPDATE"];
+    /// <summary>Die Methoden samt folgendem Leerzeichen, als Bytes: IstSip prüft jedes UDP-Paket.</summary>
+    private static readonly byte[][] Methoden = [.. new[] { "INVITE", "ACK", "BYE", "CANCEL", "REGISTER", "OPTIONS", "PRACK", "SUBSCRIBE", "NOTIFY", "PUBLISH", "INFO", "REFER", "MESSAGE", "UPDATE" }
+        .Select(m => Encoding.ASCII.GetBytes(m + " "))];
 
     /// <summary>Die Kurzformen der Köpfe (RFC 3261, 7.3.3).</summary>
     private static readonly Dictionary<string, string> Kurzformen = new(StringComparer.OrdinalIgnoreCase)
@@ -22,12 +23,11 @@ public static class Sipleser
     public static bool IstSip(ReadOnlySpan<byte> daten)
     {
         if (daten.StartsWith("SIP/2.0 "u8)) return true;
-        foreach (string m in Methoden)
+        foreach (byte[] m in Methoden)
         {
-            int l = m.Length;
-            if (daten.Length > l + 4 && daten[l] == ' ' && Encoding.ASCII.GetString(daten[..l]) == m)
+            if (daten.Length > m.Length + 3 && daten.StartsWith(m))
             {
-                ReadOnlySpan<byte> rest = daten[(l + 1)..];
+                ReadOnlySpan<byte> rest = daten[m.Length..];
                 return rest.StartsWith("sip:"u8) || rest.StartsWith("sips:"u8) || rest.StartsWith("tel:"u8);
             }
         }
