@@ -114,8 +114,10 @@ public sealed class Anrufanalyse
             foreach (var (pt, art) in s.Rtpmap) rtpmap[pt] = art;
             foreach (var (pt, zeile) in s.Fmtp) fmtp[pt] = zeile;
         }
-        List<RtpPaket> hinein = [.. daten.Rtp.Where(p => p.Ziel == server && ports.Contains(p.Zielport))];
-        List<RtpPaket> hinaus = [.. daten.Rtp.Where(p => p.Quelle == server && ports.Contains(p.Quellport))];
+        // A stream that no key opened carries ciphertext: its timing and loss count, its sound does not.
+        RtpPaket Klar(RtpPaket p) => daten.Srtp.TryGetValue(p.Ssrc, out var s) && !s.Entschluesselt ? p with { Nutzlast = null } : p;
+        List<RtpPaket> hinein = [.. daten.Rtp.Where(p => p.Ziel == server && ports.Contains(p.Zielport)).Select(Klar)];
+        List<RtpPaket> hinaus = [.. daten.Rtp.Where(p => p.Quelle == server && ports.Contains(p.Quellport)).Select(Klar)];
         if (hinein.Count > 0)
         {
             bein.Hinein = Messen(extern_ ? Streamrolle.KundeZumServer : Streamrolle.AgentZumServer, hinein, true, rtpmap, fmtp, bein);

@@ -49,6 +49,7 @@ public static class Anrufliste
             geordnet.Add(v);
         }
         webrtc = geordnet;
+        Anrufsuche.Behalten(uebrige);
         var scan = TraceEngine.AnalyzeFiles(uebrige, fortschritt, abbruch);
         var sipListe = uebrige.SelectMany(Anrufsuche.SipLesen).ToList();
         var sip = sipListe;

@@ -39,13 +39,19 @@ public static class Anrufsuche
         {
             lesung = new Siplesung([], [], []);
         }
-        // Nur die Dateien des letzten Lesens bleiben; ein neuer Schlüsselbund liest neu.
+        // A new key ring reads anew.
         foreach (var (pfad, eintrag) in Gelesen)
         {
             if (eintrag.Bund != bund) Gelesen.TryRemove(pfad, out _);
         }
         Gelesen[datei] = (stand, laenge, bund, lesung);
         return lesung;
+    }
+
+    /// <summary>Nur die Dateien des letzten Lesens bleiben; die anderen werden vergessen.</summary>
+    public static void Behalten(IEnumerable<string> dateien)
+    {
+        foreach (var pfad in Gelesen.Keys.Except(dateien)) Gelesen.TryRemove(pfad, out _);
     }
 
     /// <summary>Fasst die Dialoge zu Anrufen zusammen, ein Treffer je Anruf.</summary>

@@ -128,6 +128,7 @@ public sealed class Mediendaten
             m.Sdp.AddRange(d.Sdp);
             m.Sip.AddRange(d.Sip);
             m.Dtls.AddRange(d.Dtls);
+            m.Dns.AddRange(d.Dns);
             // The first state seen for an SSRC is kept unless a later file has it decrypted and
             // the kept one is not.
             foreach (var (ssrc, s) in d.Srtp)

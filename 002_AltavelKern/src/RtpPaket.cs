@@ -1,7 +1,7 @@
 namespace Altavel.Kern;
 
 /// <summary>Ein RTP-Paket aus dem Mitschnitt.</summary>
-public sealed class RtpPaket
+public sealed record RtpPaket
 {
     public double Zeit { get; init; }
     public string Quelle { get; init; } = "";

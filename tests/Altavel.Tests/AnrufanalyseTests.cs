@@ -6,6 +6,7 @@ using NAudio.Wave;
 
 namespace Altavel.Tests;
 
+[Collection("Umgebung")]
 public class AnrufanalyseTests
 {
     private static readonly Dateibericht Beispielbericht = Anrufliste.Lesen(Beispiel.Pfade);
@@ -13,9 +14,9 @@ public class AnrufanalyseTests
     private static string Ordner() => Path.Combine(Path.GetTempPath(), "altavel-" + Guid.NewGuid().ToString("N"));
 
     /// <summary>Ein Anruf von 10.0.0.1 an 10.0.0.10, zwei Sekunden Ton in beide Richtungen im gegebenen Codec.</summary>
-    private static Dateibericht Anruf(int pt, string rtpmap, Func<int, byte[]> rahmen, bool mitTon = true)
+    private static Dateibericht Anruf(int pt, string rtpmap, Func<int, byte[]> rahmen, bool mitTon = true, string zusatz = "")
     {
-        string Sdp(string ip, int port) => $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP {pt}\r\na=rtpmap:{pt} {rtpmap}\r\n";
+        string Sdp(string ip, int port) => $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP {pt}\r\na=rtpmap:{pt} {rtpmap}\r\n{zusatz}";
         string Nachricht(string kopf, string cseq, string? sdp = null) =>
             $"{kopf}\r\nFrom: <sip:0441112233@10.0.0.1>;tag=1\r\nTo: <sip:0449998877@10.0.0.10>\r\nCall-ID: codec-1\r\nCSeq: {cseq}\r\n"
             + (sdp is null ? "Content-Length: 0\r\n\r\n" : $"Content-Type: application/sdp\r\nContent-Length: {sdp.Length}\r\n\r\n{sdp}");
@@ -133,5 +134,45 @@ public class AnrufanalyseTests
         Assert.Empty(a.Streams);
         Assert.Contains(a.Befunde, f => f.Titel == "Kein RTP im Mitschnitt");
         Assert.Equal("Ohne Bewertung — keine Auffälligkeiten", a.Urteil);
+    }
+
+    [Fact]
+    public void Srtp_mit_falschem_Schluessel_gibt_keinen_Ton_und_keinen_Pegel()
+    {
+        string falsch = Convert.ToBase64String(new byte[30]);
+        Dateibericht b = Anruf(8, "PCMA/8000", i => Enumerable.Range(0, 160).Select(k => (byte)(i * 7 + k * 13)).ToArray(),
+            zusatz: $"a=crypto:1 AES_CM_128_HMAC_SHA1_80 inline:{falsch}\r\n");
+
+        var a = Anrufanalyse.Erstellen(b.Anrufe[0].Treffer, b.Mitschnitte);
+
+        Assert.Equal(2, a.Streams.Count);
+        Assert.All(a.Daten!.Srtp.Values, s => Assert.False(s.Entschluesselt));
+        Assert.All(a.Streams, s => Assert.False(s.Spielbar || s.PegelBekannt));
+        Assert.Empty(a.WavSchreiben(Ordner()));
+    }
+
+    [Fact]
+    public void Langsame_Dns_Antwort_vor_dem_Invite_gibt_langsamen_Rufaufbau()
+    {
+        byte[] Dns(bool antwort) => [0x12, 0x34, (byte)(antwort ? 0x81 : 0x01), 0, 0, 1, 0, (byte)(antwort ? 1 : 0), 0, 0, 0, 0,
+            .. "sip.anbieter.test".Split('.').SelectMany(t => new[] { (byte)t.Length }.Concat(System.Text.Encoding.ASCII.GetBytes(t))), 0, 0, 1, 0, 1,
+            .. (antwort ? new byte[] { 0xC0, 12, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4, 10, 0, 0, 1 } : [])];
+        string Nachricht(string kopf, string von, string an, string callId) =>
+            $"{kopf}\nFrom: <sip:{von}>;tag=1\nTo: <sip:{an}>\nCall-ID: {callId}\nCSeq: 1 INVITE\nContent-Length: 0\n\n";
+        var bau = new Mitschnittbau()
+            .Udp(98.9, "10.0.0.2", 5060, "10.0.0.10", 5060, Nachricht("INVITE sip:0449998877@10.0.0.10 SIP/2.0", "201@10.0.0.2", "0449998877@10.0.0.10", "intern"))
+            .Udp(99, "10.0.0.10", 40000, "10.0.0.53", 53, Dns(false))
+            .Udp(100.48, "10.0.0.53", 53, "10.0.0.10", 40000, Dns(true))
+            .Udp(100.5, "10.0.0.10", 5060, "10.0.0.1", 5060, Nachricht("INVITE sip:0449998877@sip.anbieter.test SIP/2.0", "0441112233@10.0.0.10", "0449998877@sip.anbieter.test", "extern"))
+            .Udp(101, "10.0.0.1", 5060, "10.0.0.10", 5060, Nachricht("SIP/2.0 200 OK", "0441112233@10.0.0.10", "0449998877@sip.anbieter.test", "extern"))
+            .Udp(101.1, "10.0.0.10", 5060, "10.0.0.2", 5060, Nachricht("SIP/2.0 200 OK", "201@10.0.0.2", "0449998877@10.0.0.10", "intern"));
+        string datei = Ordner() + ".pcap";
+        File.WriteAllBytes(datei, bau.Pcap());
+        var b = Anrufliste.Lesen([datei]);
+
+        var a = Anrufanalyse.Erstellen(Assert.Single(b.Anrufe).Treffer, b.Mitschnitte);
+
+        var f = Assert.Single(a.Befunde, f => f.Titel == "Langsamer Rufaufbau");
+        Assert.StartsWith("1.500 ms DNS vor dem INVITE, 1 Abfragen, 0 ohne Antwort", f.Messung);
     }
 }

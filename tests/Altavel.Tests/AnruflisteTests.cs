@@ -3,6 +3,7 @@ using Altavel.Oberflaeche.Dienste;
 
 namespace Altavel.Tests;
 
+[Collection("Umgebung")]
 public class AnruflisteTests
 {
     private static string Datei(string inhalt, string endung)

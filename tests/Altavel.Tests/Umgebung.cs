@@ -23,12 +23,13 @@ internal sealed class Testfenster : IDateiwahl, IFenster
 {
     public List<string> Mitschnitte { get; } = [];
     public string? Lizenzdatei { get; set; }
+    public string? Schluesseldatei { get; set; }
     public List<string> Geoeffnet { get; } = [];
 
     public Task<IReadOnlyList<string>> MitschnitteWaehlenAsync() => Task.FromResult<IReadOnlyList<string>>(Mitschnitte);
     public Task<string?> LizenzWaehlenAsync() => Task.FromResult(Lizenzdatei);
     public Task<string?> SpeichernAsync(string vorschlag, string art) => Task.FromResult<string?>(null);
-    public Task<string?> SchluesselWaehlenAsync(bool serverschluessel) => Task.FromResult<string?>(null);
+    public Task<string?> SchluesselWaehlenAsync(bool serverschluessel) => Task.FromResult(Schluesseldatei);
     public Task<string?> OrdnerWaehlenAsync() => Task.FromResult<string?>(null);
     public Task<string?> CsvWaehlenAsync() => Task.FromResult<string?>(null);
     public void Beenden() { }

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -160,7 +161,20 @@ public sealed class Schluesselbund
         if (text.Contains("-----BEGIN", StringComparison.Ordinal)) return text.Contains("ENCRYPTED", StringComparison.Ordinal);
         using RSA rsa = RSA.Create();
         try { rsa.ImportEncryptedPkcs8PrivateKey("", inhalt, out _); return false; }
-        catch (CryptographicException) { return !AndereArt(() => rsa.ImportPkcs8PrivateKey(inhalt, out _)) && !AndereArt(() => rsa.ImportRSAPrivateKey(inhalt, out _)); }
+        catch (CryptographicException) { return IstVerschluesseltesPkcs8(inhalt); }
+    }
+
+    /// <summary>Hat der Inhalt die Form eines verschlüsselten PKCS#8-Schlüssels: Verfahren und verschlüsselte Daten.</summary>
+    private static bool IstVerschluesseltesPkcs8(byte[] inhalt)
+    {
+        try
+        {
+            var schluessel = new AsnReader(inhalt, AsnEncodingRules.BER).ReadSequence();
+            schluessel.ReadSequence();
+            schluessel.ReadOctetString();
+            return !schluessel.HasData;
+        }
+        catch (AsnContentException) { return false; }
     }
 
     private static bool IstPfx(byte[] inhalt)

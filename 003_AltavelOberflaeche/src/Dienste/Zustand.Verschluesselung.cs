@@ -120,7 +120,7 @@ public sealed partial class Zustand
         {
             Stand(Sprache.T("Kennwort passt nicht zu {0}", Path.GetFileName(pfad)), true);
         }
-        catch (NotSupportedException ausnahme)
+        catch (Exception ausnahme) when (ausnahme is NotSupportedException or ArgumentException)
         {
             KennwortFuer = null;
             _wartenderSchluessel = null;

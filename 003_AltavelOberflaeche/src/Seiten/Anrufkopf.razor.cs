@@ -45,9 +45,10 @@ public partial class Anrufkopf : ComponentBase, IDisposable
         if (srtp == null) yield break;
         var stand = Z.Analyse?.Daten?.Srtp.Values.ToList() ?? new List<Srtpstand>();
         bool dtlsArt = srtp.StartsWith("DTLS", StringComparison.Ordinal);
-        // AES-named suites count as decrypted from the SDP key alone; DTLS needs every recorded
-        // SRTP state decrypted, and an empty state list keeps the badge closed.
-        bool offen = srtp.StartsWith("AES", StringComparison.Ordinal)
+        // AES-named suites bring their key in the SDP and count as decrypted unless a stream stayed
+        // shut with it; DTLS needs every recorded SRTP state decrypted, and an empty state list
+        // keeps the badge closed.
+        bool offen = (srtp.StartsWith("AES", StringComparison.Ordinal) && stand.All(s => s.Entschluesselt))
             || (dtlsArt && stand.Count > 0 && stand.All(s => s.Entschluesselt));
         string version = dtls.Select(h => h.Version).FirstOrDefault(v => v.Length > 0) ?? "";
         string hin = offen

@@ -394,9 +394,9 @@ public class Verbindungsseite : ComponentBase, IDisposable
         if (v.Serverzertifikat is { } z2 && Laeuft(z2))
             l.Add((Sprache.T("Zertifikat {0}", Gueltig(z2)), "schlecht"));
         var grund = Grund(v);
-        // The reason is left out when an alert exists, because the alert line already explains the
-        // abort.
-        if (grund is { Length: > 0 } && v.Alarm is null)
+        // The reason is left out when an alert line stands above, because it already explains the
+        // abort; an alert that could not be read leaves the reason.
+        if (grund is { Length: > 0 } && v.Alarm is not { Code: > 0 })
             l.Add((grund, "neben"));
         if (v.Zustand == Tlszustand.Entschluesselt)
             l.Add((Sprache.T("Entschlüsselt mit {0} · {1} SIP-Nachrichten", Quelle(v.Schluesselquelle), v.SipNachrichten), "neben"));
