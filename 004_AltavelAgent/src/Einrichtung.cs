@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Runtime.Versioning;
+using System.ServiceProcess;
 using Altavel.Kern.Aufzeichnung;
 
 namespace Altavel.Agent;
@@ -10,6 +12,8 @@ public sealed record Einrichtung(bool Einrichten, bool Entfernen, bool Still, st
     public static Einrichtung? Lesen(string[] args, string? programm)
     {
         string? Wert(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+        // The service starts with --dienst: its ordinary run, whatever the program file is named.
+        if (args.Contains("--dienst")) return null;
         bool still = args.Contains("--still");
         if (Serverinstaller.Lesen(programm) is { } server)
             return new Einrichtung(true, false, still, server.Code, server.Port, null);
@@ -44,11 +48,30 @@ public sealed record Einrichtung(bool Einrichten, bool Entfernen, bool Still, st
         }
         else if (e.Einrichten)
         {
-            // 1073: den Dienst gibt es schon; 1056: er läuft schon.
-            ergebnis = Sc($"create {Programm.Dienstname} binPath= \"{programm}\" start= auto DisplayName= \"Altavel Aufzeichnung\"");
-            if (ergebnis is 0 or 1073) ergebnis = Sc($"start {Programm.Dienstname}") is 0 or 1056 ? 0 : 1;
+            var pfad = $"binPath= \"\\\"{programm}\\\" --dienst\"";
+            ergebnis = Sc($"create {Programm.Dienstname} {pfad} start= auto DisplayName= \"Altavel Aufzeichnung\"");
+            // 1073: the service exists already; it is stopped and pointed at this program.
+            if (ergebnis == 1073)
+            {
+                Anhalten();
+                ergebnis = Sc($"config {Programm.Dienstname} {pfad}");
+            }
+            // Interactive users may start and stop it, as the desktop does when it opens and closes.
+            if (ergebnis == 0) ergebnis = Sc($"sdset {Programm.Dienstname} D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWRPWPDTLOCRRC;;;IU)(A;;CCLCSWLOCRRC;;;SU)");
+            // 1056: it runs already.
+            if (ergebnis == 0) ergebnis = Sc($"start {Programm.Dienstname}") is 0 or 1056 ? 0 : 1;
         }
         return Melden(e, ergebnis == 0 ? "Fertig" : "Fehlgeschlagen: " + ergebnis, ergebnis);
+    }
+
+    /// <summary>Hält den Dienst an und wartet, bis er steht.</summary>
+    [SupportedOSPlatform("windows")]
+    private static void Anhalten()
+    {
+        using var dienst = new ServiceController(Programm.Dienstname);
+        if (dienst.Status == ServiceControllerStatus.Stopped) return;
+        if (dienst.CanStop) dienst.Stop();
+        dienst.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
     }
 
     /// <summary>Ruft sc.exe; gibt dessen Rückgabewert.</summary>

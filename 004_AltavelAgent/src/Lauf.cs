@@ -32,6 +32,8 @@ public static class Lauf
         Abholer abholer = new(ordner, ausweis) { EigeneFassung = Version, EigeneDatei = Environment.ProcessPath };
 
         List<Task> laeufe = [Netz.LauschenAsync(einstellungen.Port, ausweis, seite.VerarbeitenAsync, protokoll, abbruch)];
+        // A busy port fails at once: it ends the run before anything else starts.
+        if (laeufe[0].IsFaulted) await laeufe[0];
         if (lokal) laeufe.Add(Dienstverbindung.LauschenAsync(a => BedienenAsync(a, auf, seite, abholer, abbruch), protokoll, abbruch));
         laeufe.Add(Task.Run(async () =>
         {
@@ -83,7 +85,8 @@ public static class Lauf
                 break;
             case "Koppeln":
                 if (string.IsNullOrWhiteSpace(a.Adresse) || Kopplungscode.Normal(a.Code) is not { } code) fehler = "Adresse und Kopplungscode angeben";
-                else abholer.KopplungBeginnen(a.Name ?? "", a.Adresse, a.Port, code, a.Installer);
+                // The installer's name carries the code in the form its pattern reads: XXXX-XXXX-XXXX.
+                else abholer.KopplungBeginnen(a.Name ?? "", a.Adresse, a.Port, $"{code[..4]}-{code[4..8]}-{code[8..]}", a.Installer);
                 break;
             case "KopplungAbbrechen" when a.Rechner is not null:
                 abholer.KopplungAbbrechen(a.Rechner);
@@ -136,17 +139,25 @@ public static class Lauf
             await using (FileStream f = new(datei.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 await f.CopyToAsync(gz, abbruch);
             byte[] inhalt = gepackt.ToArray();
+            var zuletzt = Chromeablage.Zuletzt();
             Netz.Ergebnis ergebnis = await Netz.SendenAsync(sammler, e.Sammlerport, ausweis, sammlerAusweis, new Netzanfrage
             {
                 Befehl = "Einliefern",
                 Beweis = Kopplungscode.Beweis(code, "arbeitsplatz", sammlerAusweis, Ausweis.Fingerabdruck(ausweis)),
                 Name = Environment.MachineName,
                 Version = Version,
+                Erweiterung = zuletzt?.Geraet,
+                ErweiterungZuletzt = zuletzt?.Stand,
                 Datei = datei.Name,
                 Laenge = inhalt.Length,
                 Sha256 = Convert.ToHexString(SHA256.HashData(inhalt)),
             }, abbruch: abbruch, hochladen: s => s.WriteAsync(inhalt, abbruch).AsTask());
-            if (ergebnis.Antwort is not { Ok: true }) return;
+            if (ergebnis.Antwort is not { Ok: true })
+            {
+                // A refused code stays refused: the workstation delivers again once it is set up anew.
+                if (ergebnis.Antwort?.Fehler == "Falscher Kopplungscode") { e.Sammelcode = null; e.Speichern(ordner); }
+                return;
+            }
             e.Geliefert.Add(datei.Name);
             e.Speichern(ordner);
         }

@@ -1,3 +1,4 @@
+using System.Net.Sockets;
 using Altavel.Kern.Aufzeichnung;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -22,15 +23,27 @@ public static class Programm
         }
         var builder = Host.CreateApplicationBuilder(args);
         builder.Services.AddWindowsService(o => o.ServiceName = Dienstname);
-        builder.Services.AddHostedService(_ => new Dienst(ordner));
+        builder.Services.AddHostedService(d => new Dienst(ordner, d.GetRequiredService<IHostApplicationLifetime>()));
         await builder.Build().RunAsync();
-        return 0;
+        return Environment.ExitCode;
     }
 
     /// <summary>Der laufende Dienst.</summary>
-    private sealed class Dienst(string ordner) : BackgroundService
+    private sealed class Dienst(string ordner, IHostApplicationLifetime leben) : BackgroundService
     {
-        protected override Task ExecuteAsync(CancellationToken abbruch)
-            => Lauf.AusfuehrenAsync(ordner, true, Console.Error.WriteLine, abbruch);
+        protected override async Task ExecuteAsync(CancellationToken abbruch)
+        {
+            try
+            {
+                await Lauf.AusfuehrenAsync(ordner, true, Console.Error.WriteLine, abbruch);
+            }
+            catch (SocketException e)
+            {
+                // A busy network port is said at start, and the agent ends with code 1.
+                Console.Error.WriteLine($"Port {Agenteinstellungen.Laden(ordner).Port}: {e.Message}");
+                Environment.ExitCode = 1;
+                leben.StopApplication();
+            }
+        }
     }
 }

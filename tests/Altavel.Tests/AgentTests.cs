@@ -38,12 +38,18 @@ public class AgentTests
         await Warten(() => z.Dienst is not null);
         Assert.Equal("0.9.0", z.Dienst!.Version);
 
-        // Ohne Lizenz legt die Maske keinen Auftrag an; der Dienst nimmt ihn über seinen Kanal.
+        // Without a licence the mask makes no job; the agent takes it through its channel, and answers
+        // within the desktop's wait for a local agent although dumpcap needs longer to start.
         z.AuftragNeu();
         Assert.Null(z.Bearbeitet);
         Assert.True(z.StandzeileWarnung);
-        var antwort = await Dienstverbindung.SendenAsync(new Dienstanfrage { Befehl = "Uebernehmen", Auftrag = new Auftrag { Name = "Nord", Ein = false } }, 6000);
-        Assert.True(antwort!.Ok);
+        var nord = new Auftrag
+        {
+            Name = "Nord", Netzkarte = "lo", Umfang = Umfang.NurSip, Ordner = Path.Combine(ordner, "Aufnahmen"),
+            Zeitplan = new Zeitplan { Art = Zeitplanart.Einmal, EinmalBis = DateTime.Now.AddMinutes(5) },
+        };
+        var antwort = await Dienstverbindung.SendenAsync(new Dienstanfrage { Befehl = "Uebernehmen", Auftrag = nord }, 1500);
+        Assert.True(antwort!.Ok && antwort.Stand!.Staende.Single(s => s.Kennung == nord.Kennung).Laeuft);
         await Warten(() => z.Dienst?.Auftraege.Any(a => a.Name == "Nord") == true);
 
         antwort = await Dienstverbindung.SendenAsync(new Dienstanfrage { Befehl = "Koppeln", Name = "Box", Adresse = "127.0.0.1", Port = serverPort, Code = code }, 6000);
@@ -64,15 +70,42 @@ public class AgentTests
     }
 
     [Fact]
-    public void Der_Name_des_Serverinstallers_traegt_Code_und_Port()
+    public async Task Der_angebotene_Serverinstaller_traegt_Code_und_Port_im_Namen()
     {
         string ordner = AufzeichnungTests.Ordner();
+        using var ausweis = Ausweis.LadenOderAnlegen(ordner);
+        using var auf = new Aufzeichner(Path.Combine(ordner, "auftraege.json"));
+        var seite = new Serverseite(auf, new Gegenstellen(ordner), Ausweis.Fingerabdruck(ausweis), "0.9.0");
+        var abholer = new Abholer(ordner, ausweis) { EigeneDatei = Environment.ProcessPath, InstallerPort = 0 };
         string code = Kopplungscode.Neu();
-        var e = Einrichtung.Lesen([], $"/opt/Altavel-Server-Box-{code}-p5000 (2).exe");
+        var koppeln = new Dienstanfrage { Befehl = "Koppeln", Name = "Box", Adresse = "127.0.0.1", Port = 5000, Code = code.Replace("-", " "), Installer = true };
+        string datei = Assert.Single((await Lauf.BedienenAsync(koppeln, auf, seite, abholer, default)).Rechner!).InstallerDatei!;
+        string server = AufzeichnungTests.Ordner();
 
-        Assert.Equal(0, Einrichtung.Ausfuehren(e! with { Still = true }, ordner));
-        Assert.Equal(Kopplungscode.Normal(code), new Gegenstellen(ordner).Code(DateTime.UtcNow)!.Code);
-        Assert.Equal(5000, Agenteinstellungen.Laden(ordner).Port);
+        var e = Einrichtung.Lesen([], "/opt/" + datei.Replace(".exe", " (2).exe"));
+
+        Assert.Equal(0, Einrichtung.Ausfuehren(e! with { Still = true }, server));
+        Assert.Equal(Kopplungscode.Normal(code), new Gegenstellen(server).Code(DateTime.UtcNow)!.Code);
+        Assert.Equal(5000, Agenteinstellungen.Laden(server).Port);
         Assert.Null(Einrichtung.Lesen([], "/opt/Altavel.Agent.exe"));
+        // The service starts the same file with --dienst: its ordinary run.
+        Assert.Null(Einrichtung.Lesen(["--dienst"], "/opt/" + datei));
+        abholer.KopplungAbbrechen(abholer.Staende()[0].Rechner.Kennung);
+    }
+
+    [Fact]
+    public async Task Ein_belegter_Port_beendet_den_Dienst_sofort()
+    {
+        var belegt = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        belegt.Start();
+        string ordner = AufzeichnungTests.Ordner();
+        Einrichtung.Ausfuehren(Einrichtung.Lesen(["--port", ((System.Net.IPEndPoint)belegt.LocalEndpoint).Port.ToString(), "--still"], null)!, ordner);
+        using var ende = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var uhr = Stopwatch.StartNew();
+
+        await Assert.ThrowsAsync<System.Net.Sockets.SocketException>(() => Lauf.AusfuehrenAsync(ordner, false, _ => { }, ende.Token));
+
+        Assert.InRange(uhr.Elapsed.TotalSeconds, 0, 5);
+        belegt.Stop();
     }
 }

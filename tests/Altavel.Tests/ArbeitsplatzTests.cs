@@ -31,15 +31,20 @@ public class ArbeitsplatzTests
         var r = Assert.Single(pc.Rechner);
         var code = await pc.WeiterleitenAsync(r.Kennung, new Dienstanfrage { Befehl = "Sammelcode", Tage = 7, Hoechstens = 2 });
         Assert.True(code.Ok && code.Code is not null && code.BisUtc > DateTime.UtcNow.AddDays(6));
+        // Opening the workstations box reads the code and leaves it as it is.
+        Assert.Equal(code.Code, (await pc.WeiterleitenAsync(r.Kennung, new Dienstanfrage { Befehl = "Sammelcode", Tage = 0 })).Code);
 
-        // Ein falscher Code wird abgewiesen und gezählt.
+        // A wrong code is refused and counted once: the workstation stops until it is set up anew.
         var fremd = new Agenteinstellungen { Sammler = "127.0.0.1", Sammlerport = port, Sammelcode = Kopplungscode.Neu() };
         string chrome = Directory.CreateDirectory(Environment.GetEnvironmentVariable("ALTAVEL_CHROME_ABLAGE")!).FullName;
         File.WriteAllText(Path.Combine(chrome, "chrome_20261213-090000.txt"), "{\"PeerConnections\":{}}");
         File.WriteAllText(Path.Combine(chrome, "chrome_20261213-091000.txt"), "{\"PeerConnections\":{}}");
         File.WriteAllText(Path.Combine(chrome, "chrome_20261213-092000.teil"), "laeuft noch");
-        await Lauf.LiefernAsync(Path.Combine(ordner, "Fremd"), Ausweis.LadenOderAnlegen(Directory.CreateDirectory(Path.Combine(ordner, "Fremd")).FullName), fremd, CancellationToken.None);
+        File.WriteAllText(Path.Combine(chrome, "zuletzt-1.txt"), "1.4.2");
+        var fremdAusweis = Ausweis.LadenOderAnlegen(Directory.CreateDirectory(Path.Combine(ordner, "Fremd")).FullName);
+        for (int i = 0; i < 2; i++) await Lauf.LiefernAsync(Path.Combine(ordner, "Fremd"), fremdAusweis, fremd, CancellationToken.None);
         Assert.Empty(fremd.Geliefert);
+        Assert.Null(fremd.Sammelcode);
         Assert.Equal(1, sammel.Code(DateTime.UtcNow)!.Fehlversuche);
 
         var ap = new Agenteinstellungen { Sammler = "127.0.0.1", Sammlerport = port, Sammelcode = code.Code };
@@ -47,7 +52,7 @@ public class ArbeitsplatzTests
         await Lauf.LiefernAsync(apOrdner, apAusweis, ap, CancellationToken.None);
         Assert.Equal(2, ap.Geliefert.Count);
         var platz = Assert.Single(seite.Stand().Arbeitsplaetze);
-        Assert.Equal((2, 2), (platz.Anrufe, platz.AnrufeHeute));
+        Assert.Equal((2, 2, "1.4.2"), (platz.Anrufe, platz.AnrufeHeute, platz.Erweiterung));
         Assert.Equal(1, sammel.Code(DateTime.UtcNow)!.Rest);
 
         // Der PC holt die Anrufe der Arbeitsplätze wie eine Aufnahme.

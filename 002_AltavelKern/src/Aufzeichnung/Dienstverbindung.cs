@@ -11,7 +11,10 @@ public static class Dienstverbindung
 {
     private const string Name = "Altavel.Aufzeichnung";
 
-    /// <summary>Fragt den Dienst; null, wenn er nicht rechtzeitig antwortet.</summary>
+    /// <summary>
+    /// Fragt den Dienst; null, wenn er sich nicht rechtzeitig meldet. Ist er verbunden, wird auf
+    /// seine Antwort gewartet, so lange die Arbeit dauert.
+    /// </summary>
     public static async Task<Dienstantwort?> SendenAsync(Dienstanfrage anfrage, int millisekunden, CancellationToken abbruch = default)
     {
         using var zeit = CancellationTokenSource.CreateLinkedTokenSource(abbruch);
@@ -20,8 +23,8 @@ public static class Dienstverbindung
         {
             await using var pipe = new NamedPipeClientStream(".", Name, PipeDirection.InOut, PipeOptions.Asynchronous);
             await pipe.ConnectAsync(zeit.Token);
-            await Zeilen.SchreibenAsync(pipe, JsonSerializer.Serialize(anfrage), zeit.Token);
-            string? zeile = await Zeilen.LesenAsync(pipe, zeit.Token);
+            await Zeilen.SchreibenAsync(pipe, JsonSerializer.Serialize(anfrage), abbruch);
+            var zeile = await Zeilen.LesenAsync(pipe, abbruch);
             return zeile is null ? null : JsonSerializer.Deserialize<Dienstantwort>(zeile);
         }
         catch (Exception e) when (e is OperationCanceledException or IOException or TimeoutException or JsonException or UnauthorizedAccessException)

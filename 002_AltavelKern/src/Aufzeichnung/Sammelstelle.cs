@@ -40,11 +40,15 @@ public sealed class Sammelstelle(string ordner)
         }
     }
 
-    /// <summary>Gibt einen neuen Code für so viele Tage und Plätze aus; ohne Tage wird der offene zurückgezogen.</summary>
+    /// <summary>
+    /// Gibt einen neuen Code für so viele Tage und Plätze aus; mit 0 Tagen bleibt der offene, wie er
+    /// ist; mit weniger wird er zurückgezogen.
+    /// </summary>
     public Sammelcode? CodeSetzen(int tage, int hoechstens, DateTime utc)
     {
         lock (_sperre)
         {
+            if (tage == 0) return Code(utc);
             Directory.CreateDirectory(ordner);
             if (tage <= 0 || hoechstens <= 0)
             {
