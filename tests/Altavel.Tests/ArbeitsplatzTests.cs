@@ -97,12 +97,20 @@ public class ArbeitsplatzTests
         var (update, fehler) = await Annehmen(neu, neu.Length, sha, "0.9.1", () => aufnahme);
         Assert.Null(fehler);
         update.Takt(DateTime.Now);
-        Assert.Equal(("0.9.1", "wartet"), update.Lesen());
+        Assert.Equal(("0.9.1", "wartet"), update.Lesen("0.9.0"));
 
         Assert.Equal("Übertragung abgebrochen", (await Annehmen(neu, 9, sha, "0.9.1", () => false)).Fehler);
         Assert.Equal("Falsche Länge", (await Annehmen(neu, 0, sha, "0.9.1", () => false)).Fehler);
         Assert.Equal("Prüfsumme passt nicht", (await Annehmen(neu, neu.Length, new string('0', 64), "0.9.1", () => false)).Fehler);
         Assert.Equal("Nicht neuer als die laufende Fassung", (await Annehmen(neu, neu.Length, sha, "0.8.9", () => false)).Fehler);
+
+        // Once the new version runs, its entry is done.
+        string ordner = AufzeichnungTests.Ordner();
+        File.WriteAllText(Path.Combine(ordner, "update.json"), "{\"Version\":\"0.9.1\",\"Zustand\":\"spielt ein\"}");
+        update = new Fernupdate(ordner, () => false);
+        Assert.Equal(("0.9.1", "spielt ein"), update.Lesen("0.9.0"));
+        Assert.Null(update.Lesen("0.9.1"));
+        Assert.False(File.Exists(Path.Combine(ordner, "update.json")));
     }
 
     [Fact]

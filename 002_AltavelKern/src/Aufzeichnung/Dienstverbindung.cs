@@ -1,4 +1,7 @@
 using System.IO.Pipes;
+using System.Runtime.Versioning;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text.Json;
 
 namespace Altavel.Kern.Aufzeichnung;
@@ -33,13 +36,29 @@ public static class Dienstverbindung
         }
     }
 
+    /// <summary>
+    /// Wer die Pipe nutzen darf: angemeldete Benutzer lesen und schreiben, denn die Oberfläche läuft
+    /// ohne Adminrechte und der Dienst als LocalSystem; der Dienst selbst darf alles.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    private static PipeSecurity Zugriff()
+    {
+        var zugriff = new PipeSecurity();
+        zugriff.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        zugriff.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow));
+        return zugriff;
+    }
+
     /// <summary>Bedient den Kanal, bis abgebrochen wird: jede Verbindung eine Anfrage, eine Antwort.</summary>
     public static async Task LauschenAsync(Func<Dienstanfrage, Task<Dienstantwort>> verarbeiten, Action<string> protokoll, CancellationToken abbruch)
     {
         while (!abbruch.IsCancellationRequested)
         {
-            var pipe = new NamedPipeServerStream(Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            var pipe = OperatingSystem.IsWindows()
+                ? NamedPipeServerStreamAcl.Create(Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, Zugriff())
+                : new NamedPipeServerStream(Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try
             {
                 await pipe.WaitForConnectionAsync(abbruch);

@@ -65,10 +65,19 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
         return rest == 0;
     }
 
-    /// <summary>Die angenommene Fassung und wie weit sie ist: "wartet", "spielt ein", "fehlgeschlagen: …".</summary>
-    public (string Version, string Zustand)? Lesen()
+    /// <summary>
+    /// Die angenommene Fassung und wie weit sie ist: "wartet", "spielt ein", "fehlgeschlagen: …";
+    /// läuft sie schon, ist der Eintrag erledigt und weg.
+    /// </summary>
+    public (string Version, string Zustand)? Lesen(string laufendeVersion)
     {
-        lock (_sperre) return LaufLesen() is { } l ? (l.Version, l.Zustand) : null;
+        lock (_sperre)
+        {
+            if (LaufLesen() is not { } l) return null;
+            if (l.Zustand != "spielt ein" || Fassung.Neuer(l.Version, laufendeVersion)) return (l.Version, l.Zustand);
+            File.Delete(Statusdatei);
+            return null;
+        }
     }
 
     /// <summary>Spielt die wartende Fassung ein, wenn die Regel es jetzt erlaubt und keine Aufnahme läuft.</summary>
@@ -97,10 +106,11 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
         string skript = Path.Combine(ordner, "einspielen.cmd");
         File.WriteAllText(skript, string.Join("\r\n",
             "@echo off",
-            "sc stop AltavelAgent >nul & timeout /t 5 /nobreak >nul",
+            // timeout needs a console, which a service has not: PowerShell waits without one.
+            "sc stop AltavelAgent >nul & powershell -NoProfile -Command Start-Sleep 5",
             $"copy /y \"{programm}\" \"{programm}.alt\" >nul || goto alt",
             $"copy /y \"{Neu}\" \"{programm}\" >nul || goto alt",
-            "sc start AltavelAgent >nul & timeout /t 10 /nobreak >nul",
+            "sc start AltavelAgent >nul & powershell -NoProfile -Command Start-Sleep 10",
             "sc query AltavelAgent | find \"RUNNING\" >nul && exit /b 0",
             ":alt",
             $"copy /y \"{programm}.alt\" \"{programm}\" >nul",

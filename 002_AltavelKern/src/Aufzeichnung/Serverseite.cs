@@ -68,7 +68,7 @@ public sealed partial class Serverseite(Aufzeichner auf, Gegenstellen gegen, str
     public Dienststand Stand()
     {
         var stand = _auf.Stand(_version);
-        if (Update?.Lesen() is { } lauf)
+        if (Update?.Lesen(_version) is { } lauf)
         {
             stand.UpdateVersion = lauf.Version;
             stand.UpdateZustand = lauf.Zustand;
