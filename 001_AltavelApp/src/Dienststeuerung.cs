@@ -13,7 +13,7 @@ public static class Dienststeuerung
     {
         try
         {
-            using ServiceController dienst = new(Altavel.Agent.Programm.Dienstname);
+            using var dienst = new ServiceController(Altavel.Agent.Programm.Dienstname);
             if (dienst.Status is ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending) dienst.Start();
         }
         catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception or PlatformNotSupportedException) { }
@@ -23,7 +23,7 @@ public static class Dienststeuerung
     {
         try
         {
-            using ServiceController dienst = new(Altavel.Agent.Programm.Dienstname);
+            using var dienst = new ServiceController(Altavel.Agent.Programm.Dienstname);
             if (dienst.CanStop) dienst.Stop();
         }
         catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception or PlatformNotSupportedException) { }

@@ -44,28 +44,28 @@ public sealed class Anrufanalyse
     public static Anrufanalyse Erstellen(Anruftreffer treffer, IEnumerable<string> mitschnitte,
         ProgressReporter? fortschritt = null, CancellationToken abbruch = default)
     {
-        List<SipDialog> dialoge = Dialoge(treffer);
-        string server = Medienserver(treffer);
+        var dialoge = Dialoge(treffer);
+        var server = Medienserver(treffer);
         List<int> ports = [.. dialoge.SelectMany(d => Serverports(d, server)).Distinct()];
         // Nur die Dateien, die die Zeit des Anrufs berühren können; ohne Dateien die des Treffers.
         List<string> alle = [.. mitschnitte];
-        List<string> dateien = TraceEngine.FilterCapturesByWindow(alle.Count > 0 ? alle : treffer.Mitschnitte,
+        var dateien = TraceEngine.FilterCapturesByWindow(alle.Count > 0 ? alle : treffer.Mitschnitte,
             treffer.Beginn?.AddMinutes(-1), treffer.Ende?.AddMinutes(1));
-        Mediendaten daten = Mediendaten.Lesen(dateien, dialoge.Select(d => d.CallId), server, ports, fortschritt, abbruch);
+        var daten = Mediendaten.Lesen(dateien, dialoge.Select(d => d.CallId), server, ports, fortschritt, abbruch);
         return AusDaten(treffer, daten);
     }
 
     /// <summary>Baut die Auswertung aus den schon gelesenen Daten.</summary>
     public static Anrufanalyse AusDaten(Anruftreffer treffer, Mediendaten daten)
     {
-        Anrufanalyse a = new() { Treffer = treffer, Daten = daten };
-        string server = Medienserver(treffer);
-        foreach (SipDialog d in Dialoge(treffer))
+        var a = new Anrufanalyse { Treffer = treffer, Daten = daten };
+        var server = Medienserver(treffer);
+        foreach (var d in Dialoge(treffer))
         {
             a.BeinMessen(d, server, daten);
         }
         a.LueckenFinden();
-        for (int i = 0; i < a.Streams.Count; i++)
+        for (var i = 0; i < a.Streams.Count; i++)
         {
             a.Streams[i].Nummer = i + 1;
             a.Streams[i].Befunde.AddRange(StreamBefunde(a.Streams[i]));
@@ -89,11 +89,11 @@ public sealed class Anrufanalyse
 
     private void BeinMessen(SipDialog d, string server, Mediendaten daten)
     {
-        bool extern_ = d == Treffer.Extern;
-        SipPacket? invite = d.Messages.FirstOrDefault(m => m.Method == "INVITE");
-        string gegenstelle = d.Ips.FirstOrDefault(ip => ip != server) ?? "";
-        string nebenstelle = new[] { invite?.FromUser, invite?.ToUser }.FirstOrDefault(n => n is { Length: > 0 } && !Anrufsuche.IstRufnummer(n)) ?? invite?.ToUser ?? "";
-        Anrufbein bein = new()
+        var extern_ = d == Treffer.Extern;
+        var invite = d.Messages.FirstOrDefault(m => m.Method == "INVITE");
+        var gegenstelle = d.Ips.FirstOrDefault(ip => ip != server) ?? "";
+        var nebenstelle = new[] { invite?.FromUser, invite?.ToUser }.FirstOrDefault(n => n is { Length: > 0 } && !Anrufsuche.IstRufnummer(n)) ?? invite?.ToUser ?? "";
+        var bein = new Anrufbein
         {
             Dialog = d,
             Titel = extern_ ? "Kunde" : "Nebenstelle " + nebenstelle,
@@ -109,7 +109,7 @@ public sealed class Anrufanalyse
         HashSet<int> ports = [.. Serverports(d, server)];
         var rtpmap = new Dictionary<int, (string Name, int Takt)>();
         var fmtp = new Dictionary<int, string>();
-        foreach (SdpAngebot s in daten.Sdp.Where(s => s.CallId == d.CallId))
+        foreach (var s in daten.Sdp.Where(s => s.CallId == d.CallId))
         {
             foreach (var (pt, art) in s.Rtpmap) rtpmap[pt] = art;
             foreach (var (pt, zeile) in s.Fmtp) fmtp[pt] = zeile;
@@ -134,7 +134,7 @@ public sealed class Anrufanalyse
         Dictionary<int, (string Name, int Takt)> rtpmap, Dictionary<int, string> fmtp, Anrufbein bein)
     {
         // Nur der Ton zählt für die Bewertung; ein Bildstrom daneben bleibt außen vor.
-        Streamauswertung s = Streamauswertung.Messen(rolle, Streamauswertung.TonUndBild(pakete)[0], amServer, rtpmap, fmtp);
+        var s = Streamauswertung.Messen(rolle, Streamauswertung.TonUndBild(pakete)[0], amServer, rtpmap, fmtp);
         s.Bein = bein;
         Streams.Add(s);
         return s;
@@ -145,19 +145,19 @@ public sealed class Anrufanalyse
     {
         List<Streamauswertung> gemessen = [.. Streams.Where(s => s.AmServerGemessen)];
         if (gemessen.Count < 2) return;
-        foreach (Luecke l in gemessen[0].Luecken.Where(l => l.Art != Lueckenart.Sendepause))
+        foreach (var l in gemessen[0].Luecken.Where(l => l.Art != Lueckenart.Sendepause))
         {
             DateTime von = l.Zeit, bis = l.Zeit.AddMilliseconds(l.DauerMs);
-            foreach (Streamauswertung s in gemessen.Skip(1))
+            foreach (var s in gemessen.Skip(1))
             {
-                Luecke? andere = s.Luecken.FirstOrDefault(x => x.Zeit < bis && x.Zeit.AddMilliseconds(x.DauerMs) > von);
+                var andere = s.Luecken.FirstOrDefault(x => x.Zeit < bis && x.Zeit.AddMilliseconds(x.DauerMs) > von);
                 if (andere is null) { von = bis; break; }
                 if (andere.Zeit > von) von = andere.Zeit;
                 if (andere.Zeit.AddMilliseconds(andere.DauerMs) < bis) bis = andere.Zeit.AddMilliseconds(andere.DauerMs);
             }
             if (bis > von) Aufzeichnungsluecken.Add((von, bis));
         }
-        foreach (Streamauswertung s in Streams) s.AufzeichnungslueckenAbziehen(Aufzeichnungsluecken);
+        foreach (var s in Streams) s.AufzeichnungslueckenAbziehen(Aufzeichnungsluecken);
     }
 
     /// <summary>
@@ -168,8 +168,8 @@ public sealed class Anrufanalyse
     {
         if (Beine.Count == 0) return;
         Beine[0].Zuordnung = Zuordnung.Signalisiert;
-        Dictionary<long, double>? kunde = Beine[0].Hinein is { } k ? Beinpruefung.Huellkurve(k) : null;
-        foreach (Anrufbein b in Beine.Skip(1))
+        var kunde = Beine[0].Hinein is { } k ? Beinpruefung.Huellkurve(k) : null;
+        foreach (var b in Beine.Skip(1))
         {
             if (kunde is not null && b.Hinaus is { } h && Beinpruefung.Vergleichen(kunde, Beinpruefung.Huellkurve(h)).Verbunden)
                 b.Zuordnung = Zuordnung.Messton;
@@ -180,10 +180,10 @@ public sealed class Anrufanalyse
 
     private static IEnumerable<Befund> StreamBefunde(Streamauswertung s)
     {
-        double verlust = s.AmServerGemessen ? s.VerlustProzent : s.Rueckmeldung?.VerlustProzent ?? 0;
+        var verlust = s.AmServerGemessen ? s.VerlustProzent : s.Rueckmeldung?.VerlustProzent ?? 0;
         if (verlust >= 1)
         {
-            Befund b = new()
+            var b = new Befund
             {
                 Schwere = verlust >= 3 ? Schwere.Fehler : Schwere.Warnung,
                 Stream = s.Zeichen, Ort = s.Ort,
@@ -197,11 +197,11 @@ public sealed class Anrufanalyse
             b.Zeitpunkte.AddRange(s.Verlauf.Where(x => x.Verloren > 0).OrderByDescending(x => x.Verloren).Take(10).Select(x => x.Zeit).Order());
             yield return b;
         }
-        double jitter = s.AmServerGemessen ? s.JitterMittelMs : s.Rueckmeldung?.JitterMittelMs ?? 0;
-        double spitze = s.AmServerGemessen ? s.JitterMaxMs : s.Rueckmeldung?.JitterMaxMs ?? 0;
+        var jitter = s.AmServerGemessen ? s.JitterMittelMs : s.Rueckmeldung?.JitterMittelMs ?? 0;
+        var spitze = s.AmServerGemessen ? s.JitterMaxMs : s.Rueckmeldung?.JitterMaxMs ?? 0;
         if (jitter >= 30 || spitze >= 100)
         {
-            Befund b = new()
+            var b = new Befund
             {
                 Schwere = jitter >= 50 ? Schwere.Fehler : Schwere.Warnung,
                 Stream = s.Zeichen, Ort = s.Ort, Titel = Sprache.T("Ungleichmässige Ankunft (Jitter)"),
@@ -224,7 +224,7 @@ public sealed class Anrufanalyse
                 Messung = Sprache.T("Zum angenommenen Anruf fand sich kein Ton am Server."),
             });
         }
-        foreach (Anrufbein b in Beine.Where(b => (b.Hinein is null) != (b.Hinaus is null)))
+        foreach (var b in Beine.Where(b => (b.Hinein is null) != (b.Hinaus is null)))
         {
             Befunde.Add(new Befund
             {
@@ -262,17 +262,17 @@ public sealed class Anrufanalyse
             Zusammenfassung = Treffer.Schlusscode.Length > 0 ? "SIP " + SipText(Treffer.Schlusscode) : "";
             return;
         }
-        string stufe = Bewertung switch
+        var stufe = Bewertung switch
         {
             QualityRating.Good => Sprache.T("Gut"),
             QualityRating.Fair => Sprache.T("Mässig"),
             QualityRating.Poor or QualityRating.Bad => Sprache.T("Schlecht"),
             _ => Sprache.T("Ohne Bewertung"),
         };
-        Befund? f = alle.FirstOrDefault(b => b.Schwere >= Schwere.Warnung);
+        var f = alle.FirstOrDefault(b => b.Schwere >= Schwere.Warnung);
         Urteil = f is null ? Sprache.T("{0} — keine Auffälligkeiten", stufe)
             : stufe + " — " + f.Titel + (f.Stream.Length > 0 ? " (" + f.Stream + ")" : "");
-        Streamauswertung? schlechtester = mitMos.MinBy(s => s.Mos);
+        var schlechtester = mitMos.MinBy(s => s.Mos);
         Zusammenfassung = schlechtester is null
             ? Sprache.T("{0} Beine, {1} Streams, keiner am Server messbar.", Beine.Count, Streams.Count)
             : Sprache.T("{0} Beine, {1} Streams; am schlechtesten {2} {3}: {4:0.0} % Verlust, Jitter {5:0} ms.", Beine.Count, Streams.Count,
@@ -284,13 +284,13 @@ public sealed class Anrufanalyse
     /// <summary>Wer auflegte und warum, oder die Schlussantwort eines nicht angenommenen Anrufs.</summary>
     private string Schlusstext()
     {
-        SipPacket? bye = Treffer.Extern.Messages.Where(m => m.Method == "BYE").MinBy(m => m.Timestamp);
-        string grund = Treffer.Extern.Messages.Select(m => m.Reason).FirstOrDefault(r => Q850.Aus(r) is not null) is { } reason
+        var bye = Treffer.Extern.Messages.Where(m => m.Method == "BYE").MinBy(m => m.Timestamp);
+        var grund = Treffer.Extern.Messages.Select(m => m.Reason).FirstOrDefault(r => Q850.Aus(r) is not null) is { } reason
             ? " · " + Q850.Text(Q850.Aus(reason)!.Value) : "";
         if (bye is not null)
         {
-            SipPacket? invite = Treffer.Extern.Messages.FirstOrDefault(m => m.Method == "INVITE");
-            bool vomKunden = invite is not null && (bye.Source == invite.Source) != Treffer.Ausgehend;
+            var invite = Treffer.Extern.Messages.FirstOrDefault(m => m.Method == "INVITE");
+            var vomKunden = invite is not null && (bye.Source == invite.Source) != Treffer.Ausgehend;
             return (vomKunden ? Sprache.T("Kunde legt auf") : Sprache.T("Nebenstelle legt auf")) + grund;
         }
         return Treffer.Angenommen is null && Treffer.Schlusscode.Length > 0 ? "SIP " + SipText(Treffer.Schlusscode) + grund : "";
@@ -309,35 +309,35 @@ public sealed class Anrufanalyse
         List<string> dateien = [];
         if (spielbar.Count == 0) return dateien;
         Directory.CreateDirectory(ordner);
-        double beginn = spielbar.SelectMany(s => s.PaketListe).Min(p => p.Zeit);
-        double ende = spielbar.SelectMany(s => s.PaketListe).Max(p => p.Zeit) + 0.1;
-        string basis = "Anruf-" + (Treffer.Beginn ?? DateTime.Now).ToString("yyyyMMdd-HHmmss");
-        foreach (Streamauswertung s in spielbar)
+        var beginn = spielbar.SelectMany(s => s.PaketListe).Min(p => p.Zeit);
+        var ende = spielbar.SelectMany(s => s.PaketListe).Max(p => p.Zeit) + 0.1;
+        var basis = "Anruf-" + (Treffer.Beginn ?? DateTime.Now).ToString("yyyyMMdd-HHmmss");
+        foreach (var s in spielbar)
         {
             if (s.Tonspur(beginn, ende - beginn, s.Abspielrate) is not { } ton) continue;
-            string pfad = Path.Combine(ordner, $"{basis}_{s.Nummer}_{s.Codec}.wav");
+            var pfad = Path.Combine(ordner, $"{basis}_{s.Nummer}_{s.Codec}.wav");
             Schreiben(pfad, s.Abspielrate, ton);
             dateien.Add(pfad);
         }
 
         // Links die Stimme des ersten Beins, rechts die der anderen; fehlt eine, tritt der Strom
         // des Servers zur Gegenseite an ihre Stelle, der dieselbe Stimme trägt.
-        Anrufbein? erstes = Beine.FirstOrDefault();
+        var erstes = Beine.FirstOrDefault();
         List<Streamauswertung> links = [.. spielbar.Where(s => s.Bein == erstes && s.AmServerGemessen)];
         List<Streamauswertung> rechts = [.. spielbar.Where(s => s.Bein != erstes && s.AmServerGemessen)];
         if (links.Count == 0) links = [.. spielbar.Where(s => s.Bein != erstes && !s.AmServerGemessen)];
         if (rechts.Count == 0) rechts = [.. spielbar.Where(s => s.Bein == erstes && !s.AmServerGemessen)];
         if (links.Count + rechts.Count == 0) return dateien;
-        int rate = links.Concat(rechts).Max(s => s.Abspielrate);
+        var rate = links.Concat(rechts).Max(s => s.Abspielrate);
         short[]? l = Mischen(links, beginn, ende - beginn, rate), r = Mischen(rechts, beginn, ende - beginn, rate);
-        int laenge = Math.Max(l?.Length ?? 0, r?.Length ?? 0);
-        short[] stereo = new short[laenge * 2];
-        for (int i = 0; i < laenge; i++)
+        var laenge = Math.Max(l?.Length ?? 0, r?.Length ?? 0);
+        var stereo = new short[laenge * 2];
+        for (var i = 0; i < laenge; i++)
         {
             stereo[2 * i] = l is not null && i < l.Length ? l[i] : (short)0;
             stereo[2 * i + 1] = r is not null && i < r.Length ? r[i] : (short)0;
         }
-        string gespraech = Path.Combine(ordner, $"{basis}_Gespraech_stereo.wav");
+        var gespraech = Path.Combine(ordner, $"{basis}_Gespraech_stereo.wav");
         Schreiben(gespraech, rate, stereo, 2);
         dateien.Add(gespraech);
         return dateien;
@@ -346,11 +346,11 @@ public sealed class Anrufanalyse
     private static short[]? Mischen(List<Streamauswertung> streams, double beginn, double dauer, int rate)
     {
         short[]? summe = null;
-        foreach (Streamauswertung s in streams)
+        foreach (var s in streams)
         {
             if (s.Tonspur(beginn, dauer, rate) is not { } ton) continue;
             summe ??= new short[ton.Length];
-            for (int i = 0; i < ton.Length && i < summe.Length; i++) summe[i] = (short)Math.Clamp(summe[i] + ton[i], short.MinValue, short.MaxValue);
+            for (var i = 0; i < ton.Length && i < summe.Length; i++) summe[i] = (short)Math.Clamp(summe[i] + ton[i], short.MinValue, short.MaxValue);
         }
         return summe;
     }

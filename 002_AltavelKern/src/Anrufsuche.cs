@@ -25,10 +25,10 @@ public static class Anrufsuche
 
     private static Siplesung Lesen(string datei)
     {
-        FileInfo info = new(datei);
-        DateTime stand = info.Exists ? info.LastWriteTimeUtc : default;
-        long laenge = info.Exists ? info.Length : -1;
-        Schluesselbund bund = Schluesselbund.Aktuell;
+        var info = new FileInfo(datei);
+        var stand = info.Exists ? info.LastWriteTimeUtc : default;
+        var laenge = info.Exists ? info.Length : -1;
+        var bund = Schluesselbund.Aktuell;
         if (Gelesen.TryGetValue(datei, out var alt) && alt.Stand == stand && alt.Laenge == laenge && alt.Bund == bund) return alt.Lesung;
         Siplesung lesung;
         try
@@ -60,16 +60,16 @@ public static class Anrufsuche
         List<SipDialog> dialoge = [.. TraceEngine.BuildDialogs(sip.OrderBy(p => p.Timestamp ?? DateTime.MinValue))
             .Where(d => Invite(d) is not null)
             .OrderBy(d => Invite(d)!.Timestamp ?? DateTime.MinValue)];
-        string server = Drehscheibe(dialoge);
+        var server = Drehscheibe(dialoge);
         List<Anruftreffer> treffer = [];
         HashSet<SipDialog> vergeben = [];
-        foreach (SipDialog erster in dialoge)
+        foreach (var erster in dialoge)
         {
             if (!vergeben.Add(erster)) continue;
             List<SipDialog> beine = [erster];
             if (server.Length > 0 && erster.Ips.Contains(server))
             {
-                foreach (SipDialog d in dialoge)
+                foreach (var d in dialoge)
                 {
                     if (!vergeben.Contains(d) && d.Ips.Contains(server) && Gehoert(beine, d))
                     {
@@ -89,8 +89,8 @@ public static class Anrufsuche
     /// </summary>
     private static bool Gehoert(List<SipDialog> beine, SipDialog d)
     {
-        DateTime? beginn = Invite(d)!.Timestamp;
-        DateTime? erster = Invite(beine[0])!.Timestamp;
+        var beginn = Invite(d)!.Timestamp;
+        var erster = Invite(beine[0])!.Timestamp;
         if (beginn is not { } b || erster is not { } e || b < e || b - e > Weiterleitung) return false;
         if (!beine.Any(x => Zeiten(x).Ende is not { } ende || ende >= b)) return false;
         HashSet<string> nummern = [.. beine.SelectMany(Nummern)];
@@ -99,20 +99,20 @@ public static class Anrufsuche
 
     private static IEnumerable<string> Nummern(SipDialog d)
     {
-        SipPacket invite = Invite(d)!;
+        var invite = Invite(d)!;
         return new[] { invite.FromUser, invite.ToUser }.Where(n => n.Length > 0).Select(PhoneNumber.Canonical);
     }
 
     private static Anruftreffer Treffer(List<SipDialog> beine, string server, Anrufanfrage anfrage)
     {
         // Das Bein nach außen trägt Rufnummern; die Beine zu Nebenanschlüssen kurze Nummern.
-        SipDialog extern_ = beine.OrderBy(d => Nummern(d).Count(n => !IstRufnummer(n))).First();
+        var extern_ = beine.OrderBy(d => Nummern(d).Count(n => !IstRufnummer(n))).First();
         List<SipDialog> andere = [.. beine.Where(d => d != extern_)];
         // Von mehreren Nebenanschlüssen ist der angenommene der Agent.
-        SipDialog? agent = andere.OrderBy(d => Zeiten(d).Angenommen is null).FirstOrDefault();
-        SipPacket invite = Invite(extern_)!;
+        var agent = andere.OrderBy(d => Zeiten(d).Angenommen is null).FirstOrDefault();
+        var invite = Invite(extern_)!;
         var (beginn, angenommen, ende) = Zeiten(extern_);
-        Anruftreffer t = new()
+        var t = new Anruftreffer
         {
             Anfrage = anfrage,
             Extern = extern_,
@@ -137,7 +137,7 @@ public static class Anrufsuche
 
     /// <summary>Die Schlussantworten auf das INVITE, der Zeit nach.</summary>
     private static IEnumerable<SipPacket> Antworten(SipDialog d) => d.Messages
-        .Where(m => m.CSeq.Contains("INVITE", StringComparison.OrdinalIgnoreCase) && int.TryParse(m.StatusCode, out int c) && c >= 200)
+        .Where(m => m.CSeq.Contains("INVITE", StringComparison.OrdinalIgnoreCase) && int.TryParse(m.StatusCode, out var c) && c >= 200)
         .OrderBy(m => m.Timestamp);
 
     /// <summary>
@@ -146,9 +146,9 @@ public static class Anrufsuche
     /// </summary>
     public static (DateTime? Beginn, DateTime? Angenommen, DateTime? Ende) Zeiten(SipDialog dialog)
     {
-        DateTime? beginn = Invite(dialog)?.Timestamp;
-        DateTime? angenommen = Antworten(dialog).FirstOrDefault(m => m.StatusCode == "200")?.Timestamp;
-        DateTime? ende = dialog.Messages.Where(m => m.Method is "BYE" or "CANCEL").Min(m => m.Timestamp)
+        var beginn = Invite(dialog)?.Timestamp;
+        var angenommen = Antworten(dialog).FirstOrDefault(m => m.StatusCode == "200")?.Timestamp;
+        var ende = dialog.Messages.Where(m => m.Method is "BYE" or "CANCEL").Min(m => m.Timestamp)
             ?? (angenommen is null ? Antworten(dialog).LastOrDefault()?.Timestamp : null)
             ?? dialog.End;
         return (beginn, angenommen, ende);
@@ -174,7 +174,7 @@ public static class Anrufsuche
     /// <summary>Eine Rufnummer, keine Nebenstelle: nur Ziffern (vorn ein +), wenigstens sieben.</summary>
     public static bool IstRufnummer(string nummer)
     {
-        string ziffern = nummer.StartsWith('+') ? nummer[1..] : nummer;
+        var ziffern = nummer.StartsWith('+') ? nummer[1..] : nummer;
         return ziffern.Length >= 7 && ziffern.All(char.IsAsciiDigit);
     }
 }

@@ -16,7 +16,7 @@ public sealed record IpBereich(bool IstV6, UInt128 Von, UInt128 Bis)
 
     public bool Enthaelt(IPAddress adresse)
     {
-        AlsZahl(adresse, out bool v6, out UInt128 zahl);
+        AlsZahl(adresse, out var v6, out var zahl);
         return v6 == IstV6 && zahl >= Von && zahl <= Bis;
     }
 
@@ -25,7 +25,7 @@ public sealed record IpBereich(bool IstV6, UInt128 Von, UInt128 Bis)
     /// <summary>Die eine Adresse als Bereich.</summary>
     public static IpBereich Einzeln(IPAddress adresse)
     {
-        AlsZahl(adresse, out bool v6, out UInt128 zahl);
+        AlsZahl(adresse, out var v6, out var zahl);
         return new IpBereich(v6, zahl, zahl);
     }
 
@@ -36,46 +36,46 @@ public sealed record IpBereich(bool IstV6, UInt128 Von, UInt128 Bis)
     public static bool TryLesen(string? muster, [NotNullWhen(true)] out IpBereich? bereich)
     {
         bereich = null;
-        string m = muster?.Trim() ?? "";
+        var m = muster?.Trim() ?? "";
         if (m.Length == 0) return false;
 
-        int strich = m.IndexOf('/');
+        var strich = m.IndexOf('/');
         if (strich >= 0)
         {
-            if (!TryAdresse(m[..strich], out IPAddress? netz) || !int.TryParse(m[(strich + 1)..], out int laenge)) return false;
-            AlsZahl(netz, out bool v6, out UInt128 zahl);
-            int bits = v6 ? 128 : 32;
+            if (!TryAdresse(m[..strich], out var netz) || !int.TryParse(m[(strich + 1)..], out var laenge)) return false;
+            AlsZahl(netz, out var v6, out var zahl);
+            var bits = v6 ? 128 : 32;
             if (laenge < 0 || laenge > bits) return false;
-            UInt128 host = laenge == bits ? UInt128.Zero : (UInt128.One << (bits - laenge)) - 1;
+            var host = laenge == bits ? UInt128.Zero : (UInt128.One << (bits - laenge)) - 1;
             bereich = new IpBereich(v6, zahl & ~host, (zahl & ~host) | host);
             return true;
         }
 
         if (m.Contains('*'))
         {
-            string[] teile = m.Split('.');
-            int sterne = teile.Reverse().TakeWhile(t => t == "*").Count();
+            var teile = m.Split('.');
+            var sterne = teile.Reverse().TakeWhile(t => t == "*").Count();
             if (teile.Length > 4 || sterne == 0 || sterne == teile.Length) return false;
-            string[] fest = teile[..^sterne];
+            var fest = teile[..^sterne];
             if (fest.Any(t => !byte.TryParse(t, out _))) return false;
-            int laenge = fest.Length * 8;
+            var laenge = fest.Length * 8;
             return TryLesen(string.Join('.', fest.Concat(Enumerable.Repeat("0", 4 - fest.Length))) + "/" + laenge, out bereich);
         }
 
-        int bindestrich = m.IndexOf('-');
+        var bindestrich = m.IndexOf('-');
         if (bindestrich > 0)
         {
-            if (!TryAdresse(m[..bindestrich], out IPAddress? anfang)) return false;
-            string rest = m[(bindestrich + 1)..].Trim();
-            AlsZahl(anfang, out bool v6, out UInt128 von);
+            if (!TryAdresse(m[..bindestrich], out var anfang)) return false;
+            var rest = m[(bindestrich + 1)..].Trim();
+            AlsZahl(anfang, out var v6, out var von);
             UInt128 bis;
-            if (!v6 && byte.TryParse(rest, out byte letztes))
+            if (!v6 && byte.TryParse(rest, out var letztes))
             {
                 bis = (von & ~(UInt128)0xFF) | letztes;
             }
-            else if (TryAdresse(rest, out IPAddress? ende))
+            else if (TryAdresse(rest, out var ende))
             {
-                AlsZahl(ende, out bool v6Ende, out bis);
+                AlsZahl(ende, out var v6Ende, out bis);
                 if (v6Ende != v6) return false;
             }
             else
@@ -87,7 +87,7 @@ public sealed record IpBereich(bool IstV6, UInt128 Von, UInt128 Bis)
             return true;
         }
 
-        if (!TryAdresse(m, out IPAddress? einzeln)) return false;
+        if (!TryAdresse(m, out var einzeln)) return false;
         bereich = Einzeln(einzeln);
         return true;
     }
@@ -96,8 +96,8 @@ public sealed record IpBereich(bool IstV6, UInt128 Von, UInt128 Bis)
     public static bool TryAdresse(string? text, [NotNullWhen(true)] out IPAddress? adresse)
     {
         adresse = null;
-        string t = text?.Trim().Trim('[', ']') ?? "";
-        if (t.Length == 0 || !IPAddress.TryParse(t, out IPAddress? a)) return false;
+        var t = text?.Trim().Trim('[', ']') ?? "";
+        if (t.Length == 0 || !IPAddress.TryParse(t, out var a)) return false;
         if (a.AddressFamily == AddressFamily.InterNetwork && t.Split('.').Length != 4) return false;
         adresse = a;
         return true;
@@ -107,14 +107,14 @@ public sealed record IpBereich(bool IstV6, UInt128 Von, UInt128 Bis)
     public static void AlsZahl(IPAddress adresse, out bool istV6, out UInt128 zahl)
     {
         if (adresse.IsIPv4MappedToIPv6) adresse = adresse.MapToIPv4();
-        byte[] b = adresse.GetAddressBytes();
+        var b = adresse.GetAddressBytes();
         istV6 = b.Length == 16;
         zahl = istV6 ? BinaryPrimitives.ReadUInt128BigEndian(b) : BinaryPrimitives.ReadUInt32BigEndian(b);
     }
 
     public static IPAddress AlsAdresse(bool istV6, UInt128 zahl)
     {
-        byte[] b = new byte[istV6 ? 16 : 4];
+        var b = new byte[istV6 ? 16 : 4];
         if (istV6) BinaryPrimitives.WriteUInt128BigEndian(b, zahl);
         else BinaryPrimitives.WriteUInt32BigEndian(b, (uint)zahl);
         return new IPAddress(b);

@@ -142,7 +142,7 @@ public sealed class Rufaufbau
                 // which links each step tightly to what it triggered.
                 // An answer already taken is skipped, so a query and answer in the same millisecond
                 // cannot be found again and again.
-                DnsPaket? vorf = von.LastOrDefault(x => x.Zeit <= bis && (bis - x.Zeit).TotalMilliseconds <= 25 && !worte.Any(w => w.Item2 == x));
+                var vorf = von.LastOrDefault(x => x.Zeit <= bis && (bis - x.Zeit).TotalMilliseconds <= 25 && !worte.Any(w => w.Item2 == x));
                 DnsPaket? frag = vorf is null ? null : an.LastOrDefault(x =>
                     x.Name == vorf.Name && x.Typ == vorf.Typ && x.Ziel == vorf.Quelle
                     && x.Zeit <= vorf.Zeit && x.Zeit >= von_);

@@ -81,7 +81,7 @@ public sealed class Taktbild
                 // Order decides the colour: a capture gap wins over loss, loss (own or reported by
                 // the far end) over late packets, late over pause; only a second with packets and
                 // none of these passes.
-                Taktart art = ImMitschnittLoch(moment) ? Taktart.LueckeImMitschnitt
+                var art = ImMitschnittLoch(moment) ? Taktart.LueckeImMitschnitt
                     : ((w?.Verloren ?? 0) > 0) || gegenstelleStumm ? Taktart.Verlust
                     : (w?.ZuSpaet ?? 0) > 0 ? Taktart.ZuSpaet
                     : w is null || w.Pakete == 0 || sendepausen.Any(p => moment.AddSeconds(1) > p.Zeit && moment <= p.Zeit.AddMilliseconds(p.DauerMs)) ? Taktart.Sendepause

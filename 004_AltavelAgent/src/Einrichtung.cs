@@ -14,7 +14,7 @@ public sealed record Einrichtung(bool Einrichten, bool Entfernen, bool Still, st
         string? Wert(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
         // The service starts with --dienst: its ordinary run, whatever the program file is named.
         if (args.Contains("--dienst")) return null;
-        bool still = args.Contains("--still");
+        var still = args.Contains("--still");
         if (Serverinstaller.Lesen(programm) is { } server)
             return new Einrichtung(true, false, still, server.Code, server.Port, null);
         if (Arbeitsplatzinstaller.Lesen(programm) is { } arbeitsplatz)
@@ -22,7 +22,7 @@ public sealed record Einrichtung(bool Einrichten, bool Entfernen, bool Still, st
         if (!args.Contains("--einrichten") && !args.Contains("--entfernen") && Wert("--koppeln") is null && Wert("--port") is null)
             return null;
         return new Einrichtung(args.Contains("--einrichten"), args.Contains("--entfernen"), still, Wert("--koppeln"),
-            int.TryParse(Wert("--port"), out int p) && p is > 0 and < 65536 ? p : null, null);
+            int.TryParse(Wert("--port"), out var p) && p is > 0 and < 65536 ? p : null, null);
     }
 
     /// <summary>Speichert Code, Port und Sammler und richtet unter Windows den Dienst ein oder entfernt ihn. 0 heißt: gelungen.</summary>
@@ -34,13 +34,13 @@ public sealed record Einrichtung(bool Einrichten, bool Entfernen, bool Still, st
             if (Kopplungscode.Normal(code) is null) return Melden(e, "Kein Kopplungscode: " + code, 2);
             new Gegenstellen(ordner).CodeSetzen(code, DateTime.UtcNow);
         }
-        Agenteinstellungen s = Agenteinstellungen.Laden(ordner);
+        var s = Agenteinstellungen.Laden(ordner);
         if (e.Port is { } port) s.Port = port;
         if (e.Sammler is { } sammler) (s.Sammler, s.Sammelcode, s.Sammlerport) = sammler;
         s.Speichern(ordner);
         if (!OperatingSystem.IsWindows() || Environment.ProcessPath is not { } programm)
             return Melden(e, e.Einrichten ? "Eingerichtet; den Dienst hier von Hand starten" : "Gespeichert", 0);
-        int ergebnis = 0;
+        var ergebnis = 0;
         if (e.Entfernen)
         {
             Sc($"stop {Programm.Dienstname}");
@@ -77,7 +77,7 @@ public sealed record Einrichtung(bool Einrichten, bool Entfernen, bool Still, st
     /// <summary>Ruft sc.exe; gibt dessen Rückgabewert.</summary>
     private static int Sc(string argumente)
     {
-        using Process? p = Process.Start(new ProcessStartInfo("sc.exe", argumente) { UseShellExecute = false, CreateNoWindow = true });
+        using var p = Process.Start(new ProcessStartInfo("sc.exe", argumente) { UseShellExecute = false, CreateNoWindow = true });
         p?.WaitForExit();
         return p?.ExitCode ?? 1;
     }

@@ -18,18 +18,18 @@ public static class Lauf
     public static async Task AusfuehrenAsync(string ordner, bool lokal, Action<string> protokoll, CancellationToken abbruch)
     {
         Directory.CreateDirectory(ordner);
-        X509Certificate2 ausweis = Ausweis.LadenOderAnlegen(ordner);
-        string fingerabdruck = Ausweis.Fingerabdruck(ausweis);
-        Agenteinstellungen einstellungen = Agenteinstellungen.Laden(ordner);
+        var ausweis = Ausweis.LadenOderAnlegen(ordner);
+        var fingerabdruck = Ausweis.Fingerabdruck(ausweis);
+        var einstellungen = Agenteinstellungen.Laden(ordner);
         using Aufzeichner auf = new(Path.Combine(ordner, "auftraege.json"));
-        Gegenstellen gegen = new(ordner);
+        var gegen = new Gegenstellen(ordner);
         Fernupdate update = new(Path.Combine(ordner, "Update"), () => auf.LaeuftEtwas);
-        Serverseite seite = new(auf, gegen, fingerabdruck, Version)
+        var seite = new Serverseite(auf, gegen, fingerabdruck, Version)
         {
             Update = update,
             Sammel = new Sammelstelle(Path.Combine(ordner, "Arbeitsplaetze")) { Fingerabdruck = fingerabdruck },
         };
-        Abholer abholer = new(ordner, ausweis) { EigeneFassung = Version, EigeneDatei = Environment.ProcessPath };
+        var abholer = new Abholer(ordner, ausweis) { EigeneFassung = Version, EigeneDatei = Environment.ProcessPath };
 
         List<Task> laeufe = [Netz.LauschenAsync(einstellungen.Port, ausweis, seite.VerarbeitenAsync, protokoll, abbruch)];
         // A busy port fails at once: it ends the run before anything else starts.
@@ -63,10 +63,10 @@ public static class Lauf
     /// </summary>
     public static async Task<Dienstantwort> BedienenAsync(Dienstanfrage a, Aufzeichner auf, Serverseite seite, Abholer abholer, CancellationToken abbruch)
     {
-        Dienstantwort antwort = new() { Ok = true };
+        var antwort = new Dienstantwort { Ok = true };
         if (a.Rechner is { } rechner && a.Befehl is "Stand" or "Uebernehmen" or "Entfernen" or "Sammelcode" or "ArbeitsplatzEntfernen")
         {
-            Netzantwort fern = await abholer.WeiterleitenAsync(rechner, a, abbruch);
+            var fern = await abholer.WeiterleitenAsync(rechner, a, abbruch);
             (antwort.Ok, antwort.Fehler, antwort.Code, antwort.BisUtc) = (fern.Ok, fern.Fehler, fern.Code, fern.BisUtc);
             antwort.Stand = a.Befehl is "Stand" or "Uebernehmen" or "Entfernen" ? fern.Stand : seite.Stand();
             antwort.Rechner = abholer.Staende();
@@ -104,7 +104,7 @@ public static class Lauf
                 abholer.SofortFragen(a.Rechner);
                 break;
             case "Sammelcode" when seite.Sammel is { } sammel:
-                Sammelcode? neu = sammel.CodeSetzen(a.Tage, a.Hoechstens, DateTime.UtcNow);
+                var neu = sammel.CodeSetzen(a.Tage, a.Hoechstens, DateTime.UtcNow);
                 (antwort.Code, antwort.BisUtc) = (neu?.Code, neu?.BisUtc);
                 break;
             case "ArbeitsplatzEntfernen" when seite.Sammel is { } sammel:
@@ -126,7 +126,7 @@ public static class Lauf
     {
         if (e.Sammler is not { } sammler || e.Sammelcode is not { } code) return;
         string? sammlerAusweis = null;
-        foreach (FileInfo datei in Chromeablage.Anrufe().Where(f => f.Extension == ".txt" && !e.Geliefert.Contains(f.Name)).OrderBy(f => f.LastWriteTimeUtc))
+        foreach (var datei in Chromeablage.Anrufe().Where(f => f.Extension == ".txt" && !e.Geliefert.Contains(f.Name)).OrderBy(f => f.LastWriteTimeUtc))
         {
             if (sammlerAusweis is null)
             {
@@ -134,13 +134,13 @@ public static class Lauf
                 sammlerAusweis = (await Netz.SendenAsync(sammler, e.Sammlerport, ausweis, null, new Netzanfrage(), abbruch: abbruch)).ServerFingerabdruck;
                 if (sammlerAusweis is null) return;
             }
-            using MemoryStream gepackt = new();
+            using var gepackt = new MemoryStream();
             using (GZipStream gz = new(gepackt, CompressionLevel.Optimal, true))
             await using (FileStream f = new(datei.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 await f.CopyToAsync(gz, abbruch);
-            byte[] inhalt = gepackt.ToArray();
+            var inhalt = gepackt.ToArray();
             var zuletzt = Chromeablage.Zuletzt();
-            Netz.Ergebnis ergebnis = await Netz.SendenAsync(sammler, e.Sammlerport, ausweis, sammlerAusweis, new Netzanfrage
+            var ergebnis = await Netz.SendenAsync(sammler, e.Sammlerport, ausweis, sammlerAusweis, new Netzanfrage
             {
                 Befehl = "Einliefern",
                 Beweis = Kopplungscode.Beweis(code, "arbeitsplatz", sammlerAusweis, Ausweis.Fingerabdruck(ausweis)),

@@ -16,7 +16,7 @@ public static class Programm
 
     public static async Task<int> Main(string[] args)
     {
-        string ordner = Aufzeichner.Datenordner;
+        var ordner = Aufzeichner.Datenordner;
         if (Einrichtung.Lesen(args, Environment.ProcessPath) is { } einrichtung)
         {
             return Einrichtung.Ausfuehren(einrichtung, ordner);

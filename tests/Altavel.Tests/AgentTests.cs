@@ -18,7 +18,7 @@ public class AgentTests
     /// <summary>Richtet einen Dienst in seinem Ordner ein, wie es die Befehlszeile tut, und lässt ihn laufen.</summary>
     internal static (Task Lauf, int Port) Starten(string ordner, bool lokal, CancellationToken ende, params string[] args)
     {
-        int port = AufzeichnungTests.FreierPort();
+        var port = AufzeichnungTests.FreierPort();
         Assert.Equal(0, Einrichtung.Ausfuehren(Einrichtung.Lesen([.. args, "--port", port.ToString(), "--still"], null)!, ordner));
         return (Task.Run(() => Lauf.AusfuehrenAsync(ordner, lokal, _ => { }, ende)), port);
     }
@@ -26,10 +26,10 @@ public class AgentTests
     [Fact]
     public async Task Zustand_sieht_den_Dienst_seine_Auftraege_und_koppelt_einen_Server()
     {
-        string ordner = Umgebung.Einrichten();
+        var ordner = Umgebung.Einrichten();
         using var ende = new CancellationTokenSource();
         var (lauf, _) = Starten(Path.Combine(ordner, "Agent"), true, ende.Token);
-        string code = Kopplungscode.Neu();
+        var code = Kopplungscode.Neu();
         var (server, serverPort) = Starten(Path.Combine(ordner, "Server"), false, ende.Token, "--einrichten", "--koppeln", code);
 
         var fenster = new Testfenster();
@@ -72,15 +72,15 @@ public class AgentTests
     [Fact]
     public async Task Der_angebotene_Serverinstaller_traegt_Code_und_Port_im_Namen()
     {
-        string ordner = AufzeichnungTests.Ordner();
+        var ordner = AufzeichnungTests.Ordner();
         using var ausweis = Ausweis.LadenOderAnlegen(ordner);
         using var auf = new Aufzeichner(Path.Combine(ordner, "auftraege.json"));
         var seite = new Serverseite(auf, new Gegenstellen(ordner), Ausweis.Fingerabdruck(ausweis), "0.9.0");
         var abholer = new Abholer(ordner, ausweis) { EigeneDatei = Environment.ProcessPath, InstallerPort = 0 };
-        string code = Kopplungscode.Neu();
+        var code = Kopplungscode.Neu();
         var koppeln = new Dienstanfrage { Befehl = "Koppeln", Name = "Box", Adresse = "127.0.0.1", Port = 5000, Code = code.Replace("-", " "), Installer = true };
-        string datei = Assert.Single((await Lauf.BedienenAsync(koppeln, auf, seite, abholer, default)).Rechner!).InstallerDatei!;
-        string server = AufzeichnungTests.Ordner();
+        var datei = Assert.Single((await Lauf.BedienenAsync(koppeln, auf, seite, abholer, default)).Rechner!).InstallerDatei!;
+        var server = AufzeichnungTests.Ordner();
 
         var e = Einrichtung.Lesen([], "/opt/" + datei.Replace(".exe", " (2).exe"));
 
@@ -98,7 +98,7 @@ public class AgentTests
     {
         var belegt = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         belegt.Start();
-        string ordner = AufzeichnungTests.Ordner();
+        var ordner = AufzeichnungTests.Ordner();
         Einrichtung.Ausfuehren(Einrichtung.Lesen(["--port", ((System.Net.IPEndPoint)belegt.LocalEndpoint).Port.ToString(), "--still"], null)!, ordner);
         using var ende = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var uhr = Stopwatch.StartNew();

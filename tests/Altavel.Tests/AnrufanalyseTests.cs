@@ -23,11 +23,11 @@ public class AnrufanalyseTests
         var bau = new Mitschnittbau()
             .Udp(100, "10.0.0.1", 5060, "10.0.0.10", 5060, System.Text.Encoding.ASCII.GetBytes(Nachricht("INVITE sip:0449998877@10.0.0.10 SIP/2.0", "1 INVITE", Sdp("10.0.0.1", 4000))))
             .Udp(101, "10.0.0.10", 5060, "10.0.0.1", 5060, System.Text.Encoding.ASCII.GetBytes(Nachricht("SIP/2.0 200 OK", "1 INVITE", Sdp("10.0.0.10", 6000))));
-        for (int i = 0; mitTon && i < 100; i++)
+        for (var i = 0; mitTon && i < 100; i++)
         {
             foreach (var (von, vp, nach, np, ssrc) in new[] { ("10.0.0.1", 4000, "10.0.0.10", 6000, 1u), ("10.0.0.10", 6000, "10.0.0.1", 4000, 2u) })
             {
-                byte[] rtp = new byte[12];
+                var rtp = new byte[12];
                 rtp[0] = 0x80; rtp[1] = (byte)pt;
                 BinaryPrimitives.WriteUInt16BigEndian(rtp.AsSpan(2), (ushort)i);
                 BinaryPrimitives.WriteUInt32BigEndian(rtp.AsSpan(4), (uint)(160 * i));
@@ -36,7 +36,7 @@ public class AnrufanalyseTests
             }
         }
         bau.Udp(104, "10.0.0.1", 5060, "10.0.0.10", 5060, System.Text.Encoding.ASCII.GetBytes(Nachricht("BYE sip:0449998877@10.0.0.10 SIP/2.0", "2 BYE")));
-        string datei = Ordner() + ".pcap";
+        var datei = Ordner() + ".pcap";
         File.WriteAllBytes(datei, bau.Pcap());
         return Anrufliste.Lesen([datei]);
     }
@@ -83,7 +83,7 @@ public class AnrufanalyseTests
         Assert.True(takt.Reihen[0].Felder.Count(f => f.Art == Taktart.Verlust) >= 3);
         Assert.DoesNotContain(takt.Reihen[2].Felder, f => f.Art == Taktart.Verlust);
 
-        string html = System.Net.WebUtility.HtmlDecode(Qualitaetsbericht.AlsHtml(a));
+        var html = System.Net.WebUtility.HtmlDecode(Qualitaetsbericht.AlsHtml(a));
         Assert.Contains("Schlecht — Verlust in Schüben (①)", html);
         Assert.Contains("8,7 %", html);
     }
@@ -107,10 +107,10 @@ public class AnrufanalyseTests
     {
         var g722 = new G722Codec();
         var zustand = new G722CodecState(64000, G722Flags.None);
-        Dateibericht b = Anruf(9, "G722/8000", i =>
+        var b = Anruf(9, "G722/8000", i =>
         {
-            short[] ton = Enumerable.Range(0, 320).Select(k => (short)(8000 * Math.Sin((i * 320 + k) * 2 * Math.PI * 440 / 16000))).ToArray();
-            byte[] aus = new byte[160];
+            var ton = Enumerable.Range(0, 320).Select(k => (short)(8000 * Math.Sin((i * 320 + k) * 2 * Math.PI * 440 / 16000))).ToArray();
+            var aus = new byte[160];
             g722.Encode(zustand, aus, ton, ton.Length);
             return aus;
         });
@@ -139,8 +139,8 @@ public class AnrufanalyseTests
     [Fact]
     public void Srtp_mit_falschem_Schluessel_gibt_keinen_Ton_und_keinen_Pegel()
     {
-        string falsch = Convert.ToBase64String(new byte[30]);
-        Dateibericht b = Anruf(8, "PCMA/8000", i => Enumerable.Range(0, 160).Select(k => (byte)(i * 7 + k * 13)).ToArray(),
+        var falsch = Convert.ToBase64String(new byte[30]);
+        var b = Anruf(8, "PCMA/8000", i => Enumerable.Range(0, 160).Select(k => (byte)(i * 7 + k * 13)).ToArray(),
             zusatz: $"a=crypto:1 AES_CM_128_HMAC_SHA1_80 inline:{falsch}\r\n");
 
         var a = Anrufanalyse.Erstellen(b.Anrufe[0].Treffer, b.Mitschnitte);
@@ -166,7 +166,7 @@ public class AnrufanalyseTests
             .Udp(100.5, "10.0.0.10", 5060, "10.0.0.1", 5060, Nachricht("INVITE sip:0449998877@sip.anbieter.test SIP/2.0", "0441112233@10.0.0.10", "0449998877@sip.anbieter.test", "extern"))
             .Udp(101, "10.0.0.1", 5060, "10.0.0.10", 5060, Nachricht("SIP/2.0 200 OK", "0441112233@10.0.0.10", "0449998877@sip.anbieter.test", "extern"))
             .Udp(101.1, "10.0.0.10", 5060, "10.0.0.2", 5060, Nachricht("SIP/2.0 200 OK", "201@10.0.0.2", "0449998877@10.0.0.10", "intern"));
-        string datei = Ordner() + ".pcap";
+        var datei = Ordner() + ".pcap";
         File.WriteAllBytes(datei, bau.Pcap());
         var b = Anrufliste.Lesen([datei]);
 

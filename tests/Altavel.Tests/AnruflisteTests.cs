@@ -8,7 +8,7 @@ public class AnruflisteTests
 {
     private static string Datei(string inhalt, string endung)
     {
-        string pfad = Path.Combine(Path.GetTempPath(), $"altavel-{Guid.NewGuid():N}{endung}");
+        var pfad = Path.Combine(Path.GetTempPath(), $"altavel-{Guid.NewGuid():N}{endung}");
         File.WriteAllText(pfad, inhalt);
         return pfad;
     }
@@ -16,7 +16,7 @@ public class AnruflisteTests
     [Fact]
     public void Beispiel_gibt_je_Anruf_eine_Zeile_mit_Beinen_Nummern_Dauer_und_Urteil()
     {
-        Dateibericht b = Anrufliste.Lesen(Beispiel.Pfade);
+        var b = Anrufliste.Lesen(Beispiel.Pfade);
 
         Assert.Equal("10.0.0.10", b.Server);
         Assert.Equal(3, b.Anrufe.Count);
@@ -38,7 +38,7 @@ public class AnruflisteTests
     [Fact]
     public void Chrome_Abzug_und_fremde_Datei_neben_dem_Mitschnitt()
     {
-        string abzug = Datei("""
+        var abzug = Datei("""
             {"PeerConnections":{"1-1":{"url":"https://telefon.example/","stats":{
               "IT01A-kind":{"statsType":"inbound-rtp","startTime":"2025-12-17T09:05:00Z","endTime":"2025-12-17T09:05:05Z","values":"[\"audio\",\"audio\",\"audio\",\"audio\",\"audio\",\"audio\"]"},
               "IT01A-ssrc":{"statsType":"inbound-rtp","startTime":"2025-12-17T09:05:00Z","endTime":"2025-12-17T09:05:05Z","values":"[1234,1234,1234,1234,1234,1234]"},
@@ -46,9 +46,9 @@ public class AnruflisteTests
               "IT01A-packetsLost":{"statsType":"inbound-rtp","startTime":"2025-12-17T09:05:00Z","endTime":"2025-12-17T09:05:05Z","values":"[0,0,0,0,0,0]"},
               "IT01A-jitter":{"statsType":"inbound-rtp","startTime":"2025-12-17T09:05:00Z","endTime":"2025-12-17T09:05:05Z","values":"[0.002,0.002,0.003,0.002,0.002,0.002]"}}}}}
             """, ".json");
-        string fremd = Datei("das ist kein Mitschnitt", ".pcap");
+        var fremd = Datei("das ist kein Mitschnitt", ".pcap");
 
-        Dateibericht b = Anrufliste.Lesen([.. Beispiel.Pfade, abzug, fremd]);
+        var b = Anrufliste.Lesen([.. Beispiel.Pfade, abzug, fremd]);
 
         Assert.Equal(4, b.Anrufe.Count);
         var chrome = Assert.Single(b.Anrufe, a => a.Art == Anrufart.Chromestatistik);
@@ -60,7 +60,7 @@ public class AnruflisteTests
     [Fact]
     public void Richtungsverlauf_zeigt_den_Abschnitt_mit_Verlust_und_seinen_Anruf()
     {
-        Dateibericht b = Anrufliste.Lesen(Beispiel.Pfade);
+        var b = Anrufliste.Lesen(Beispiel.Pfade);
 
         var v = Richtungsverlauf.Bauen(b.Streams);
 

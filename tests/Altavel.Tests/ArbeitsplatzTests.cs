@@ -11,20 +11,20 @@ public class ArbeitsplatzTests
     [Fact]
     public async Task Arbeitsplatz_liefert_Anrufe_ein_bis_er_ausgetragen_wird()
     {
-        string ordner = Umgebung.Einrichten();
+        var ordner = Umgebung.Einrichten();
         string serverOrdner = Path.Combine(ordner, "Server"), pcOrdner = Path.Combine(ordner, "Pc"), apOrdner = Path.Combine(ordner, "Ap");
         var serverAusweis = Ausweis.LadenOderAnlegen(Directory.CreateDirectory(serverOrdner).FullName);
         var gegen = new Gegenstellen(serverOrdner);
         using var auf = new Aufzeichner(Path.Combine(serverOrdner, "auftraege.json"));
         var sammel = new Sammelstelle(Path.Combine(serverOrdner, "Arbeitsplaetze")) { Fingerabdruck = Ausweis.Fingerabdruck(serverAusweis) };
         var seite = new Serverseite(auf, gegen, sammel.Fingerabdruck, "0.9.0") { Sammel = sammel };
-        int port = AufzeichnungTests.FreierPort();
+        var port = AufzeichnungTests.FreierPort();
         using var ende = new CancellationTokenSource();
         var lauscher = Netz.LauschenAsync(port, serverAusweis, seite.VerarbeitenAsync, _ => { }, ende.Token);
 
         // Der PC koppelt und gibt einen Sammelcode für zwei Plätze aus.
         var pc = new Abholer(Directory.CreateDirectory(pcOrdner).FullName, Ausweis.LadenOderAnlegen(pcOrdner));
-        string kopplung = Kopplungscode.Neu();
+        var kopplung = Kopplungscode.Neu();
         gegen.CodeSetzen(kopplung, DateTime.UtcNow);
         pc.KopplungBeginnen("Sammler", "127.0.0.1", port, kopplung);
         await pc.TaktAsync(CancellationToken.None);
@@ -36,13 +36,13 @@ public class ArbeitsplatzTests
 
         // A wrong code is refused and counted once: the workstation stops until it is set up anew.
         var fremd = new Agenteinstellungen { Sammler = "127.0.0.1", Sammlerport = port, Sammelcode = Kopplungscode.Neu() };
-        string chrome = Directory.CreateDirectory(Environment.GetEnvironmentVariable("ALTAVEL_CHROME_ABLAGE")!).FullName;
+        var chrome = Directory.CreateDirectory(Environment.GetEnvironmentVariable("ALTAVEL_CHROME_ABLAGE")!).FullName;
         File.WriteAllText(Path.Combine(chrome, "chrome_20261213-090000.txt"), "{\"PeerConnections\":{}}");
         File.WriteAllText(Path.Combine(chrome, "chrome_20261213-091000.txt"), "{\"PeerConnections\":{}}");
         File.WriteAllText(Path.Combine(chrome, "chrome_20261213-092000.teil"), "laeuft noch");
         File.WriteAllText(Path.Combine(chrome, "zuletzt-1.txt"), "1.4.2");
         var fremdAusweis = Ausweis.LadenOderAnlegen(Directory.CreateDirectory(Path.Combine(ordner, "Fremd")).FullName);
-        for (int i = 0; i < 2; i++) await Lauf.LiefernAsync(Path.Combine(ordner, "Fremd"), fremdAusweis, fremd, CancellationToken.None);
+        for (var i = 0; i < 2; i++) await Lauf.LiefernAsync(Path.Combine(ordner, "Fremd"), fremdAusweis, fremd, CancellationToken.None);
         Assert.Empty(fremd.Geliefert);
         Assert.Null(fremd.Sammelcode);
         Assert.Equal(1, sammel.Code(DateTime.UtcNow)!.Fehlversuche);
@@ -74,7 +74,7 @@ public class ArbeitsplatzTests
     [Fact]
     public void Arbeitsplatzinstaller_nur_fuer_Namen_und_IPv4()
     {
-        string code = Kopplungscode.Neu();
+        var code = Kopplungscode.Neu();
         Assert.Equal($"Altavel-Arbeitsplatz-sbc01.firma.local-{code}-p5000.exe", Arbeitsplatzinstaller.Dateiname("sbc01.firma.local", code, 5000));
         Assert.Equal(("10.0.0.10", code, Netz.Port), Arbeitsplatzinstaller.Lesen(Arbeitsplatzinstaller.Dateiname("10.0.0.10", code, Netz.Port)));
         Assert.Null(Arbeitsplatzinstaller.Dateiname("fe80::1", code, Netz.Port));
@@ -83,7 +83,7 @@ public class ArbeitsplatzTests
     private static async Task<(Fernupdate Update, string? Fehler)> Annehmen(byte[] inhalt, long laenge, string sha, string version, Func<bool> laeuftEtwas)
     {
         var update = new Fernupdate(AufzeichnungTests.Ordner(), laeuftEtwas);
-        string? fehler = await update.AnnehmenAsync(new MemoryStream(inhalt), laenge, version, sha, new Wartung(), "0.9.0", CancellationToken.None);
+        var fehler = await update.AnnehmenAsync(new MemoryStream(inhalt), laenge, version, sha, new Wartung(), "0.9.0", CancellationToken.None);
         return (update, fehler);
     }
 
@@ -91,8 +91,8 @@ public class ArbeitsplatzTests
     public async Task Fernupdate_nimmt_nur_eine_neuere_vollstaendige_Fassung_und_wartet_auf_die_Aufnahme()
     {
         byte[] neu = [1, 2, 3, 4, 5];
-        string sha = Convert.ToHexString(SHA256.HashData(neu));
-        bool aufnahme = true;
+        var sha = Convert.ToHexString(SHA256.HashData(neu));
+        var aufnahme = true;
 
         var (update, fehler) = await Annehmen(neu, neu.Length, sha, "0.9.1", () => aufnahme);
         Assert.Null(fehler);
@@ -105,7 +105,7 @@ public class ArbeitsplatzTests
         Assert.Equal("Nicht neuer als die laufende Fassung", (await Annehmen(neu, neu.Length, sha, "0.8.9", () => false)).Fehler);
 
         // Once the new version runs, its entry is done.
-        string ordner = AufzeichnungTests.Ordner();
+        var ordner = AufzeichnungTests.Ordner();
         File.WriteAllText(Path.Combine(ordner, "update.json"), "{\"Version\":\"0.9.1\",\"Zustand\":\"spielt ein\"}");
         update = new Fernupdate(ordner, () => false);
         Assert.Equal(("0.9.1", "spielt ein"), update.Lesen("0.9.0"));
@@ -116,13 +116,13 @@ public class ArbeitsplatzTests
     [Fact]
     public async Task Installerangebot_liefert_seine_Datei_mit_der_genannten_Pruefsumme()
     {
-        string datei = Path.Combine(AufzeichnungTests.Ordner(), "Altavel.Agent.exe");
+        var datei = Path.Combine(AufzeichnungTests.Ordner(), "Altavel.Agent.exe");
         File.WriteAllBytes(datei, RandomNumberGenerator.GetBytes(100_000));
-        string code = Kopplungscode.Neu();
+        var code = Kopplungscode.Neu();
         using var angebot = new Installerangebot(datei, Serverinstaller.Dateiname("Box", code, Netz.Port), code, 0, TimeSpan.FromMinutes(1));
         using var http = new HttpClient();
 
-        byte[] geholt = await http.GetByteArrayAsync($"http://127.0.0.1:{angebot.LauschPort}{angebot.Pfad}");
+        var geholt = await http.GetByteArrayAsync($"http://127.0.0.1:{angebot.LauschPort}{angebot.Pfad}");
 
         Assert.Contains(code, angebot.Pfad);
         Assert.Equal(angebot.Sha256, Convert.ToHexString(SHA256.HashData(geholt)));

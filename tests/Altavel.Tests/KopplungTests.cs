@@ -7,8 +7,8 @@ public class KopplungTests
     [Fact]
     public void Beweis_passt_nur_zum_selben_Code_und_denselben_Ausweisen()
     {
-        string code = Kopplungscode.Neu();
-        string beweis = Kopplungscode.Beweis(code, "pc", "AGENT", "PC");
+        var code = Kopplungscode.Neu();
+        var beweis = Kopplungscode.Beweis(code, "pc", "AGENT", "PC");
 
         Assert.True(Kopplungscode.Pruefen(code.ToLowerInvariant().Replace("-", " "), "pc", "AGENT", "PC", beweis.ToLowerInvariant()));
         Assert.False(Kopplungscode.Pruefen(Kopplungscode.Neu(), "pc", "AGENT", "PC", beweis));

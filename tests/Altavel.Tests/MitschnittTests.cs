@@ -29,7 +29,7 @@ public class MitschnittTests
 
     private static string Datei(byte[] inhalt, string endung)
     {
-        string pfad = Path.Combine(Path.GetTempPath(), $"altavel-{Guid.NewGuid():N}{endung}");
+        var pfad = Path.Combine(Path.GetTempPath(), $"altavel-{Guid.NewGuid():N}{endung}");
         File.WriteAllBytes(pfad, inhalt);
         return pfad;
     }
@@ -57,7 +57,7 @@ public class MitschnittTests
     [Fact]
     public void Sip_ueber_Udp_und_ueber_zerteilte_Tcp_Segmente_wird_zur_Nachricht_mit_Sdp()
     {
-        byte[] text = Encoding.UTF8.GetBytes(Invite.Replace("\n", "\r\n"));
+        var text = Encoding.UTF8.GetBytes(Invite.Replace("\n", "\r\n"));
         var bau = new Mitschnittbau()
             .Udp(1, "203.0.113.5", 5060, "10.0.0.10", 5060, text)
             .Tcp(2, "203.0.113.5", 40000, "10.0.0.10", 5060, 100, text[..50])
@@ -85,7 +85,7 @@ public class MitschnittTests
         var bau = new Mitschnittbau()
             .Udp(1, "10.0.0.1", 5060, "10.0.0.2", 5060, "OPTIONS sip:x@10.0.0.2 SIP/2.0\nCall-ID: 1\nCSeq: 1 OPTIONS\nContent-Length: 0\n\n")
             .Udp(2, "10.0.0.1", 5060, "10.0.0.2", 5060, "GET / HTTP/1.1\nHost: x\n\n");
-        byte[] pcap = bau.Pcap();
+        var pcap = bau.Pcap();
         using var gepackt = new MemoryStream();
         using (var gz = new GZipStream(gepackt, CompressionLevel.Fastest, true)) gz.Write(pcap);
 

@@ -11,7 +11,7 @@ internal sealed class Mitschnittbau
 
     public Mitschnittbau Udp(double zeit, string von, int vonPort, string nach, int nachPort, byte[] nutzlast)
     {
-        byte[] udp = new byte[8 + nutzlast.Length];
+        var udp = new byte[8 + nutzlast.Length];
         BinaryPrimitives.WriteUInt16BigEndian(udp, (ushort)vonPort);
         BinaryPrimitives.WriteUInt16BigEndian(udp.AsSpan(2), (ushort)nachPort);
         BinaryPrimitives.WriteUInt16BigEndian(udp.AsSpan(4), (ushort)udp.Length);
@@ -25,7 +25,7 @@ internal sealed class Mitschnittbau
 
     public Mitschnittbau Tcp(double zeit, string von, int vonPort, string nach, int nachPort, uint folge, byte[] nutzlast, byte flaggen = 0x18)
     {
-        byte[] tcp = new byte[20 + nutzlast.Length];
+        var tcp = new byte[20 + nutzlast.Length];
         BinaryPrimitives.WriteUInt16BigEndian(tcp, (ushort)vonPort);
         BinaryPrimitives.WriteUInt16BigEndian(tcp.AsSpan(2), (ushort)nachPort);
         BinaryPrimitives.WriteUInt32BigEndian(tcp.AsSpan(4), folge);
@@ -45,11 +45,11 @@ internal sealed class Mitschnittbau
 
     public byte[] Pcap()
     {
-        using MemoryStream m = new();
+        using var m = new MemoryStream();
         m.Write([.. Zahl(0xA1B2C3D4), 2, 0, 4, 0, .. Zahl(0), .. Zahl(0), .. Zahl(65535), .. Zahl(1)]);
         foreach (var (zeit, r) in _rahmen)
         {
-            long us = (long)Math.Round(zeit * 1e6);
+            var us = (long)Math.Round(zeit * 1e6);
             Schreiben(m, (uint)(us / 1_000_000), (uint)(us % 1_000_000), (uint)r.Length, (uint)r.Length);
             m.Write(r);
         }
@@ -58,16 +58,16 @@ internal sealed class Mitschnittbau
 
     public byte[] Pcapng()
     {
-        using MemoryStream m = new();
+        using var m = new MemoryStream();
         Block(m, 0x0A0D0D0A, [.. Zahl(0x1A2B3C4D), 1, 0, 0, 0, .. BitConverter.GetBytes(-1L)]);
         Block(m, 1, [1, 0, 0, 0, .. Zahl(0)]);
-        for (int i = 0; i <= _rahmen.Count; i++)
+        for (var i = 0; i <= _rahmen.Count; i++)
         {
             foreach (var g in _geheimnisse.Where(g => g.Vor == i))
                 Block(m, 0x0000000A, [.. Zahl(g.Art), .. Zahl((uint)g.Inhalt.Length), .. g.Inhalt]);
             if (i == _rahmen.Count) break;
             var (zeit, r) = _rahmen[i];
-            ulong us = (ulong)Math.Round(zeit * 1e6);
+            var us = (ulong)Math.Round(zeit * 1e6);
             Block(m, 6, [.. Zahl(0), .. Zahl((uint)(us >> 32)), .. Zahl((uint)us), .. Zahl((uint)r.Length), .. Zahl((uint)r.Length), .. r]);
         }
         return m.ToArray();
@@ -75,8 +75,8 @@ internal sealed class Mitschnittbau
 
     private static void Block(Stream m, uint art, byte[] inhalt)
     {
-        int fuell = (4 - inhalt.Length % 4) % 4;
-        uint laenge = (uint)(12 + inhalt.Length + fuell);
+        var fuell = (4 - inhalt.Length % 4) % 4;
+        var laenge = (uint)(12 + inhalt.Length + fuell);
         m.Write(Zahl(art));
         m.Write(Zahl(laenge));
         m.Write(inhalt);
@@ -88,12 +88,12 @@ internal sealed class Mitschnittbau
 
     private static void Schreiben(Stream m, params uint[] werte)
     {
-        foreach (uint w in werte) m.Write(Zahl(w));
+        foreach (var w in werte) m.Write(Zahl(w));
     }
 
     private static byte[] Ip(byte protokoll, string von, string nach, byte[] inhalt)
     {
-        byte[] ip = new byte[20 + inhalt.Length];
+        var ip = new byte[20 + inhalt.Length];
         ip[0] = 0x45;
         BinaryPrimitives.WriteUInt16BigEndian(ip.AsSpan(2), (ushort)ip.Length);
         ip[8] = 64;

@@ -45,7 +45,7 @@ public class SrtpTests
         Assert.StartsWith("AES", srtp.Stand[0xCAFEBABE].Suite);
 
         // Ein verfälschtes Paket besteht die Prüfung nicht: RTP bleibt, wie es ist, RTCP fällt weg.
-        string falsch = rtp[..^2] + "00";
+        var falsch = rtp[..^2] + "00";
         Assert.Equal(falsch, Convert.ToHexString(srtp.Rtp(Paket(falsch)).Nutzlast));
         Assert.Null(srtp.Rtcp(Paket(rtcp[..^10] + "0000000000")));
     }
@@ -53,12 +53,12 @@ public class SrtpTests
     [Fact]
     public void Sdes_Anruf_wird_beim_Lesen_der_Medien_entschluesselt()
     {
-        string sdp = $"v=0\r\no=- 1 1 IN IP4 10.0.0.1\r\ns=-\r\nc=IN IP4 10.0.0.1\r\nt=0 0\r\nm=audio 4000 RTP/SAVP 8\r\na=crypto:1 AES_CM_128_HMAC_SHA1_80 inline:{Convert.ToBase64String(Convert.FromHexString(CmSchluessel))}\r\n";
-        string invite = $"INVITE sip:200@10.0.0.10 SIP/2.0\r\nFrom: <sip:100@10.0.0.1>;tag=1\r\nTo: <sip:200@10.0.0.10>\r\nCall-ID: sdes-1\r\nCSeq: 1 INVITE\r\nContent-Type: application/sdp\r\nContent-Length: {sdp.Length}\r\n\r\n{sdp}";
+        var sdp = $"v=0\r\no=- 1 1 IN IP4 10.0.0.1\r\ns=-\r\nc=IN IP4 10.0.0.1\r\nt=0 0\r\nm=audio 4000 RTP/SAVP 8\r\na=crypto:1 AES_CM_128_HMAC_SHA1_80 inline:{Convert.ToBase64String(Convert.FromHexString(CmSchluessel))}\r\n";
+        var invite = $"INVITE sip:200@10.0.0.10 SIP/2.0\r\nFrom: <sip:100@10.0.0.1>;tag=1\r\nTo: <sip:200@10.0.0.10>\r\nCall-ID: sdes-1\r\nCSeq: 1 INVITE\r\nContent-Type: application/sdp\r\nContent-Length: {sdp.Length}\r\n\r\n{sdp}";
         var bau = new Mitschnittbau()
             .Udp(1, "10.0.0.1", 5060, "10.0.0.10", 5060, System.Text.Encoding.ASCII.GetBytes(invite))
             .Udp(2, "10.0.0.1", 4000, "10.0.0.10", 5000, Convert.FromHexString(CmRtp));
-        string datei = Path.Combine(Path.GetTempPath(), $"altavel-{Guid.NewGuid():N}.pcap");
+        var datei = Path.Combine(Path.GetTempPath(), $"altavel-{Guid.NewGuid():N}.pcap");
         File.WriteAllBytes(datei, bau.Pcap());
 
         var d = Mitschnittleser.Medien(datei, ["sdes-1"], "10.0.0.10", [5000], new Schluesselbund());

@@ -38,9 +38,9 @@ public class TlsTests
     [Fact]
     public void Rsa_Schluesseltausch_mit_Serverschluessel_aus_der_Ablage()
     {
-        string ordner = Path.Combine(Path.GetTempPath(), "altavel-" + Guid.NewGuid().ToString("N"));
+        var ordner = Path.Combine(Path.GetTempPath(), "altavel-" + Guid.NewGuid().ToString("N"));
         var ablage = new Schluesselablage();
-        byte[] inhalt = File.ReadAllBytes(Daten("server-kennwort.pem"));
+        var inhalt = File.ReadAllBytes(Daten("server-kennwort.pem"));
         Assert.True(Schluesselbund.BrauchtKennwort(inhalt));
         Assert.ThrowsAny<CryptographicException>(() => ablage.ServerschluesselAufnehmen("server-kennwort.pem", inhalt, "falsch"));
         ablage.ServerschluesselAufnehmen("server-kennwort.pem", inhalt, "geheim");
@@ -62,7 +62,7 @@ public class TlsTests
     public void Falscher_Schluessel_und_Mitschnitt_ohne_Handshake()
     {
         var bund = new Schluesselbund();
-        string zeile = File.ReadAllLines(Daten("tls12.keys")).Last(z => z.StartsWith("CLIENT_RANDOM"));
+        var zeile = File.ReadAllLines(Daten("tls12.keys")).Last(z => z.StartsWith("CLIENT_RANDOM"));
         bund.KeylogLesen(zeile[..^4] + "0000", "falsch.keys");
         var (sip, tls) = Lesen("tls12.pcap", bund);
         Assert.Empty(sip);
@@ -70,10 +70,10 @@ public class TlsTests
         Assert.Equal(Tlszustand.SchluesselFehlt, Assert.Single(Lesen("tls12.pcap", new Schluesselbund()).Tls).Zustand);
 
         // Ohne die ersten neun Rahmen fehlt der Handshake.
-        byte[] pcap = File.ReadAllBytes(Daten("tls12.pcap"));
-        int o = 24;
-        for (int i = 0; i < 9; i++) o += 16 + BitConverter.ToInt32(pcap, o + 8);
-        string mitten = Path.Combine(Path.GetTempPath(), $"altavel-{Guid.NewGuid():N}.pcap");
+        var pcap = File.ReadAllBytes(Daten("tls12.pcap"));
+        var o = 24;
+        for (var i = 0; i < 9; i++) o += 16 + BitConverter.ToInt32(pcap, o + 8);
+        var mitten = Path.Combine(Path.GetTempPath(), $"altavel-{Guid.NewGuid():N}.pcap");
         File.WriteAllBytes(mitten, [.. pcap[..24], .. pcap[o..]]);
         var keylog = new Schluesselbund();
         keylog.KeylogLesen(File.ReadAllText(Daten("tls12.keys")), "tls12.keys");

@@ -29,7 +29,7 @@ public class UebersichtTests
     [Fact]
     public void Eigenes_System_in_der_Mitte_der_Anbieter_im_Ring_mit_Anrufen_und_schlechtestem_Urteil()
     {
-        Dateibericht b = Anrufliste.Lesen(Beispiel.Pfade);
+        var b = Anrufliste.Lesen(Beispiel.Pfade);
 
         var bild = Uebersicht.Bauen(b, new Netzverzeichnis(Beispiel.Netze), new Anbieterbestimmung([], false, Speicher()));
 
@@ -41,7 +41,7 @@ public class UebersichtTests
         Assert.Equal(1, anbieter.MaessigA);
         // Der Anbieter sitzt im mittleren der drei Ringe um das eigene System.
         var platz = Assert.Single(bild.Sitzordnung, s => s.Ziel == anbieter);
-        double ring = Math.Sqrt(Math.Pow((platz.X - Uebersichtsbild.MitteX) / Uebersichtsbild.Streckung, 2) + Math.Pow(platz.Y - Uebersichtsbild.MitteY, 2));
+        var ring = Math.Sqrt(Math.Pow((platz.X - Uebersichtsbild.MitteX) / Uebersichtsbild.Streckung, 2) + Math.Pow(platz.Y - Uebersichtsbild.MitteY, 2));
         Assert.Equal(Uebersichtsbild.Ringe[1], ring, 3);
         Assert.Contains(bild.Ziele, z => z.Art == Zielart.EigenesNetz && z.Name == "Telefone");
 
@@ -98,7 +98,7 @@ public class UebersichtTests
         var verzeichnis = new Rufnummernverzeichnis(eintraege, land);
 
         Assert.Contains("Zentrale", Rufnummer.AnzeigeMitName("+41445550000", land, verzeichnis));
-        Dateibericht b = Anrufliste.Lesen(Beispiel.Pfade);
+        var b = Anrufliste.Lesen(Beispiel.Pfade);
         var meier = verzeichnis.NachName("meier").Single();
         Assert.Equal(["+41445550101"], b.Anrufe.Where(a => Rufnummernuebersicht.Beruehrt(a, meier, verzeichnis)).Select(a => a.Von));
     }

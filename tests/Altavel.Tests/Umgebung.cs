@@ -9,7 +9,7 @@ public sealed class Umgebung
     /// <summary>Eigene Ordner für Einstellungen und Dienst, ohne Netz.</summary>
     public static string Einrichten()
     {
-        string ordner = AufzeichnungTests.Ordner();
+        var ordner = AufzeichnungTests.Ordner();
         Environment.SetEnvironmentVariable("ALTAVEL_DATENORDNER", Path.Combine(ordner, "App"));
         Environment.SetEnvironmentVariable("ALTAVEL_AGENT_DATEN", Path.Combine(ordner, "Agent"));
         Environment.SetEnvironmentVariable("ALTAVEL_CHROME_ABLAGE", Path.Combine(ordner, "Chrome"));

@@ -13,8 +13,8 @@ public static partial class Arbeitsplatzinstaller
     /// <summary>Der Dateiname; null, wenn die Adresse weder ein Rechnername noch IPv4 ist.</summary>
     public static string? Dateiname(string adresse, string code, int port)
     {
-        string a = adresse.Trim();
-        bool ipv4 = IPAddress.TryParse(a, out IPAddress? ip) && ip.AddressFamily == AddressFamily.InterNetwork && a.Split('.').Length == 4;
+        var a = adresse.Trim();
+        var ipv4 = IPAddress.TryParse(a, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork && a.Split('.').Length == 4;
         if (!ipv4 && !Rechnername().IsMatch(a)) return null;
         return $"Altavel-Arbeitsplatz-{a}-{code}{(port != Netz.Port ? $"-p{port}" : "")}.exe";
     }
@@ -23,9 +23,9 @@ public static partial class Arbeitsplatzinstaller
     public static (string Adresse, string Code, int Port)? Lesen(string? dateiname)
     {
         if (dateiname == null) return null;
-        Match m = Muster().Match(Path.GetFileName(dateiname));
+        var m = Muster().Match(Path.GetFileName(dateiname));
         if (!m.Success || Kopplungscode.Normal(m.Groups[2].Value) == null) return null;
-        int port = m.Groups[3].Success && int.TryParse(m.Groups[3].Value, out int p) && p is > 0 and < 65536 ? p : Netz.Port;
+        var port = m.Groups[3].Success && int.TryParse(m.Groups[3].Value, out var p) && p is > 0 and < 65536 ? p : Netz.Port;
         return (m.Groups[1].Value, m.Groups[2].Value.ToUpperInvariant(), port);
     }
 

@@ -73,7 +73,7 @@ public static class Dienstverbindung
                 await using var verbunden = pipe;
                 try
                 {
-                    string? zeile = await Zeilen.LesenAsync(verbunden, abbruch);
+                    var zeile = await Zeilen.LesenAsync(verbunden, abbruch);
                     if (zeile is null) return;
                     Dienstantwort antwort;
                     try { antwort = await verarbeiten(JsonSerializer.Deserialize<Dienstanfrage>(zeile) ?? new Dienstanfrage()); }

@@ -19,7 +19,7 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
     /// <summary>SHA-256 einer Datei, hexadezimal.</summary>
     public static string Pruefsumme(string datei)
     {
-        using FileStream f = new(datei, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var f = new FileStream(datei, FileMode.Open, FileAccess.Read, FileShare.Read);
         return Convert.ToHexString(SHA256.HashData(f));
     }
 
@@ -29,9 +29,9 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
     {
         if (laenge <= 0 || laenge > 1L << 30) return "Falsche Länge";
         Directory.CreateDirectory(ordner);
-        string teil = Neu + ".teil";
+        var teil = Neu + ".teil";
         if (!await EmpfangenAsync(strom, laenge, teil, abbruch)) return "Übertragung abgebrochen";
-        string? fehler = !string.Equals(Pruefsumme(teil), sha256, StringComparison.OrdinalIgnoreCase) ? "Prüfsumme passt nicht"
+        var fehler = !string.Equals(Pruefsumme(teil), sha256, StringComparison.OrdinalIgnoreCase) ? "Prüfsumme passt nicht"
             : !Fassung.Neuer(version, laufendeVersion) ? "Nicht neuer als die laufende Fassung" : null;
         if (fehler is not null)
         {
@@ -49,13 +49,13 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
     /// <summary>Liest genau so viele Bytes aus dem Strom in die Datei; endet er früher, ist die Datei wieder weg.</summary>
     internal static async Task<bool> EmpfangenAsync(Stream strom, long laenge, string datei, CancellationToken abbruch)
     {
-        long rest = laenge;
+        var rest = laenge;
         await using (FileStream f = new(datei, FileMode.Create, FileAccess.Write))
         {
-            byte[] puffer = new byte[65536];
+            var puffer = new byte[65536];
             while (rest > 0)
             {
-                int n = await strom.ReadAsync(puffer.AsMemory(0, (int)Math.Min(puffer.Length, rest)), abbruch);
+                var n = await strom.ReadAsync(puffer.AsMemory(0, (int)Math.Min(puffer.Length, rest)), abbruch);
                 if (n <= 0) break;
                 await f.WriteAsync(puffer.AsMemory(0, n), abbruch);
                 rest -= n;
@@ -103,7 +103,7 @@ public sealed class Fernupdate(string ordner, Func<bool> laeuftEtwas)
     {
         if (!OperatingSystem.IsWindows() || Environment.ProcessPath is not { } programm)
             return "fehlgeschlagen: Fernupdate nur für den Windows-Dienst";
-        string skript = Path.Combine(ordner, "einspielen.cmd");
+        var skript = Path.Combine(ordner, "einspielen.cmd");
         File.WriteAllText(skript, string.Join("\r\n",
             "@echo off",
             // timeout needs a console, which a service has not: PowerShell waits without one.

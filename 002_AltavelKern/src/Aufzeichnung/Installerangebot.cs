@@ -39,7 +39,7 @@ public sealed class Installerangebot : IDisposable
     /// <summary>Die IPv4-Adressen der Netzwerkkarten dieses Rechners.</summary>
     public static IEnumerable<string> Adressen() => Aufzeichner.Netzkarten()
         .SelectMany(k => k.Adressen.Split(", "))
-        .Where(a => IPAddress.TryParse(a, out IPAddress? ip) && ip.AddressFamily == AddressFamily.InterNetwork)
+        .Where(a => IPAddress.TryParse(a, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork)
         .Distinct();
 
     private async Task BedienenAsync()
@@ -51,12 +51,12 @@ public sealed class Installerangebot : IDisposable
             catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException or SocketException) { return; }
             _ = Task.Run(async () =>
             {
-                using TcpClient k = kunde;
+                using var k = kunde;
                 try
                 {
-                    NetworkStream s = k.GetStream();
-                    using StreamReader leser = new(s, Encoding.ASCII, false, 1024, leaveOpen: true);
-                    string[] zeile = (await leser.ReadLineAsync(_ende.Token) ?? "").Split(' ');
+                    var s = k.GetStream();
+                    using var leser = new StreamReader(s, Encoding.ASCII, false, 1024, leaveOpen: true);
+                    var zeile = (await leser.ReadLineAsync(_ende.Token) ?? "").Split(' ');
                     while (await leser.ReadLineAsync(_ende.Token) is { Length: > 0 }) { }
                     if (zeile.Length < 2 || zeile[0] != "GET" || zeile[1] != Pfad)
                     {

@@ -35,7 +35,7 @@ public sealed class Sammelstelle(string ordner)
     {
         lock (_sperre)
         {
-            Sammelcode? c = Lesen<Sammelcode>(Offen);
+            var c = Lesen<Sammelcode>(Offen);
             return c is not null && utc < c.BisUtc && c.Rest > 0 && c.Fehlversuche < Gegenstellen.HoechstensFehlversuche ? c : null;
         }
     }
@@ -57,7 +57,7 @@ public sealed class Sammelstelle(string ordner)
             }
             // Ein neuer Code lässt auch Ausgetragene wieder zu.
             File.Delete(Ausgetragen);
-            Sammelcode c = new() { Code = Kopplungscode.Neu(), BisUtc = utc.AddDays(tage), Hoechstens = hoechstens };
+            var c = new Sammelcode { Code = Kopplungscode.Neu(), BisUtc = utc.AddDays(tage), Hoechstens = hoechstens };
             Schreiben(Offen, c);
             return c;
         }
@@ -68,7 +68,7 @@ public sealed class Sammelstelle(string ordner)
     {
         lock (_sperre)
         {
-            List<Arbeitsplatz> alle = Alle();
+            var alle = Alle();
             if (fingerabdruck is null || alle.RemoveAll(a => a.Fingerabdruck == fingerabdruck) == 0) return;
             Schreiben(Liste, alle);
             Schreiben(Ausgetragen, (Lesen<List<string>>(Ausgetragen) ?? []).Append(fingerabdruck).ToList());
@@ -83,20 +83,20 @@ public sealed class Sammelstelle(string ordner)
     public string? Pfad(string datei)
     {
         if (datei.Length == 0 || datei != Path.GetFileName(datei) || !datei.StartsWith("chrome_", StringComparison.Ordinal)) return null;
-        string pfad = Path.Combine(ordner, datei);
+        var pfad = Path.Combine(ordner, datei);
         return File.Exists(pfad) ? pfad : null;
     }
 
     /// <summary>Nimmt die Datei eines Arbeitsplatzes an: eines eingetragenen, oder eines, der den offenen Code beweist.</summary>
     public async Task<Netzantwort> EinliefernAsync(Netzanfrage a, string pc, Stream strom, DateTime utc, CancellationToken abbruch)
     {
-        bool bekannt = Alle().Any(x => x.Fingerabdruck == pc);
+        var bekannt = Alle().Any(x => x.Fingerabdruck == pc);
         if (!bekannt && (Lesen<List<string>>(Ausgetragen) ?? []).Contains(pc)) return new Netzantwort { Ok = false, Fehler = "Nicht gekoppelt" };
         if (!bekannt)
         {
             lock (_sperre)
             {
-                Sammelcode? c = Code(utc);
+                var c = Code(utc);
                 if (c is null) return new Netzantwort { Ok = false, Fehler = "Auf dem Server ist kein Kopplungscode freigegeben" };
                 if (!Kopplungscode.Pruefen(c.Code, "arbeitsplatz", Fingerabdruck, pc, a.Beweis))
                 {
@@ -109,11 +109,11 @@ public sealed class Sammelstelle(string ordner)
         if (a.Laenge <= 0 || a.Laenge > 256L * 1024 * 1024) return new Netzantwort { Ok = false, Fehler = "Falsche Länge" };
 
         // Die Datei kommt gepackt; sie landet erst unter ihrem Namen, wenn Länge und Prüfsumme stimmen.
-        string kurz = pc.Length >= 8 ? pc[..8] : pc;
-        string name = Path.GetFileNameWithoutExtension(Path.GetFileName(a.Datei ?? "anruf"));
-        string ziel = Path.Combine(ordner, $"chrome_{kurz}_{string.Concat(name.Select(z => char.IsLetterOrDigit(z) || z is '-' or '_' ? z : '-'))}.gz");
+        var kurz = pc.Length >= 8 ? pc[..8] : pc;
+        var name = Path.GetFileNameWithoutExtension(Path.GetFileName(a.Datei ?? "anruf"));
+        var ziel = Path.Combine(ordner, $"chrome_{kurz}_{string.Concat(name.Select(z => char.IsLetterOrDigit(z) || z is '-' or '_' ? z : '-'))}.gz");
         Directory.CreateDirectory(ordner);
-        string teil = ziel + ".teil";
+        var teil = ziel + ".teil";
         if (!await Fernupdate.EmpfangenAsync(strom, a.Laenge, teil, abbruch)) return new Netzantwort { Ok = false, Fehler = "Übertragung abgebrochen" };
         if (!string.Equals(Fernupdate.Pruefsumme(teil), a.Sha256, StringComparison.OrdinalIgnoreCase))
         {
@@ -124,15 +124,15 @@ public sealed class Sammelstelle(string ordner)
 
         lock (_sperre)
         {
-            List<Arbeitsplatz> alle = Alle();
-            Arbeitsplatz? ap = alle.FirstOrDefault(x => x.Fingerabdruck == pc);
+            var alle = Alle();
+            var ap = alle.FirstOrDefault(x => x.Fingerabdruck == pc);
             if (ap is null)
             {
                 // Ein neuer Arbeitsplatz belegt einen Platz des Codes.
                 if (Code(utc) is { } c) { c.Vergeben++; Schreiben(Offen, c); }
                 alle.Add(ap = new Arbeitsplatz { Fingerabdruck = pc, Seit = utc });
             }
-            DateOnly heute = DateOnly.FromDateTime(utc.ToLocalTime());
+            var heute = DateOnly.FromDateTime(utc.ToLocalTime());
             ap.Name = string.IsNullOrWhiteSpace(a.Name) ? ap.Name : a.Name.Trim();
             ap.Version = a.Version ?? ap.Version;
             ap.Erweiterung = a.Erweiterung ?? ap.Erweiterung;

@@ -23,7 +23,7 @@ public sealed partial class Serverseite
             case "Holen":
             {
                 if (PfadVon(a.Kennung ?? "", a.Datei ?? "") is not { } pfad) return new Netzantwort { Ok = false, Fehler = "Datei nicht abholbar" };
-                long laenge = new FileInfo(pfad).Length;
+                var laenge = new FileInfo(pfad).Length;
                 if (a.Ab < 0 || a.Ab > laenge) return new Netzantwort { Ok = false, Fehler = "Falsche Stelle" };
                 return new Netzantwort { Ok = true, Senden = pfad, StartIntern = a.Ab, Laenge = laenge, Sha256 = Pruefsumme(pfad) };
             }
@@ -32,13 +32,13 @@ public sealed partial class Serverseite
                 if (PfadVon(a.Kennung ?? "", a.Datei ?? "") is not { } pfad) return new Netzantwort { Ok = false, Fehler = "Datei nicht abholbar" };
                 if (!string.Equals(Pruefsumme(pfad), a.Sha256, StringComparison.OrdinalIgnoreCase)) return new Netzantwort { Ok = false, Fehler = "Prüfsumme passt nicht" };
                 // Nach dem Empfang löschen, wo der Auftrag es will.
-                Auftrag? auftrag = a.Kennung == "arbeitsplaetze" ? Sammel?.Auftrag : _auf.AuftragVon(a.Kennung!);
+                var auftrag = a.Kennung == "arbeitsplaetze" ? Sammel?.Auftrag : _auf.AuftragVon(a.Kennung!);
                 if (auftrag is { NachEmpfangLoeschen: true }) File.Delete(pfad);
                 return new Netzantwort { Ok = true };
             }
             case "Sammelcode" when Sammel is not null:
             {
-                Sammelcode? code = Sammel.CodeSetzen(a.Tage, a.Hoechstens, _uhr());
+                var code = Sammel.CodeSetzen(a.Tage, a.Hoechstens, _uhr());
                 return new Netzantwort { Ok = true, Code = code?.Code, BisUtc = code?.BisUtc, Stand = Stand() };
             }
             case "ArbeitsplatzEntfernen" when Sammel is not null:

@@ -30,7 +30,7 @@ public static class Werkzeuge
     /// <summary>Die Version aus «dumpcap -v», einmal je Prozess gefragt: der Stand wird alle zwei Sekunden gebaut.</summary>
     private static readonly Lazy<string?> VersionImPfad = new(() =>
     {
-        using Process p = Process.Start(new ProcessStartInfo(Dumpcap!, "-v") { RedirectStandardOutput = true })!;
+        using var p = Process.Start(new ProcessStartInfo(Dumpcap!, "-v") { RedirectStandardOutput = true })!;
         return System.Text.RegularExpressions.Regex.Match(p.StandardOutput.ReadToEnd(), @"\d+\.\d+\.\d+").Value;
     });
 

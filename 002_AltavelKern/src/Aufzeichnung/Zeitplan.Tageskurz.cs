@@ -13,9 +13,9 @@ public sealed partial class Zeitplan
         List<int> woche = [.. Enumerable.Range(1, 7).Where(i => tage.Contains((DayOfWeek)(i % 7)))];
         List<string> teile = [];
         string Name(int i) => kultur.DateTimeFormat.GetAbbreviatedDayName((DayOfWeek)(i % 7)).TrimEnd('.');
-        for (int a = 0; a < woche.Count;)
+        for (var a = 0; a < woche.Count;)
         {
-            int e = a;
+            var e = a;
             while (e + 1 < woche.Count && woche[e + 1] == woche[e] + 1) e++;
             if (e - a >= 2) teile.Add(Name(woche[a]) + "–" + Name(woche[e]));
             else teile.AddRange(woche[a..(e + 1)].Select(Name));

@@ -21,36 +21,36 @@ public static class Paketleser
     public static IEnumerable<Rohrahmen> Lesen(string datei, Action<uint, byte[]>? block = null)
     {
         using Stream roh = new FileStream(datei, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16);
-        byte[] anfang = new byte[4];
-        int gelesen = Fuellen(roh, anfang);
+        var anfang = new byte[4];
+        var gelesen = Fuellen(roh, anfang);
         roh.Position = 0;
-        using Stream s = gelesen >= 2 && anfang[0] == 0x1F && anfang[1] == 0x8B ? new GZipStream(roh, CompressionMode.Decompress) : roh;
+        using var s = gelesen >= 2 && anfang[0] == 0x1F && anfang[1] == 0x8B ? new GZipStream(roh, CompressionMode.Decompress) : roh;
         if (Fuellen(s, anfang) < 4) throw new InvalidDataException("Kein Mitschnitt: " + Path.GetFileName(datei));
-        uint magie = BinaryPrimitives.ReadUInt32LittleEndian(anfang);
-        IEnumerable<Rohrahmen> rahmen = magie == Abschnittskopf ? Pcapng(s, block)
+        var magie = BinaryPrimitives.ReadUInt32LittleEndian(anfang);
+        var rahmen = magie == Abschnittskopf ? Pcapng(s, block)
             : magie is 0xA1B2C3D4 or 0xD4C3B2A1 or 0xA1B23C4D or 0x4D3CB2A1 ? Pcap(s, anfang)
             : throw new InvalidDataException("Kein Mitschnitt: " + Path.GetFileName(datei));
-        foreach (Rohrahmen r in rahmen) yield return r;
+        foreach (var r in rahmen) yield return r;
     }
 
     private static IEnumerable<Rohrahmen> Pcap(Stream s, byte[] magie)
     {
-        bool gross = magie[0] == 0xA1;
-        uint wert = gross ? BinaryPrimitives.ReadUInt32BigEndian(magie) : BinaryPrimitives.ReadUInt32LittleEndian(magie);
+        var gross = magie[0] == 0xA1;
+        var wert = gross ? BinaryPrimitives.ReadUInt32BigEndian(magie) : BinaryPrimitives.ReadUInt32LittleEndian(magie);
         long teiler = wert == 0xA1B23C4D ? 100 : 1; // Nanosekunden: 100 je Tick, sonst Mikrosekunden zu 10 Ticks
         long faktor = wert == 0xA1B23C4D ? 1 : 10;
-        byte[] kopf = new byte[20];
+        var kopf = new byte[20];
         if (Fuellen(s, kopf) < 20) yield break;
-        int linktyp = (int)(U32(kopf.AsSpan(16), gross) & 0x0FFFFFFF);
-        byte[] satz = new byte[16];
-        int nummer = 0;
+        var linktyp = (int)(U32(kopf.AsSpan(16), gross) & 0x0FFFFFFF);
+        var satz = new byte[16];
+        var nummer = 0;
         while (Fuellen(s, satz) == 16)
         {
             long sekunden = U32(satz, gross);
             long bruch = U32(satz.AsSpan(4), gross);
-            int laenge = (int)U32(satz.AsSpan(8), gross);
+            var laenge = (int)U32(satz.AsSpan(8), gross);
             if (laenge < 0 || laenge > 1 << 26) yield break;
-            byte[] daten = new byte[laenge];
+            var daten = new byte[laenge];
             if (Fuellen(s, daten) < laenge) yield break;
             yield return new Rohrahmen(++nummer, UnixTicks + sekunden * 10_000_000 + bruch * faktor / teiler, linktyp, daten);
         }
@@ -59,11 +59,11 @@ public static class Paketleser
     private static IEnumerable<Rohrahmen> Pcapng(Stream s, Action<uint, byte[]>? block)
     {
         List<(int Linktyp, decimal TicksJeEinheit, long Versatz)> schnittstellen = [];
-        bool gross = false;
-        int nummer = 0;
-        byte[] kopf = new byte[8];
+        var gross = false;
+        var nummer = 0;
+        var kopf = new byte[8];
         // Der Blocktyp des ersten Abschnittskopfs ist schon gelesen.
-        bool erster = true;
+        var erster = true;
         while (true)
         {
             if (erster)
@@ -74,11 +74,11 @@ public static class Paketleser
             }
             else if (Fuellen(s, kopf) < 8) yield break;
 
-            uint typ = BinaryPrimitives.ReadUInt32LittleEndian(kopf);
+            var typ = BinaryPrimitives.ReadUInt32LittleEndian(kopf);
             if (typ == Abschnittskopf)
             {
                 // Die Bytefolge des Abschnitts steht in der Magie gleich nach der Länge.
-                byte[] magie = new byte[4];
+                var magie = new byte[4];
                 if (Fuellen(s, magie) < 4) yield break;
                 gross = magie[0] == 0x1A;
                 schnittstellen.Clear();
@@ -88,9 +88,9 @@ public static class Paketleser
                 typ = BinaryPrimitives.ReadUInt32BigEndian(kopf);
             }
             long gesamt = U32(kopf.AsSpan(4), gross);
-            int rest = (int)gesamt - (typ == Abschnittskopf ? 12 : 8);
+            var rest = (int)gesamt - (typ == Abschnittskopf ? 12 : 8);
             if (gesamt < 12 || gesamt > 1 << 26 || rest < 4) yield break;
-            byte[] inhalt = new byte[rest];
+            var inhalt = new byte[rest];
             if (Fuellen(s, inhalt) < rest) yield break;
             ReadOnlySpan<byte> k = inhalt.AsSpan(0, rest - 4);
 
@@ -102,26 +102,26 @@ public static class Paketleser
                 case ErweitertesPaket when k.Length >= 20:
                 case AltesPaket when k.Length >= 20:
                 {
-                    int nr = typ == AltesPaket ? U16(k, gross) : (int)U32(k, gross);
-                    ulong zeit = ((ulong)U32(k[4..], gross) << 32) | U32(k[8..], gross);
-                    int laenge = (int)U32(k[12..], gross);
+                    var nr = typ == AltesPaket ? U16(k, gross) : (int)U32(k, gross);
+                    var zeit = ((ulong)U32(k[4..], gross) << 32) | U32(k[8..], gross);
+                    var laenge = (int)U32(k[12..], gross);
                     if (laenge < 0 || 20 + laenge > k.Length) yield break;
                     var (linktyp, tje, versatz) = nr < schnittstellen.Count ? schnittstellen[nr] : (1, 10m, 0);
-                    long ticks = UnixTicks + versatz * 10_000_000 + (long)(zeit * tje);
+                    var ticks = UnixTicks + versatz * 10_000_000 + (long)(zeit * tje);
                     yield return new Rohrahmen(++nummer, ticks, linktyp, k.Slice(20, laenge).ToArray());
                     break;
                 }
                 case EinfachesPaket when k.Length >= 4:
                 {
-                    int laenge = Math.Min((int)U32(k, gross), k.Length - 4);
-                    int linktyp = schnittstellen.Count > 0 ? schnittstellen[0].Linktyp : 1;
+                    var laenge = Math.Min((int)U32(k, gross), k.Length - 4);
+                    var linktyp = schnittstellen.Count > 0 ? schnittstellen[0].Linktyp : 1;
                     yield return new Rohrahmen(++nummer, UnixTicks, linktyp, k.Slice(4, laenge).ToArray());
                     break;
                 }
                 case Geheimnisse when k.Length >= 8:
                 {
-                    uint art = U32(k, gross);
-                    int laenge = (int)Math.Min(U32(k[4..], gross), (uint)(k.Length - 8));
+                    var art = U32(k, gross);
+                    var laenge = (int)Math.Min(U32(k[4..], gross), (uint)(k.Length - 8));
                     block?.Invoke(art, k.Slice(8, laenge).ToArray());
                     break;
                 }
@@ -133,20 +133,20 @@ public static class Paketleser
     private static (int, decimal, long) SchnittstelleLesen(ReadOnlySpan<byte> k, bool gross)
     {
         int linktyp = U16(k, gross);
-        decimal tje = 10m; // Mikrosekunden
+        var tje = 10m; // Mikrosekunden
         long versatz = 0;
-        int o = 8;
+        var o = 8;
         while (o + 4 <= k.Length)
         {
             int code = U16(k[o..], gross);
             int laenge = U16(k[(o + 2)..], gross);
             if (code == 0 || o + 4 + laenge > k.Length) break;
-            ReadOnlySpan<byte> wert = k.Slice(o + 4, laenge);
+            var wert = k.Slice(o + 4, laenge);
             if (code == 9 && laenge >= 1)
             {
-                int stellen = wert[0] & 0x7F;
-                decimal je = 1m;
-                for (int i = 0; i < stellen; i++) je *= (wert[0] & 0x80) != 0 ? 2 : 10;
+                var stellen = wert[0] & 0x7F;
+                var je = 1m;
+                for (var i = 0; i < stellen; i++) je *= (wert[0] & 0x80) != 0 ? 2 : 10;
                 tje = 10_000_000m / je;
             }
             else if (code == 14 && laenge >= 8)
@@ -165,10 +165,10 @@ public static class Paketleser
     /// <summary>Liest, bis der Puffer voll ist oder die Datei endet; gibt die Zahl der Bytes.</summary>
     private static int Fuellen(Stream s, Span<byte> puffer)
     {
-        int n = 0;
+        var n = 0;
         while (n < puffer.Length)
         {
-            int r = s.Read(puffer[n..]);
+            var r = s.Read(puffer[n..]);
             if (r == 0) break;
             n += r;
         }

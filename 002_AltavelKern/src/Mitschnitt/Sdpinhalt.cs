@@ -17,17 +17,17 @@ public sealed class Sdpinhalt
 
     /// <summary>Der Port der ersten m=-Zeile, sonst 0.</summary>
     public int ErsterPort => Medien.Count > 0 && Medien[0].Split(' ', StringSplitOptions.RemoveEmptyEntries) is { Length: > 1 } m
-        && int.TryParse(m[1].Split('/')[0], out int p) ? p : 0;
+        && int.TryParse(m[1].Split('/')[0], out var p) ? p : 0;
 
     /// <summary>Liest den SDP-Text Zeile für Zeile.</summary>
     public static Sdpinhalt Lesen(string text)
     {
-        Sdpinhalt s = new();
-        foreach (string roh in text.Split('\n'))
+        var s = new Sdpinhalt();
+        foreach (var roh in text.Split('\n'))
         {
-            string z = roh.TrimEnd('\r');
+            var z = roh.TrimEnd('\r');
             if (z.Length < 2 || z[1] != '=') continue;
-            string wert = z[2..].Trim();
+            var wert = z[2..].Trim();
             switch (z[0])
             {
                 case 'c' when s.Verbindung.Length == 0: s.Verbindung = wert; break;

@@ -144,7 +144,7 @@ public sealed class Dtlssrtp(Schluesselbund? bund = null) {
             if(e.Exporter is not byte[] exporter) return null;
             // The context is the hash of empty input, so its length equals the hash output length.
             byte[] leer = Tlsableitung.Hash(hash, []);
-            byte[] abgeleitet = Tlsableitung.ExpandLabel(hash, exporter, "EXTRACTOR-dtls_srtp", leer, leer.Length, "dtls13");
+            var abgeleitet = Tlsableitung.ExpandLabel(hash, exporter, "EXTRACTOR-dtls_srtp", leer, leer.Length, "dtls13");
             schluessel = Tlsableitung.ExpandLabel(hash, abgeleitet, "exporter", leer, gebraucht, "dtls13");
         } else {
             if(e.Master is not byte[] meister) return null;

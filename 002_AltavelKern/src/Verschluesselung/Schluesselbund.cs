@@ -34,10 +34,10 @@ public sealed class Schluesselbund
     /// <summary>Liest NSS-Keylog-Zeilen; gibt die Zahl der verstandenen Zeilen.</summary>
     public int KeylogLesen(string text, string quelle)
     {
-        int zeilen = 0;
-        foreach (string roh in text.Split('\n'))
+        var zeilen = 0;
+        foreach (var roh in text.Split('\n'))
         {
-            string[] t = roh.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var t = roh.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (t.Length != 3 || t[1].Length != 64) continue;
             byte[] random, geheimnis;
             try
@@ -49,7 +49,7 @@ public sealed class Schluesselbund
             {
                 continue;
             }
-            Keylogeintrag e = _keylog.GetOrAdd(t[1].ToUpperInvariant(), _ => Kopie(_unter?.Keylog(random), quelle));
+            var e = _keylog.GetOrAdd(t[1].ToUpperInvariant(), _ => Kopie(_unter?.Keylog(random), quelle));
             lock (e)
             {
                 switch (t[0])
@@ -71,13 +71,13 @@ public sealed class Schluesselbund
 
     /// <summary>Die Geheimnisse zu einem Client-Random, sonst null.</summary>
     public Keylogeintrag? Keylog(byte[] clientRandom)
-        => _keylog.TryGetValue(Convert.ToHexString(clientRandom), out Keylogeintrag? e) ? e : _unter?.Keylog(clientRandom);
+        => _keylog.TryGetValue(Convert.ToHexString(clientRandom), out var e) ? e : _unter?.Keylog(clientRandom);
 
     public void ServerschluesselHinzufuegen(Serverschluessel schluessel) => _server[Convert.ToHexString(schluessel.Modul)] = schluessel;
 
     /// <summary>Der Serverschlüssel zu einem RSA-Modul, sonst null.</summary>
     public Serverschluessel? Serverschluessel(byte[] modul)
-        => _server.TryGetValue(Convert.ToHexString(modul), out Serverschluessel? s) ? s : _unter?.Serverschluessel(modul);
+        => _server.TryGetValue(Convert.ToHexString(modul), out var s) ? s : _unter?.Serverschluessel(modul);
 
     private static Keylogeintrag Kopie(Keylogeintrag? e, string quelle) => e is null ? new Keylogeintrag { Quelle = quelle } : new Keylogeintrag
     {
@@ -92,14 +92,14 @@ public sealed class Schluesselbund
     /// </summary>
     public static Serverschluessel SchluesselLesen(byte[] inhalt, string? kennwort, string datei)
     {
-        string inhaber = "";
-        RSA rsa = RSA.Create();
+        var inhaber = "";
+        var rsa = RSA.Create();
         try
         {
             if (IstPfx(inhalt))
             {
-                using X509Certificate2 z = X509CertificateLoader.LoadPkcs12(inhalt, kennwort, X509KeyStorageFlags.Exportable);
-                using RSA geladen = z.GetRSAPrivateKey() ?? throw new NotSupportedException(KeinRsa);
+                using var z = X509CertificateLoader.LoadPkcs12(inhalt, kennwort, X509KeyStorageFlags.Exportable);
+                using var geladen = z.GetRSAPrivateKey() ?? throw new NotSupportedException(KeinRsa);
                 rsa.ImportParameters(geladen.ExportParameters(true));
                 inhaber = z.GetNameInfo(X509NameType.SimpleName, false);
             }
@@ -109,7 +109,7 @@ public sealed class Schluesselbund
                 if (text.Contains("-----BEGIN EC PRIVATE KEY", StringComparison.Ordinal) || text.Contains("-----BEGIN DSA PRIVATE KEY", StringComparison.Ordinal)) throw new NotSupportedException(KeinRsa);
                 if (text.Contains("ENCRYPTED", StringComparison.Ordinal)) rsa.ImportFromEncryptedPem(text, kennwort ?? throw new CryptographicException("Kennwort fehlt"));
                 else Einlesen(() => rsa.ImportFromPem(text));
-                int zertifikat = text.IndexOf("-----BEGIN CERTIFICATE", StringComparison.Ordinal);
+                var zertifikat = text.IndexOf("-----BEGIN CERTIFICATE", StringComparison.Ordinal);
                 if (zertifikat >= 0) inhaber = X509Certificate2.CreateFromPem(text.AsSpan(zertifikat)).GetNameInfo(X509NameType.SimpleName, false);
             }
             else
@@ -157,9 +157,9 @@ public sealed class Schluesselbund
             try { X509CertificateLoader.LoadPkcs12(inhalt, null).Dispose(); return false; }
             catch (CryptographicException) { return true; }
         }
-        string text = Encoding.ASCII.GetString(inhalt);
+        var text = Encoding.ASCII.GetString(inhalt);
         if (text.Contains("-----BEGIN", StringComparison.Ordinal)) return text.Contains("ENCRYPTED", StringComparison.Ordinal);
-        using RSA rsa = RSA.Create();
+        using var rsa = RSA.Create();
         try { rsa.ImportEncryptedPkcs8PrivateKey("", inhalt, out _); return false; }
         catch (CryptographicException) { return IstVerschluesseltesPkcs8(inhalt); }
     }

@@ -25,11 +25,11 @@ public sealed record Srtpangebot(string Suite, byte[] Schluessel, byte[] Salz)
     public static Srtpangebot? Lesen(string attribut)
     {
         if (!attribut.StartsWith("crypto:", StringComparison.OrdinalIgnoreCase)) return null;
-        string[] t = attribut.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var t = attribut.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (t.Length < 3 || Masse(t[1]) is not var (schluessel, salz, _, _, _)) return null;
-        string inline = t[2];
+        var inline = t[2];
         if (!inline.StartsWith("inline:", StringComparison.OrdinalIgnoreCase)) return null;
-        string b64 = inline[7..].Split('|')[0];
+        var b64 = inline[7..].Split('|')[0];
         byte[] beides;
         try { beides = Convert.FromBase64String(b64.PadRight((b64.Length + 3) / 4 * 4, '=')); }
         catch (FormatException) { return null; }

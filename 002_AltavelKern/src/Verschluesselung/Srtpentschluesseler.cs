@@ -27,7 +27,7 @@ public sealed class Srtpentschluesseler
         if (n.Sdp is not { } sdp) return;
         List<Srtpangebot> angebote = [.. sdp.Medienattribute.Select(Srtpangebot.Lesen).OfType<Srtpangebot>()];
         if (angebote.Count == 0) return;
-        string adresse = sdp.Verbindung.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? n.Quelle;
+        var adresse = sdp.Verbindung.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? n.Quelle;
         Merken($"{adresse}:{sdp.ErsterPort}", angebote);
         Merken(adresse, angebote);
     }
@@ -48,8 +48,8 @@ public sealed class Srtpentschluesseler
 
     private void Merken(string wo, List<Srtpangebot> angebote)
     {
-        if (!_angebote.TryGetValue(wo, out List<Srtpangebot>? liste)) _angebote[wo] = liste = [];
-        foreach (Srtpangebot a in angebote)
+        if (!_angebote.TryGetValue(wo, out var liste)) _angebote[wo] = liste = [];
+        foreach (var a in angebote)
         {
             if (!liste.Any(b => b.Suite == a.Suite && b.Schluessel.AsSpan().SequenceEqual(a.Schluessel) && b.Salz.AsSpan().SequenceEqual(a.Salz))) liste.Insert(0, a);
         }
@@ -65,14 +65,14 @@ public sealed class Srtpentschluesseler
     /// <summary>Die entschlüsselte Abschrift eines RTP-Pakets, sonst das Paket selbst.</summary>
     public Transportpaket Rtp(Transportpaket t)
     {
-        byte[] p = t.Nutzlast.ToArray();
+        var p = t.Nutzlast.ToArray();
         if (p.Length < 12) return t;
-        uint ssrc = BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(8));
-        ushort seq = BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(2));
-        if (!_stroeme.TryGetValue(ssrc, out Strom? strom)) _stroeme[ssrc] = strom = new Strom();
-        if (!Stand.TryGetValue(ssrc, out Srtpstand? stand)) Stand[ssrc] = stand = new Srtpstand();
-        uint roc = strom.Roc(seq);
-        foreach (Srtpangebot a in Kandidaten(t, strom.Schluessel))
+        var ssrc = BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(8));
+        var seq = BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(2));
+        if (!_stroeme.TryGetValue(ssrc, out var strom)) _stroeme[ssrc] = strom = new Strom();
+        if (!Stand.TryGetValue(ssrc, out var stand)) Stand[ssrc] = stand = new Srtpstand();
+        var roc = strom.Roc(seq);
+        foreach (var a in Kandidaten(t, strom.Schluessel))
         {
             if (RtpOeffnen(Sitzung(a), p, ssrc, seq, roc) is not { } klar) continue;
             strom.Schluessel = a;
@@ -87,11 +87,11 @@ public sealed class Srtpentschluesseler
     /// <summary>Die entschlüsselte Abschrift eines SRTCP-Pakets; null, wenn es sich nicht öffnen lässt.</summary>
     public Transportpaket? Rtcp(Transportpaket t)
     {
-        byte[] p = t.Nutzlast.ToArray();
+        var p = t.Nutzlast.ToArray();
         if (p.Length < 12) return null;
-        uint ssrc = BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(4));
-        Srtpangebot? bekannt = _stroeme.TryGetValue(ssrc, out Strom? strom) ? strom.Schluessel : null;
-        foreach (Srtpangebot a in Kandidaten(t, bekannt))
+        var ssrc = BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(4));
+        var bekannt = _stroeme.TryGetValue(ssrc, out var strom) ? strom.Schluessel : null;
+        foreach (var a in Kandidaten(t, bekannt))
         {
             if (RtcpOeffnen(Sitzung(a), p, ssrc) is { } klar) return Abschrift(t, klar);
         }
@@ -101,9 +101,9 @@ public sealed class Srtpentschluesseler
     /// <summary>Erst der Schlüssel, der schon passte, dann die des Absenders, dann alle übrigen.</summary>
     private IEnumerable<Srtpangebot> Kandidaten(Transportpaket t, Srtpangebot? bekannt)
     {
-        IEnumerable<Srtpangebot> alle = (bekannt is null ? [] : new[] { bekannt })
-            .Concat(_angebote.TryGetValue($"{t.Quelle}:{t.Quellport}", out List<Srtpangebot>? a) ? a : [])
-            .Concat(_angebote.TryGetValue(t.Quelle, out List<Srtpangebot>? b) ? b : [])
+        var alle = (bekannt is null ? [] : new[] { bekannt })
+            .Concat(_angebote.TryGetValue($"{t.Quelle}:{t.Quellport}", out var a) ? a : [])
+            .Concat(_angebote.TryGetValue(t.Quelle, out var b) ? b : [])
             .Concat(_angebote.Values.SelectMany(l => l));
         return alle.Distinct();
     }
@@ -116,29 +116,29 @@ public sealed class Srtpentschluesseler
 
     private Sitzungsschluessel Sitzung(Srtpangebot a)
     {
-        if (!_sitzungen.TryGetValue(a, out Sitzungsschluessel? s)) _sitzungen[a] = s = Sitzungsschluessel.Ableiten(a);
+        if (!_sitzungen.TryGetValue(a, out var s)) _sitzungen[a] = s = Sitzungsschluessel.Ableiten(a);
         return s;
     }
 
     private static byte[]? RtpOeffnen(Sitzungsschluessel s, byte[] p, uint ssrc, ushort seq, uint roc)
     {
-        int kopf = 12 + (p[0] & 0x0F) * 4;
+        var kopf = 12 + (p[0] & 0x0F) * 4;
         if ((p[0] & 0x10) != 0 && kopf + 4 <= p.Length) kopf += 4 + BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(kopf + 2)) * 4;
         if (kopf + s.Tag > p.Length) return null;
         if (s.Gcm)
         {
-            byte[] iv = new byte[12];
+            var iv = new byte[12];
             BinaryPrimitives.WriteUInt32BigEndian(iv.AsSpan(2), ssrc);
             BinaryPrimitives.WriteUInt32BigEndian(iv.AsSpan(6), roc);
             BinaryPrimitives.WriteUInt16BigEndian(iv.AsSpan(10), seq);
             return Gcm(s.Rtp, iv, p, kopf, p.Length, p.AsSpan(0, kopf));
         }
-        int ende = p.Length - s.Tag;
-        byte[] roc4 = new byte[4];
+        var ende = p.Length - s.Tag;
+        var roc4 = new byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(roc4, roc);
-        byte[] mac = HMACSHA1.HashData(s.Rtp.Auth, (byte[])[.. p.AsSpan(0, ende), .. roc4]);
+        var mac = HMACSHA1.HashData(s.Rtp.Auth, (byte[])[.. p.AsSpan(0, ende), .. roc4]);
         if (!CryptographicOperations.FixedTimeEquals(mac.AsSpan(0, s.Tag), p.AsSpan(ende))) return null;
-        byte[] index = new byte[8];
+        var index = new byte[8];
         BinaryPrimitives.WriteUInt64BigEndian(index, ((ulong)roc << 16) | seq);
         return Ctr(s.Rtp, ssrc, index.AsSpan(2), p, kopf, ende);
     }
@@ -146,26 +146,26 @@ public sealed class Srtpentschluesseler
     private static byte[]? RtcpOeffnen(Sitzungsschluessel s, byte[] p, uint ssrc)
     {
         // Bei AES-CM folgt der Tag auf E und Index, bei GCM stehen E und Index am Ende.
-        int ende = p.Length - s.RtcpTag - 4;
+        var ende = p.Length - s.RtcpTag - 4;
         if (ende < 8) return null;
-        uint eIndex = BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(s.Gcm ? p.Length - 4 : ende));
-        bool verschluesselt = (eIndex & 0x8000_0000) != 0;
-        uint index = eIndex & 0x7FFF_FFFF;
+        var eIndex = BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(s.Gcm ? p.Length - 4 : ende));
+        var verschluesselt = (eIndex & 0x8000_0000) != 0;
+        var index = eIndex & 0x7FFF_FFFF;
         if (s.Gcm)
         {
             // RFC 7714: E und Index gehen in die Zusatzdaten.
-            int tagEnde = p.Length - 4;
-            byte[] iv = new byte[12];
+            var tagEnde = p.Length - 4;
+            var iv = new byte[12];
             BinaryPrimitives.WriteUInt32BigEndian(iv.AsSpan(2), ssrc);
             BinaryPrimitives.WriteUInt32BigEndian(iv.AsSpan(8), index);
             if (!verschluesselt) return null;
-            byte[]? klar = Gcm(s.Rtcp, iv, p, 8, tagEnde, [.. p.AsSpan(0, 8), .. p.AsSpan(tagEnde, 4)]);
+            var klar = Gcm(s.Rtcp, iv, p, 8, tagEnde, [.. p.AsSpan(0, 8), .. p.AsSpan(tagEnde, 4)]);
             return klar;
         }
-        byte[] mac = HMACSHA1.HashData(s.Rtcp.Auth, p.AsSpan(0, ende + 4));
+        var mac = HMACSHA1.HashData(s.Rtcp.Auth, p.AsSpan(0, ende + 4));
         if (!CryptographicOperations.FixedTimeEquals(mac.AsSpan(0, s.RtcpTag), p.AsSpan(ende + 4))) return null;
         if (!verschluesselt) return p[..ende];
-        byte[] idx = new byte[6];
+        var idx = new byte[6];
         BinaryPrimitives.WriteUInt32BigEndian(idx.AsSpan(2), index);
         return Ctr(s.Rtcp, ssrc, idx, p, 8, ende);
     }
@@ -173,24 +173,24 @@ public sealed class Srtpentschluesseler
     /// <summary>AES im Zählermodus ab von bis bis; IV = Salz XOR (SSRC, Index) nach RFC 3711.</summary>
     private static byte[] Ctr(Schluesselsatz k, uint ssrc, ReadOnlySpan<byte> index48, byte[] p, int von, int bis)
     {
-        byte[] iv = new byte[16];
+        var iv = new byte[16];
         k.Salz.CopyTo(iv, 0);
-        for (int i = 0; i < 4; i++) iv[4 + i] ^= (byte)(ssrc >> (24 - 8 * i));
-        for (int i = 0; i < 6; i++) iv[8 + i] ^= index48[i];
-        byte[] klar = p[..bis];
-        byte[] strom = Schluesselstrom(k.Aes, iv, bis - von);
-        for (int i = von; i < bis; i++) klar[i] ^= strom[i - von];
+        for (var i = 0; i < 4; i++) iv[4 + i] ^= (byte)(ssrc >> (24 - 8 * i));
+        for (var i = 0; i < 6; i++) iv[8 + i] ^= index48[i];
+        var klar = p[..bis];
+        var strom = Schluesselstrom(k.Aes, iv, bis - von);
+        for (var i = von; i < bis; i++) klar[i] ^= strom[i - von];
         return klar;
     }
 
     private static byte[]? Gcm(Schluesselsatz k, byte[] iv, byte[] p, int von, int bis, ReadOnlySpan<byte> aad)
     {
-        for (int i = 0; i < 12; i++) iv[i] ^= k.Salz[i];
+        for (var i = 0; i < 12; i++) iv[i] ^= k.Salz[i];
         if (bis - von < 16) return null;
-        byte[] klar = p[..(bis - 16)];
+        var klar = p[..(bis - 16)];
         try
         {
-            using AesGcm gcm = new(k.Schluessel, 16);
+            using var gcm = new AesGcm(k.Schluessel, 16);
             gcm.Decrypt(iv, p.AsSpan(von, bis - von - 16), p.AsSpan(bis - 16, 16), klar.AsSpan(von), aad);
         }
         catch (CryptographicException)
@@ -203,9 +203,9 @@ public sealed class Srtpentschluesseler
     /// <summary>Der Schlüsselstrom des Zählermodus: AES-ECB über IV, IV+1, …</summary>
     private static byte[] Schluesselstrom(Aes aes, byte[] iv, int laenge)
     {
-        int bloecke = (laenge + 15) / 16;
-        byte[] zaehler = new byte[bloecke * 16];
-        for (int b = 0; b < bloecke; b++)
+        var bloecke = (laenge + 15) / 16;
+        var zaehler = new byte[bloecke * 16];
+        for (var b = 0; b < bloecke; b++)
         {
             iv.CopyTo(zaehler, b * 16);
             BinaryPrimitives.WriteUInt16BigEndian(zaehler.AsSpan(b * 16 + 14), (ushort)b);
@@ -224,11 +224,11 @@ public sealed class Srtpentschluesseler
         public static Sitzungsschluessel Ableiten(Srtpangebot a)
         {
             var (schluessel, salz, tag, rtcpTag, auth) = Srtpangebot.Masse(a.Suite)!.Value;
-            using Aes haupt = Aes.Create();
+            using var haupt = Aes.Create();
             haupt.Key = a.Schluessel;
             byte[] Teil(int label, int laenge)
             {
-                byte[] x = new byte[16];
+                var x = new byte[16];
                 a.Salz.CopyTo(x, 0);
                 x[7] ^= (byte)label;
                 return Schluesselstrom(haupt, x, laenge)[..laenge];
@@ -248,7 +248,7 @@ public sealed class Srtpentschluesseler
 
         private static Aes Erstellen(byte[] schluessel)
         {
-            Aes aes = Aes.Create();
+            var aes = Aes.Create();
             aes.Key = schluessel;
             return aes;
         }

@@ -34,7 +34,7 @@ public sealed class Tlssitzung
     /// <summary>Nimmt Bytes einer Richtung auf; gibt die entschlüsselten Anwendungsdaten.</summary>
     public IEnumerable<byte[]> Aufnehmen(bool vomClient, byte[] daten, double zeit)
     {
-        Richtung r = vomClient ? _client : _server;
+        var r = vomClient ? _client : _server;
         r.Puffer.AddRange(daten);
         Info.Bytes += daten.Length;
         Info.Ende = Math.Max(Info.Ende, zeit);
@@ -60,7 +60,7 @@ public sealed class Tlssitzung
 
     private void Record(bool vomClient, Richtung r, byte[] kopf, byte[] inhalt, double zeit, List<byte[]> heraus)
     {
-        byte art = kopf[0];
+        var art = kopf[0];
         if (art == 20)
         {
             // ChangeCipherSpec: ab hier gilt der ausgehandelte Schlüssel dieser Richtung.
@@ -69,7 +69,7 @@ public sealed class Tlssitzung
         }
         if (r.Chiffre is not null)
         {
-            byte[]? klar = Entschluesseln(r, kopf, inhalt, ref art);
+            var klar = Entschluesseln(r, kopf, inhalt, ref art);
             if (klar is null)
             {
                 Info.Fehler++;
@@ -94,7 +94,7 @@ public sealed class Tlssitzung
                 r.Handshake.AddRange(inhalt);
                 while (r.Handshake.Count >= 4)
                 {
-                    int l = (r.Handshake[1] << 16) | (r.Handshake[2] << 8) | r.Handshake[3];
+                    var l = (r.Handshake[1] << 16) | (r.Handshake[2] << 8) | r.Handshake[3];
                     if (r.Handshake.Count < 4 + l) break;
                     byte[] nachricht = [.. r.Handshake.GetRange(0, 4 + l)];
                     r.Handshake.RemoveRange(0, 4 + l);
@@ -111,7 +111,7 @@ public sealed class Tlssitzung
     private void Handshake(bool vomClient, Richtung r, byte[] n)
     {
         ReadOnlySpan<byte> k = n.AsSpan(4);
-        byte typ = n[0];
+        var typ = n[0];
         // Das Protokoll der Nachrichten bis ClientKeyExchange braucht das Extended Master Secret.
         if (typ != 4 && !_tls13) _verlauf.AddRange(n);
         switch (typ)
@@ -145,7 +145,7 @@ public sealed class Tlssitzung
             case 24 when _tls13 && r.Geheimnis is { } alt:
             {
                 // KeyUpdate: der nächste Verkehrsschlüssel dieser Richtung.
-                HashAlgorithmName hash = Info.Verfahren!.Hash;
+                var hash = Info.Verfahren!.Hash;
                 Dreizehn(r, Tlsableitung.ExpandLabel(hash, alt, "traffic upd", alt.Length));
                 break;
             }
@@ -159,13 +159,13 @@ public sealed class Tlssitzung
         _serverRandom = k.Slice(2, 32).ToArray();
         int sid = k[34];
         if (35 + sid + 3 > k.Length) return;
-        byte[] sitzung = k.Slice(35, sid).ToArray();
+        var sitzung = k.Slice(35, sid).ToArray();
         Info.Verfahren = Tlsverfahren.Von(BinaryPrimitives.ReadUInt16BigEndian(k[(35 + sid)..]));
         Erweiterungen(k, 35 + sid + 3, false);
         if (_tls13)
         {
             Info.Version = 0x0304;
-            Keylogeintrag? e = Keylog();
+            var e = Keylog();
             Dreizehn(_client, e?.ClientHandshake);
             Dreizehn(_server, e?.ServerHandshake);
             return;
@@ -175,8 +175,8 @@ public sealed class Tlssitzung
         {
             Info.Wiederaufnahme = true;
             _meister = Keylog()?.Master
-                ?? (_ticket.Length > 0 && _speicher.TryGetValue("ticket:" + Convert.ToHexString(_ticket), out byte[]? t) ? t : null)
-                ?? (_speicher.TryGetValue("id:" + Convert.ToHexString(sitzung), out byte[]? m) ? m : null);
+                ?? (_ticket.Length > 0 && _speicher.TryGetValue("ticket:" + Convert.ToHexString(_ticket), out var t) ? t : null)
+                ?? (_speicher.TryGetValue("id:" + Convert.ToHexString(sitzung), out var m) ? m : null);
         }
         _sitzung = sitzung;
     }
@@ -192,14 +192,14 @@ public sealed class Tlssitzung
             o += 1 + k[o]; // Kompression
         }
         if (o + 2 > k.Length) return;
-        int ende = Math.Min(k.Length, o + 2 + BinaryPrimitives.ReadUInt16BigEndian(k[o..]));
+        var ende = Math.Min(k.Length, o + 2 + BinaryPrimitives.ReadUInt16BigEndian(k[o..]));
         o += 2;
         while (o + 4 <= ende)
         {
             int typ = BinaryPrimitives.ReadUInt16BigEndian(k[o..]);
             int l = BinaryPrimitives.ReadUInt16BigEndian(k[(o + 2)..]);
             if (o + 4 + l > ende) break;
-            ReadOnlySpan<byte> w = k.Slice(o + 4, l);
+            var w = k.Slice(o + 4, l);
             switch (typ)
             {
                 case 0 when client && w.Length >= 5:
@@ -217,19 +217,19 @@ public sealed class Tlssitzung
 
     private void Zertifikate(ReadOnlySpan<byte> k)
     {
-        int o = 0;
+        var o = 0;
         if (_tls13)
         {
             if (k.Length < 1) return;
             o = 1 + k[0]; // Anfragekontext
         }
         if (o + 3 > k.Length) return;
-        int ende = Math.Min(k.Length, o + 3 + ((k[o] << 16) | (k[o + 1] << 8) | k[o + 2]));
+        var ende = Math.Min(k.Length, o + 3 + ((k[o] << 16) | (k[o + 1] << 8) | k[o + 2]));
         o += 3;
         Info.Zertifikate.Clear();
         while (o + 3 <= ende)
         {
-            int l = (k[o] << 16) | (k[o + 1] << 8) | k[o + 2];
+            var l = (k[o] << 16) | (k[o + 1] << 8) | k[o + 2];
             if (o + 3 + l > ende) break;
             if (Zertifikatsangabe.Lesen(k.Slice(o + 3, l).ToArray()) is { } z) Info.Zertifikate.Add(z);
             o += 3 + l;
@@ -248,7 +248,7 @@ public sealed class Tlssitzung
             && _bund.Serverschluessel(modul) is { } schluessel && _clientRandom is not null && _serverRandom is not null)
         {
             // Ab TLS 1.0 steht die Länge vor dem verschlüsselten Geheimnis.
-            ReadOnlySpan<byte> geheim = Info.Version >= 0x0301 && k.Length >= 2 ? k[2..] : k;
+            var geheim = Info.Version >= 0x0301 && k.Length >= 2 ? k[2..] : k;
             byte[] pms;
             try
             {
@@ -276,8 +276,8 @@ public sealed class Tlssitzung
         if (_meister is null || _clientRandom is null || _serverRandom is null || Info.Verfahren is not { Entschluesselbar: true } v) return;
         if (Info.Schluesselquelle.Length == 0) Info.Schluesselquelle = Keylog()?.Quelle ?? "";
         int mac = v.Aead ? 0 : v.Maclaenge, schl = v.Schluessellaenge, iv = v.IvLaenge;
-        byte[] block = Prf(_meister, "key expansion", [.. _serverRandom, .. _clientRandom], 2 * (mac + schl + iv));
-        int o = vomClient ? 0 : 1;
+        var block = Prf(_meister, "key expansion", [.. _serverRandom, .. _clientRandom], 2 * (mac + schl + iv));
+        var o = vomClient ? 0 : 1;
         r.Mac = block.AsSpan(o * mac, mac).ToArray();
         r.Schluessel = block.AsSpan(2 * mac + o * schl, schl).ToArray();
         r.Iv = block.AsSpan(2 * mac + 2 * schl + o * iv, iv).ToArray();
@@ -300,16 +300,16 @@ public sealed class Tlssitzung
 
     private byte[]? Entschluesseln(Richtung r, byte[] kopf, byte[] inhalt, ref byte art)
     {
-        ulong folge = r.Folge++;
-        byte[] folgeBytes = new byte[8];
+        var folge = r.Folge++;
+        var folgeBytes = new byte[8];
         BinaryPrimitives.WriteUInt64BigEndian(folgeBytes, folge);
         try
         {
             if (_tls13)
             {
                 if (inhalt.Length < 17) return null;
-                byte[] klar = Aead(r, Nonce(r.Iv, folgeBytes), inhalt, kopf);
-                int ende = klar.Length - 1;
+                var klar = Aead(r, Nonce(r.Iv, folgeBytes), inhalt, kopf);
+                var ende = klar.Length - 1;
                 while (ende >= 0 && klar[ende] == 0) ende--;
                 if (ende < 0) return null;
                 art = klar[ende];
@@ -317,10 +317,10 @@ public sealed class Tlssitzung
             }
             if (r.Chiffre is Chiffre.AesGcm or Chiffre.ChaCha20)
             {
-                int explizit = r.Chiffre == Chiffre.AesGcm ? 8 : 0;
+                var explizit = r.Chiffre == Chiffre.AesGcm ? 8 : 0;
                 if (inhalt.Length < explizit + 16) return null;
-                byte[] nonce = r.Chiffre == Chiffre.AesGcm ? [.. r.Iv, .. inhalt.AsSpan(0, 8)] : Nonce(r.Iv, folgeBytes);
-                byte[] aad = Zusatz(folgeBytes, kopf, inhalt.Length - explizit - 16);
+                var nonce = r.Chiffre == Chiffre.AesGcm ? [.. r.Iv, .. inhalt.AsSpan(0, 8)] : Nonce(r.Iv, folgeBytes);
+                var aad = Zusatz(folgeBytes, kopf, inhalt.Length - explizit - 16);
                 return Aead(r, nonce, inhalt[explizit..], aad);
             }
             return Cbc(r, folgeBytes, kopf, inhalt);
@@ -333,15 +333,15 @@ public sealed class Tlssitzung
 
     private static byte[] Aead(Richtung r, byte[] nonce, byte[] geheim, byte[] aad)
     {
-        byte[] klar = new byte[geheim.Length - 16];
+        var klar = new byte[geheim.Length - 16];
         if (r.Chiffre == Chiffre.ChaCha20)
         {
-            using ChaCha20Poly1305 c = new(r.Schluessel);
+            using var c = new ChaCha20Poly1305(r.Schluessel);
             c.Decrypt(nonce, geheim.AsSpan(0, klar.Length), geheim.AsSpan(klar.Length), klar, aad);
         }
         else
         {
-            using AesGcm c = new(r.Schluessel, 16);
+            using var c = new AesGcm(r.Schluessel, 16);
             c.Decrypt(nonce, geheim.AsSpan(0, klar.Length), geheim.AsSpan(klar.Length), klar, aad);
         }
         return klar;
@@ -350,25 +350,25 @@ public sealed class Tlssitzung
     /// <summary>CBC mit HMAC, MAC-then-encrypt oder Encrypt-then-MAC; TLS 1.0 kettet die IV über die Records.</summary>
     private byte[]? Cbc(Richtung r, byte[] folge, byte[] kopf, byte[] inhalt)
     {
-        int mac = r.Mac.Length;
-        int block = r.Chiffre == Chiffre.TripleDesCbc ? 8 : 16;
-        byte[] geheim = r.Etm ? inhalt[..^mac] : inhalt;
+        var mac = r.Mac.Length;
+        var block = r.Chiffre == Chiffre.TripleDesCbc ? 8 : 16;
+        var geheim = r.Etm ? inhalt[..^mac] : inhalt;
         if (geheim.Length < block || geheim.Length % block != 0) return null;
         if (r.Etm && !Tlsableitung.Hmac(MacHash(mac), r.Mac, [.. Zusatz(folge, kopf, geheim.Length), .. geheim]).AsSpan().SequenceEqual(inhalt.AsSpan(geheim.Length))) return null;
 
-        bool explizit = Info.Version >= 0x0302;
-        byte[] iv = explizit ? geheim[..block] : r.Iv;
-        byte[] daten = explizit ? geheim[block..] : geheim;
+        var explizit = Info.Version >= 0x0302;
+        var iv = explizit ? geheim[..block] : r.Iv;
+        var daten = explizit ? geheim[block..] : geheim;
         if (!explizit) r.Iv = geheim[^block..];
         using SymmetricAlgorithm alg = r.Chiffre == Chiffre.TripleDesCbc ? TripleDES.Create() : Aes.Create();
         alg.Key = r.Schluessel;
-        byte[] klar = alg.DecryptCbc(daten, iv, PaddingMode.None);
-        int fuell = klar.Length > 0 ? klar[^1] + 1 : 0;
+        var klar = alg.DecryptCbc(daten, iv, PaddingMode.None);
+        var fuell = klar.Length > 0 ? klar[^1] + 1 : 0;
         if (fuell > klar.Length || (!r.Etm && fuell + mac > klar.Length)) return null;
         klar = klar[..^fuell];
         if (r.Etm) return klar;
-        byte[] nutz = klar[..^mac];
-        byte[] erwartet = Tlsableitung.Hmac(MacHash(mac), r.Mac, [.. Zusatz(folge, kopf, nutz.Length), .. nutz]);
+        var nutz = klar[..^mac];
+        var erwartet = Tlsableitung.Hmac(MacHash(mac), r.Mac, [.. Zusatz(folge, kopf, nutz.Length), .. nutz]);
         return erwartet.AsSpan().SequenceEqual(klar.AsSpan(nutz.Length)) ? nutz : null;
     }
 
@@ -386,7 +386,7 @@ public sealed class Tlssitzung
     private static byte[] Nonce(byte[] iv, byte[] folge)
     {
         byte[] n = [.. iv];
-        for (int i = 0; i < 8; i++) n[n.Length - 8 + i] ^= folge[i];
+        for (var i = 0; i < 8; i++) n[n.Length - 8 + i] ^= folge[i];
         return n;
     }
 

@@ -28,10 +28,10 @@ public sealed class Zertifikatsangabe
     {
         try
         {
-            using X509Certificate2 z = X509CertificateLoader.LoadCertificate(der);
+            using var z = X509CertificateLoader.LoadCertificate(der);
             using var rsa = z.GetRSAPublicKey();
             List<string> namen = [];
-            foreach (X509Extension e in z.Extensions)
+            foreach (var e in z.Extensions)
             {
                 if (e is X509SubjectAlternativeNameExtension san) namen.AddRange(san.EnumerateDnsNames());
             }

@@ -19,7 +19,7 @@ public static class Beispiel
     public static bool IstBeispiel(string pfad)
     {
         if (!Pfade.Contains(Path.GetFullPath(pfad), StringComparer.OrdinalIgnoreCase) || !File.Exists(pfad)) return false;
-        using FileStream f = new(pfad, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var f = new FileStream(pfad, FileMode.Open, FileAccess.Read, FileShare.Read);
         return Convert.ToHexString(SHA256.HashData(f)) == Pruefsumme;
     }
 

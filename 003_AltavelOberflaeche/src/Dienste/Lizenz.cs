@@ -40,7 +40,7 @@ public sealed class Lizenz
         string text;
         try { text = File.ReadAllText(pfad); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return LicenseResult.Unreadable; }
-        LicenseResult ergebnis = LicenseVerifier.Verify(text, DateTime.Now);
+        var ergebnis = LicenseVerifier.Verify(text, DateTime.Now);
         if (ergebnis != LicenseResult.Valid) return ergebnis;
         Ablage.Schreiben(Pfad, text);
         _text = text;

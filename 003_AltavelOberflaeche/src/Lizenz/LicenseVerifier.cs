@@ -31,12 +31,12 @@ public static class LicenseVerifier
         byte[] signatur;
         try { signatur = Convert.FromBase64String(zeilen[^1]["Signatur:".Length..].Trim()); }
         catch (FormatException) { return LicenseResult.Unreadable; }
-        if (Field(text, "Bis") is not { } bisText || !DateOnly.TryParse(bisText, System.Globalization.CultureInfo.InvariantCulture, out DateOnly bis))
+        if (Field(text, "Bis") is not { } bisText || !DateOnly.TryParse(bisText, System.Globalization.CultureInfo.InvariantCulture, out var bis))
             return LicenseResult.Unreadable;
 
-        using ECDsa schluessel = ECDsa.Create();
+        using var schluessel = ECDsa.Create();
         schluessel.ImportSubjectPublicKeyInfo(Convert.FromBase64String(OeffentlicherSchluessel), out _);
-        byte[] inhalt = Encoding.UTF8.GetBytes(string.Join("\n", zeilen[..^1]));
+        var inhalt = Encoding.UTF8.GetBytes(string.Join("\n", zeilen[..^1]));
         if (!schluessel.VerifyData(inhalt, signatur, HashAlgorithmName.SHA256)) return LicenseResult.InvalidSignature;
         return DateOnly.FromDateTime(heute) > bis ? LicenseResult.Expired : LicenseResult.Valid;
     }

@@ -48,7 +48,7 @@ public partial class Anrufkopf : ComponentBase, IDisposable
         // AES-named suites bring their key in the SDP and count as decrypted unless a stream stayed
         // shut with it; DTLS needs every recorded SRTP state decrypted, and an empty state list
         // keeps the badge closed.
-        bool offen = (srtp.StartsWith("AES", StringComparison.Ordinal) && stand.All(s => s.Entschluesselt))
+        var offen = (srtp.StartsWith("AES", StringComparison.Ordinal) && stand.All(s => s.Entschluesselt))
             || (dtlsArt && stand.Count > 0 && stand.All(s => s.Entschluesselt));
         string version = dtls.Select(h => h.Version).FirstOrDefault(v => v.Length > 0) ?? "";
         string hin = offen

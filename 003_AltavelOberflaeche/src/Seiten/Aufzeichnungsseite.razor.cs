@@ -1236,7 +1236,7 @@ public class Aufzeichnungsseite : ComponentBase, IDisposable
         builder.AddMarkupContent(671, "\n                ");
         builder.OpenElement(672, "span");
         builder.AddAttribute(673, "class", "umschalter links");
-        foreach (Umfang u in new[] { Umfang.NurSip, Umfang.Koepfe, Umfang.Voll })
+        foreach (var u in new[] { Umfang.NurSip, Umfang.Koepfe, Umfang.Voll })
         {
             builder.OpenElement(674, "button");
             builder.AddAttribute(675, "class", bearbeitet.Umfang == u ? "an" : "");
