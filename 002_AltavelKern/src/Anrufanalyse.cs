@@ -47,7 +47,7 @@ public sealed class Anrufanalyse
         var dialoge = Dialoge(treffer);
         var server = Medienserver(treffer);
         List<int> ports = [.. dialoge.SelectMany(d => Serverports(d, server)).Distinct()];
-        // Nur die Dateien, die die Zeit des Anrufs berühren können; ohne Dateien die des Treffers.
+        // Only the files that can touch the call's time; without files, those of the hit.
         List<string> alle = [.. mitschnitte];
         var dateien = TraceEngine.FilterCapturesByWindow(alle.Count > 0 ? alle : treffer.Mitschnitte,
             treffer.Beginn?.AddMinutes(-1), treffer.Ende?.AddMinutes(1));
@@ -133,7 +133,7 @@ public sealed class Anrufanalyse
     private Streamauswertung Messen(Streamrolle rolle, List<RtpPaket> pakete, bool amServer,
         Dictionary<int, (string Name, int Takt)> rtpmap, Dictionary<int, string> fmtp, Anrufbein bein)
     {
-        // Nur der Ton zählt für die Bewertung; ein Bildstrom daneben bleibt außen vor.
+        // Only the sound counts for the rating; a video stream beside it is left out.
         var s = Streamauswertung.Messen(rolle, Streamauswertung.TonUndBild(pakete)[0], amServer, rtpmap, fmtp);
         s.Bein = bein;
         Streams.Add(s);
@@ -193,7 +193,7 @@ public sealed class Anrufanalyse
                     : Sprache.T("Der Empfänger meldet {0:0.0} % Verlust (RTCP).", verlust),
                 Ursache = Sprache.T("Auf dieser Strecke gehen Pakete verloren: volle Leitung, WLAN oder ein überlasteter Router."),
             };
-            // Die zehn Sekunden mit dem meisten Verlust, der Zeit nach.
+            // The ten seconds with the most loss, in time order.
             b.Zeitpunkte.AddRange(s.Verlauf.Where(x => x.Verloren > 0).OrderByDescending(x => x.Verloren).Take(10).Select(x => x.Zeit).Order());
             yield return b;
         }
@@ -234,7 +234,7 @@ public sealed class Anrufanalyse
                 Ursache = Sprache.T("Meist NAT oder eine Firewall, die die Medienports nur in eine Richtung öffnet."),
             });
         }
-        // Ein ausgehender Anruf über DNS: wie lange der Aufbau bis zum INVITE dauerte.
+        // An outgoing call through DNS: how long the setup took until the INVITE.
         if (Treffer.Ausgehend && Rufaufbau.Messen(Treffer.Extern, daten.Dns, server) is { } r
             && (r.Unbeantwortet > 0 || r.Fehler > 0 || r.DnsMs >= 1000))
         {
@@ -320,8 +320,8 @@ public sealed class Anrufanalyse
             dateien.Add(pfad);
         }
 
-        // Links die Stimme des ersten Beins, rechts die der anderen; fehlt eine, tritt der Strom
-        // des Servers zur Gegenseite an ihre Stelle, der dieselbe Stimme trägt.
+        // Left the voice of the first leg, right that of the others; where one is missing, the
+        // server's stream to the far side, which carries the same voice, takes its place.
         var erstes = Beine.FirstOrDefault();
         List<Streamauswertung> links = [.. spielbar.Where(s => s.Bein == erstes && s.AmServerGemessen)];
         List<Streamauswertung> rechts = [.. spielbar.Where(s => s.Bein != erstes && s.AmServerGemessen)];

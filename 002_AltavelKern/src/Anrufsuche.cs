@@ -105,10 +105,10 @@ public static class Anrufsuche
 
     private static Anruftreffer Treffer(List<SipDialog> beine, string server, Anrufanfrage anfrage)
     {
-        // Das Bein nach außen trägt Rufnummern; die Beine zu Nebenanschlüssen kurze Nummern.
+        // The outside leg carries phone numbers; the legs to extensions carry short numbers.
         var extern_ = beine.OrderBy(d => Nummern(d).Count(n => !IstRufnummer(n))).First();
         List<SipDialog> andere = [.. beine.Where(d => d != extern_)];
-        // Von mehreren Nebenanschlüssen ist der angenommene der Agent.
+        // Of several extensions, the one that answered is the agent.
         var agent = andere.OrderBy(d => Zeiten(d).Angenommen is null).FirstOrDefault();
         var invite = Invite(extern_)!;
         var (beginn, angenommen, ende) = Zeiten(extern_);
@@ -167,7 +167,7 @@ public static class Anrufsuche
             .OrderByDescending(x => x.Anzahl)
             .ToList();
         if (zaehlung.Count == 0 || zaehlung[0].Anzahl < 2) return "";
-        // Ein Gleichstand lässt keinen Server erkennen.
+        // A tie names no server.
         return zaehlung.Count > 1 && zaehlung[1].Anzahl == zaehlung[0].Anzahl ? "" : zaehlung[0].Ip;
     }
 

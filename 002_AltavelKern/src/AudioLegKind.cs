@@ -1,6 +1,6 @@
 namespace Altavel.Kern;
 
-/// <summary>Which leg of a call a dialog or stream carries.</summary>
+/// <summary>Welches Bein eines Anrufs ein Dialog oder Stream trägt.</summary>
 public enum AudioLegKind
 {
     None,

@@ -1,6 +1,6 @@
 namespace Altavel.Kern;
 
-/// <summary>Quality class of a stream or call; unrated streams keep Unknown.</summary>
+/// <summary>Die Güteklasse eines Streams oder Anrufs; ein unbewerteter Stream behält Unknown.</summary>
 public enum QualityRating
 {
     Unknown,

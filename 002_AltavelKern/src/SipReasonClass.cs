@@ -1,6 +1,6 @@
 namespace Altavel.Kern;
 
-/// <summary>Who a SIP final answer speaks about: a normal end, the subscriber, or the network.</summary>
+/// <summary>Wovon eine SIP-Schlussantwort spricht: ein normales Ende, der Teilnehmer oder das Netz.</summary>
 public enum SipReasonClass
 {
     Normal,

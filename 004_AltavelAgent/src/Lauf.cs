@@ -130,7 +130,7 @@ public static class Lauf
         {
             if (sammlerAusweis is null)
             {
-                // Der Beweis des Codes ist an den Ausweis des Sammlers gebunden.
+                // The proof of the code is bound to the collector's certificate.
                 sammlerAusweis = (await Netz.SendenAsync(sammler, e.Sammlerport, ausweis, null, new Netzanfrage(), abbruch: abbruch)).ServerFingerabdruck;
                 if (sammlerAusweis is null) return;
             }

@@ -39,9 +39,7 @@ public class BlazorWebView : Control
     public RootComponentsCollection RootComponents => (RootComponentsCollection)GetValue(RootComponentsProperty);
 
     /// <summary>Raised once the WebView2 is ready; the stand-in has none and never raises it.</summary>
-    public event EventHandler<BlazorWebViewInitializedEventArgs>? BlazorWebViewInitialized;
-
-    protected void OnInitialized(BlazorWebViewInitializedEventArgs e) => BlazorWebViewInitialized?.Invoke(this, e);
+    public event EventHandler<BlazorWebViewInitializedEventArgs>? BlazorWebViewInitialized { add { } remove { } }
 }
 
 /// <summary>Stand-in: the root components of a <see cref="BlazorWebView"/>.</summary>

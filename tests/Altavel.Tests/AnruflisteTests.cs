@@ -26,7 +26,7 @@ public class AnruflisteTests
         Assert.Equal(Urteil.Gut, gut.Urteil);
         Assert.Equal("201", gut.Treffer.AgentName);
         Assert.Equal(4, gut.Streams.Count);
-        // Ein Stream zum Server verliert Pakete: das schlechtere Urteil.
+        // A stream to the server loses packets: the worse verdict.
         Assert.Equal(Urteil.Maessig, verlust.Urteil);
         Assert.True(verlust.Mos < gut.Mos);
         Assert.False(besetzt.Angenommen);

@@ -22,7 +22,7 @@ public class ArbeitsplatzTests
         using var ende = new CancellationTokenSource();
         var lauscher = Netz.LauschenAsync(port, serverAusweis, seite.VerarbeitenAsync, _ => { }, ende.Token);
 
-        // Der PC koppelt und gibt einen Sammelcode für zwei Plätze aus.
+        // The PC pairs and issues a group code for two seats.
         var pc = new Abholer(Directory.CreateDirectory(pcOrdner).FullName, Ausweis.LadenOderAnlegen(pcOrdner));
         var kopplung = Kopplungscode.Neu();
         gegen.CodeSetzen(kopplung, DateTime.UtcNow);
@@ -55,13 +55,13 @@ public class ArbeitsplatzTests
         Assert.Equal((2, 2, "1.4.2"), (platz.Anrufe, platz.AnrufeHeute, platz.Erweiterung));
         Assert.Equal(1, sammel.Code(DateTime.UtcNow)!.Rest);
 
-        // Der PC holt die Anrufe der Arbeitsplätze wie eine Aufnahme.
+        // The PC fetches the workstations' calls like a recording.
         await pc.RechnerAbholenAsync(r, CancellationToken.None);
         var geholt = Directory.GetFiles(pc.EingangVon(r, sammel.Auftrag));
         Assert.Equal(2, geholt.Length);
         Assert.All(geholt, f => Assert.StartsWith($"chrome_{platz.Kurz}_", Path.GetFileName(f)));
 
-        // Ausgetragen: die nächste Datei kommt nicht mehr an.
+        // Removed: the next file no longer arrives.
         Assert.True((await pc.WeiterleitenAsync(r.Kennung, new Dienstanfrage { Befehl = "ArbeitsplatzEntfernen", Kennung = platz.Fingerabdruck })).Ok);
         File.WriteAllText(Path.Combine(chrome, "chrome_20261213-093000.txt"), "{}");
         await Lauf.LiefernAsync(apOrdner, apAusweis, ap, CancellationToken.None);

@@ -92,7 +92,7 @@ public class MitschnittTests
         var aus = Mitschnittleser.SipNachrichten(Datei(gepackt.ToArray(), ".pcap.gz"));
         Assert.Equal(["OPTIONS"], aus.Select(x => x.Methode));
 
-        // Der letzte Satz ist mitten im Schreiben abgeschnitten: es bleibt der erste Rahmen.
+        // The last record is cut off mid-write: the first frame remains.
         Assert.Single(Paketleser.Lesen(Datei(pcap[..^10], ".pcap")));
         Assert.Throws<InvalidDataException>(() => Paketleser.Lesen(Datei(Encoding.ASCII.GetBytes("kein Mitschnitt"), ".pcap")).ToList());
     }

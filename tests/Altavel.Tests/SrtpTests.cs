@@ -33,7 +33,7 @@ public class SrtpTests
     public void Rtp_und_Rtcp_mit_dem_Schluessel_dessen_Pruefsumme_stimmt(string suite, string schluessel, string rtp, string rtcp)
     {
         var srtp = new Srtpentschluesseler();
-        // Ein zweites Angebot desselben Absenders mit falschem Schlüssel wird zuerst versucht.
+        // A second offer of the same sender with a wrong key is tried first.
         srtp.SdpLernen(Angebot("10.0.0.1", 4000, suite, schluessel));
         srtp.SdpLernen(Angebot("10.0.0.1", 4000, suite, new string('A', schluessel.Length)));
 
@@ -44,7 +44,7 @@ public class SrtpTests
         Assert.True(srtp.Stand[0xCAFEBABE].Entschluesselt);
         Assert.StartsWith("AES", srtp.Stand[0xCAFEBABE].Suite);
 
-        // Ein verfälschtes Paket besteht die Prüfung nicht: RTP bleibt, wie es ist, RTCP fällt weg.
+        // A tampered packet fails the check: RTP stays as it is, RTCP is dropped.
         var falsch = rtp[..^2] + "00";
         Assert.Equal(falsch, Convert.ToHexString(srtp.Rtp(Paket(falsch)).Nutzlast));
         Assert.Null(srtp.Rtcp(Paket(rtcp[..^10] + "0000000000")));

@@ -32,7 +32,7 @@ public class TlsTests
         var v = Assert.Single(tls);
         Assert.Equal(Tlszustand.Entschluesselt, v.Zustand);
         Assert.Equal(verfahren, v.Verfahren!.Verschluesselung);
-        Console.WriteLine($"{v.Servername} {v.Schluesselquelle} {v.Zertifikate.Count}");
+        Assert.Equal(("sbc.beispiel.test", keylog, 1), (v.Servername, v.Schluesselquelle, v.Zertifikate.Count));
     }
 
     [Fact]
@@ -69,7 +69,7 @@ public class TlsTests
         Assert.Equal(Tlszustand.Fehlgeschlagen, Assert.Single(tls).Zustand);
         Assert.Equal(Tlszustand.SchluesselFehlt, Assert.Single(Lesen("tls12.pcap", new Schluesselbund()).Tls).Zustand);
 
-        // Ohne die ersten neun Rahmen fehlt der Handshake.
+        // Without the first nine frames the handshake is missing.
         var pcap = File.ReadAllBytes(Daten("tls12.pcap"));
         var o = 24;
         for (var i = 0; i < 9; i++) o += 16 + BitConverter.ToInt32(pcap, o + 8);

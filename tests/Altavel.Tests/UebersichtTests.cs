@@ -39,13 +39,13 @@ public class UebersichtTests
         Assert.Equal("Beispiel-Anbieter", anbieter.Name);
         Assert.Equal(3, anbieter.Anrufe);
         Assert.Equal(1, anbieter.MaessigA);
-        // Der Anbieter sitzt im mittleren der drei Ringe um das eigene System.
+        // The provider sits in the middle one of the three rings around the own system.
         var platz = Assert.Single(bild.Sitzordnung, s => s.Ziel == anbieter);
         var ring = Math.Sqrt(Math.Pow((platz.X - Uebersichtsbild.MitteX) / Uebersichtsbild.Streckung, 2) + Math.Pow(platz.Y - Uebersichtsbild.MitteY, 2));
         Assert.Equal(Uebersichtsbild.Ringe[1], ring, 3);
         Assert.Contains(bild.Ziele, z => z.Art == Zielart.EigenesNetz && z.Name == "Telefone");
 
-        // Ohne eigene Netze schlägt die Übersicht den Server des Mitschnitts vor.
+        // Without own networks the overview proposes the capture's server.
         Assert.Equal("10.0.0.10", Uebersicht.Bauen(b, new Netzverzeichnis([]), new Anbieterbestimmung([], false, Speicher())).Vorschlag);
     }
 
@@ -60,7 +60,7 @@ public class UebersichtTests
         Assert.Equal(new Anbieterauskunft(Anbieterart.Nachgeschlagen, "Beispiel Carrier AG"), erste);
         Assert.Equal(2, quelle.Gefragt.Count);
 
-        // Eine andere Adresse desselben Bereichs kommt aus dem Zwischenspeicher, ohne Frage ins Netz.
+        // Another address of the same range comes from the cache, without asking the network.
         var zweite = new Anbieterbestimmung([], true, speicher, quelle).BestimmenAsync("198.51.100.200").Result;
         Assert.Equal("Beispiel Carrier AG", zweite.Name);
         Assert.Equal(2, quelle.Gefragt.Count);

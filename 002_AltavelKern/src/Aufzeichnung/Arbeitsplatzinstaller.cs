@@ -32,7 +32,7 @@ public static partial class Arbeitsplatzinstaller
     [GeneratedRegex(@"^(?=.{1,253}$)[A-Za-z0-9]([A-Za-z0-9-]{0,61}[A-Za-z0-9])?(\.[A-Za-z0-9]([A-Za-z0-9-]{0,61}[A-Za-z0-9])?)*$")]
     private static partial Regex Rechnername();
 
-    // Ein angehängtes " (n)" eines Downloads darf dabei sein.
+    // A " (n)" appended by a download may be there.
     [GeneratedRegex(@"^Altavel-Arbeitsplatz-(.+?)-([2-9A-HJKMNP-Z]{4}-[2-9A-HJKMNP-Z]{4}-[2-9A-HJKMNP-Z]{4})(?:-p(\d{1,5}))?(?: \(\d+\))?\.exe$",
         RegexOptions.IgnoreCase)]
     private static partial Regex Muster();

@@ -18,7 +18,7 @@ public sealed class Installerangebot : IDisposable
     public Installerangebot(string datei, string name, string code, int port, TimeSpan gueltig)
     {
         _datei = datei;
-        // Der Name trägt den Code: unter ihm holt der Server den Installer.
+        // The name carries the code: under it the server fetches the installer.
         Pfad = "/" + Uri.EscapeDataString(name.Contains(code, StringComparison.OrdinalIgnoreCase) ? name : code + "-" + name);
         Sha256 = Fernupdate.Pruefsumme(datei);
         _lauscher = new TcpListener(IPAddress.Any, port);

@@ -55,7 +55,7 @@ public sealed class Sammelstelle(string ordner)
                 File.Delete(Offen);
                 return null;
             }
-            // Ein neuer Code lässt auch Ausgetragene wieder zu.
+            // A new code admits removed workstations again.
             File.Delete(Ausgetragen);
             var c = new Sammelcode { Code = Kopplungscode.Neu(), BisUtc = utc.AddDays(tage), Hoechstens = hoechstens };
             Schreiben(Offen, c);
@@ -108,7 +108,7 @@ public sealed class Sammelstelle(string ordner)
         }
         if (a.Laenge <= 0 || a.Laenge > 256L * 1024 * 1024) return new Netzantwort { Ok = false, Fehler = "Falsche Länge" };
 
-        // Die Datei kommt gepackt; sie landet erst unter ihrem Namen, wenn Länge und Prüfsumme stimmen.
+        // The file comes packed; it takes its name only once length and checksum match.
         var kurz = pc.Length >= 8 ? pc[..8] : pc;
         var name = Path.GetFileNameWithoutExtension(Path.GetFileName(a.Datei ?? "anruf"));
         var ziel = Path.Combine(ordner, $"chrome_{kurz}_{string.Concat(name.Select(z => char.IsLetterOrDigit(z) || z is '-' or '_' ? z : '-'))}.gz");
@@ -128,7 +128,7 @@ public sealed class Sammelstelle(string ordner)
             var ap = alle.FirstOrDefault(x => x.Fingerabdruck == pc);
             if (ap is null)
             {
-                // Ein neuer Arbeitsplatz belegt einen Platz des Codes.
+                // A new workstation takes one seat of the code.
                 if (Code(utc) is { } c) { c.Vergeben++; Schreiben(Offen, c); }
                 alle.Add(ap = new Arbeitsplatz { Fingerabdruck = pc, Seit = utc });
             }

@@ -31,7 +31,7 @@ public sealed partial class Serverseite
             {
                 if (PfadVon(a.Kennung ?? "", a.Datei ?? "") is not { } pfad) return new Netzantwort { Ok = false, Fehler = "Datei nicht abholbar" };
                 if (!string.Equals(Pruefsumme(pfad), a.Sha256, StringComparison.OrdinalIgnoreCase)) return new Netzantwort { Ok = false, Fehler = "Prüfsumme passt nicht" };
-                // Nach dem Empfang löschen, wo der Auftrag es will.
+                // Delete once received, where the job asks for it.
                 var auftrag = a.Kennung == "arbeitsplaetze" ? Sammel?.Auftrag : _auf.AuftragVon(a.Kennung!);
                 if (auftrag is { NachEmpfangLoeschen: true }) File.Delete(pfad);
                 return new Netzantwort { Ok = true };

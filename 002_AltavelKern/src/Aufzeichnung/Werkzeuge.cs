@@ -14,7 +14,7 @@ public static class Werkzeuge
     {
         get
         {
-            // Außerhalb von Windows liegt dumpcap im Suchpfad, etwa aus Debians wireshark-common.
+            // Outside Windows dumpcap is on the search path, e.g. from Debian's wireshark-common.
             if (!OperatingSystem.IsWindows())
                 return (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Select(d => Path.Combine(d, "dumpcap")).FirstOrDefault(File.Exists);
             var ordner = Wireshark.Ordner;

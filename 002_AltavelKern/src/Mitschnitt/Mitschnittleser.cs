@@ -177,7 +177,7 @@ public static class Mitschnittleser
             // hand keys to the SRTP decrypter, and packets the unwrapper consumes are skipped.
             if (n == null && tp.Art == Transport.Udp)
             {
-                // DNS vor dem INVITE gehört zum Rufaufbau.
+                // DNS before the INVITE is part of the call setup.
                 if (dns.Lesen(tp) is { } antwort) { d.Dns.Add(antwort); continue; }
                 var roh = kapsel.Aufnehmen(tp, p => { dtls.Aufnehmen(p, srtp); });
                 if (roh == null) continue;

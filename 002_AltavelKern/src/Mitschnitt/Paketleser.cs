@@ -37,7 +37,7 @@ public static class Paketleser
     {
         var gross = magie[0] == 0xA1;
         var wert = gross ? BinaryPrimitives.ReadUInt32BigEndian(magie) : BinaryPrimitives.ReadUInt32LittleEndian(magie);
-        long teiler = wert == 0xA1B23C4D ? 100 : 1; // Nanosekunden: 100 je Tick, sonst Mikrosekunden zu 10 Ticks
+        long teiler = wert == 0xA1B23C4D ? 100 : 1; // nanoseconds: 100 per tick, else microseconds of 10 ticks
         long faktor = wert == 0xA1B23C4D ? 1 : 10;
         var kopf = new byte[20];
         if (Fuellen(s, kopf) < 20) yield break;
@@ -62,7 +62,7 @@ public static class Paketleser
         var gross = false;
         var nummer = 0;
         var kopf = new byte[8];
-        // Der Blocktyp des ersten Abschnittskopfs ist schon gelesen.
+        // The block type of the first section header has been read already.
         var erster = true;
         while (true)
         {
@@ -77,7 +77,7 @@ public static class Paketleser
             var typ = BinaryPrimitives.ReadUInt32LittleEndian(kopf);
             if (typ == Abschnittskopf)
             {
-                // Die Bytefolge des Abschnitts steht in der Magie gleich nach der Länge.
+                // The section's byte order is in the magic right after the length.
                 var magie = new byte[4];
                 if (Fuellen(s, magie) < 4) yield break;
                 gross = magie[0] == 0x1A;
@@ -133,7 +133,7 @@ public static class Paketleser
     private static (int, decimal, long) SchnittstelleLesen(ReadOnlySpan<byte> k, bool gross)
     {
         int linktyp = U16(k, gross);
-        var tje = 10m; // Mikrosekunden
+        var tje = 10m; // microseconds
         long versatz = 0;
         var o = 8;
         while (o + 4 <= k.Length)

@@ -145,7 +145,7 @@ public sealed class Srtpentschluesseler
 
     private static byte[]? RtcpOeffnen(Sitzungsschluessel s, byte[] p, uint ssrc)
     {
-        // Bei AES-CM folgt der Tag auf E und Index, bei GCM stehen E und Index am Ende.
+        // With AES-CM the tag follows E and index; with GCM, E and index stand at the end.
         var ende = p.Length - s.RtcpTag - 4;
         if (ende < 8) return null;
         var eIndex = BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(s.Gcm ? p.Length - 4 : ende));
@@ -153,7 +153,7 @@ public sealed class Srtpentschluesseler
         var index = eIndex & 0x7FFF_FFFF;
         if (s.Gcm)
         {
-            // RFC 7714: E und Index gehen in die Zusatzdaten.
+            // RFC 7714: E and index go into the associated data.
             var tagEnde = p.Length - 4;
             var iv = new byte[12];
             BinaryPrimitives.WriteUInt32BigEndian(iv.AsSpan(2), ssrc);

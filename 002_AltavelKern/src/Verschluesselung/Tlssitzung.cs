@@ -45,7 +45,7 @@ public sealed class Tlssitzung
             int laenge = BinaryPrimitives.ReadUInt16BigEndian(kopf.AsSpan(3));
             if (!IstTls(kopf) || laenge > (1 << 14) + 2048)
             {
-                // Kein Record mehr: der Rest dieser Richtung ist nicht lesbar.
+                // No record any more: the rest of this direction cannot be read.
                 Info.Fehler++;
                 r.Puffer.Clear();
                 break;
@@ -63,7 +63,7 @@ public sealed class Tlssitzung
         var art = kopf[0];
         if (art == 20)
         {
-            // ChangeCipherSpec: ab hier gilt der ausgehandelte Schlüssel dieser Richtung.
+            // ChangeCipherSpec: from here on the negotiated key of this direction applies.
             if (!_tls13) Umschalten(vomClient, r);
             return;
         }
@@ -80,7 +80,7 @@ public sealed class Tlssitzung
         }
         else if (art == 23 || (art == 21 && r.Verschluesselt))
         {
-            // Verschlüsselt, aber ohne Schlüssel.
+            // Encrypted, but without a key.
             if (art == 21) Info.Alarm = new Tlsalarm(-1, false, !vomClient, zeit);
             return;
         }
@@ -112,7 +112,7 @@ public sealed class Tlssitzung
     {
         ReadOnlySpan<byte> k = n.AsSpan(4);
         var typ = n[0];
-        // Das Protokoll der Nachrichten bis ClientKeyExchange braucht das Extended Master Secret.
+        // The transcript of the messages up to ClientKeyExchange is needed by the Extended Master Secret.
         if (typ != 4 && !_tls13) _verlauf.AddRange(n);
         switch (typ)
         {
@@ -133,18 +133,18 @@ public sealed class Tlssitzung
                 break;
             case 4 when !vomClient && !_tls13 && k.Length >= 6:
             {
-                // NewSessionTicket (TLS 1.2): Lebensdauer, dann das Ticket.
+                // NewSessionTicket (TLS 1.2): lifetime, then the ticket.
                 int l = BinaryPrimitives.ReadUInt16BigEndian(k[4..]);
                 if (_meister is not null && 6 + l <= k.Length) _speicher["ticket:" + Convert.ToHexString(k.Slice(6, l))] = _meister;
                 break;
             }
             case 20 when _tls13:
-                // Nach dem Finished gilt der Verkehrsschlüssel dieser Richtung.
+                // After the Finished the traffic key of this direction applies.
                 Dreizehn(r, vomClient ? Keylog()?.ClientVerkehr : Keylog()?.ServerVerkehr);
                 break;
             case 24 when _tls13 && r.Geheimnis is { } alt:
             {
-                // KeyUpdate: der nächste Verkehrsschlüssel dieser Richtung.
+                // KeyUpdate: the next traffic key of this direction.
                 var hash = Info.Verfahren!.Hash;
                 Dreizehn(r, Tlsableitung.ExpandLabel(hash, alt, "traffic upd", alt.Length));
                 break;
@@ -170,7 +170,7 @@ public sealed class Tlssitzung
             Dreizehn(_server, e?.ServerHandshake);
             return;
         }
-        // Dieselbe Sitzungskennung wie im ClientHello: die Sitzung wird wiederaufgenommen.
+        // The same session ID as in the ClientHello: the session is resumed.
         if (sitzung.Length > 0 && sitzung.AsSpan().SequenceEqual(_sitzung))
         {
             Info.Wiederaufnahme = true;
@@ -189,7 +189,7 @@ public sealed class Tlssitzung
             if (o + 2 > k.Length) return;
             o += 2 + BinaryPrimitives.ReadUInt16BigEndian(k[o..]); // Cipher Suites
             if (o + 1 > k.Length) return;
-            o += 1 + k[o]; // Kompression
+            o += 1 + k[o]; // compression
         }
         if (o + 2 > k.Length) return;
         var ende = Math.Min(k.Length, o + 2 + BinaryPrimitives.ReadUInt16BigEndian(k[o..]));
@@ -221,7 +221,7 @@ public sealed class Tlssitzung
         if (_tls13)
         {
             if (k.Length < 1) return;
-            o = 1 + k[0]; // Anfragekontext
+            o = 1 + k[0]; // request context
         }
         if (o + 3 > k.Length) return;
         var ende = Math.Min(k.Length, o + 3 + ((k[o] << 16) | (k[o + 1] << 8) | k[o + 2]));
@@ -247,7 +247,7 @@ public sealed class Tlssitzung
         else if (Info.Verfahren?.Tausch == Schluesseltausch.Rsa && Info.Serverzertifikat?.Modul is { } modul
             && _bund.Serverschluessel(modul) is { } schluessel && _clientRandom is not null && _serverRandom is not null)
         {
-            // Ab TLS 1.0 steht die Länge vor dem verschlüsselten Geheimnis.
+            // From TLS 1.0 on the length stands before the encrypted secret.
             var geheim = Info.Version >= 0x0301 && k.Length >= 2 ? k[2..] : k;
             byte[] pms;
             try

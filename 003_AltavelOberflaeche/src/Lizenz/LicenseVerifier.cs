@@ -3,7 +3,7 @@ using System.Text;
 
 namespace Licensing;
 
-/// <summary>The outcome of checking a licence file.</summary>
+/// <summary>Das Ergebnis der Prüfung einer Lizenzdatei.</summary>
 public enum LicenseResult
 {
     Valid,
@@ -13,17 +13,17 @@ public enum LicenseResult
 }
 
 /// <summary>
-/// Checks a licence file: lines "Name: value" (Inhaber, Plaetze, Bis) and a last line
-/// "Signatur: …", an ECDSA P-256 signature with SHA-256 over the lines before it, made with the
-/// product's private key and checked here against its public key.
+/// Prüft eine Lizenzdatei: Zeilen "Name: Wert" (Inhaber, Plaetze, Bis) und als letzte Zeile
+/// "Signatur: …", eine ECDSA-P-256-Unterschrift mit SHA-256 über die Zeilen davor, gemacht mit dem
+/// privaten Schlüssel des Produkts und hier gegen seinen öffentlichen geprüft.
 /// </summary>
 public static class LicenseVerifier
 {
-    /// <summary>The product's public key (SubjectPublicKeyInfo, ECDSA P-256).</summary>
+    /// <summary>Der öffentliche Schlüssel des Produkts (SubjectPublicKeyInfo, ECDSA P-256).</summary>
     private const string OeffentlicherSchluessel =
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE1DEZkfgxB3iDkJgJMYFp7IFNPZkBdFM7tUJf6pTOAbAs+EMqBOsesywVeLk93pH0MhLav9cTFThadSU3EmXwxg==";
 
-    /// <summary>Checks the text of a licence file on the given day.</summary>
+    /// <summary>Prüft den Text einer Lizenzdatei am gegebenen Tag.</summary>
     public static LicenseResult Verify(string text, DateTime heute)
     {
         List<string> zeilen = [.. text.Replace("\r\n", "\n").Split('\n').Select(z => z.Trim()).Where(z => z.Length > 0)];
@@ -41,11 +41,11 @@ public static class LicenseVerifier
         return DateOnly.FromDateTime(heute) > bis ? LicenseResult.Expired : LicenseResult.Valid;
     }
 
-    /// <summary>The value of a line "name: value", or null.</summary>
+    /// <summary>Der Wert einer Zeile "Name: Wert", sonst null.</summary>
     public static string? Field(string text, string name) => text.Replace("\r\n", "\n").Split('\n')
         .Select(z => z.Trim()).FirstOrDefault(z => z.StartsWith(name + ":", StringComparison.Ordinal))?[(name.Length + 1)..].Trim();
 
-    /// <summary>The result in German words; the caller translates them.</summary>
+    /// <summary>Das Ergebnis in deutschen Worten; der Aufrufer übersetzt sie.</summary>
     public static string Describe(LicenseResult ergebnis) => ergebnis switch
     {
         LicenseResult.Valid => "Lizenz gültig",
