@@ -14,7 +14,7 @@ public class AnrufanalyseTests
     private static string Ordner() => Path.Combine(Path.GetTempPath(), "altavel-" + Guid.NewGuid().ToString("N"));
 
     /// <summary>Ein Anruf von 10.0.0.1 an 10.0.0.10, zwei Sekunden Ton in beide Richtungen im gegebenen Codec.</summary>
-    private static Dateibericht Anruf(int pt, string rtpmap, Func<int, byte[]> rahmen, bool mitTon = true, string zusatz = "")
+    internal static Dateibericht Anruf(int pt, string rtpmap, Func<int, byte[]> rahmen, bool mitTon = true, string zusatz = "")
     {
         string Sdp(string ip, int port) => $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP {pt}\r\na=rtpmap:{pt} {rtpmap}\r\n{zusatz}";
         string Nachricht(string kopf, string cseq, string? sdp = null) =>
@@ -134,21 +134,6 @@ public class AnrufanalyseTests
         Assert.Empty(a.Streams);
         Assert.Contains(a.Befunde, f => f.Titel == "Kein RTP im Mitschnitt");
         Assert.Equal("Ohne Bewertung — keine Auffälligkeiten", a.Urteil);
-    }
-
-    [Fact]
-    public void Srtp_mit_falschem_Schluessel_gibt_keinen_Ton_und_keinen_Pegel()
-    {
-        var falsch = Convert.ToBase64String(new byte[30]);
-        var b = Anruf(8, "PCMA/8000", i => Enumerable.Range(0, 160).Select(k => (byte)(i * 7 + k * 13)).ToArray(),
-            zusatz: $"a=crypto:1 AES_CM_128_HMAC_SHA1_80 inline:{falsch}\r\n");
-
-        var a = Anrufanalyse.Erstellen(b.Anrufe[0].Treffer, b.Mitschnitte);
-
-        Assert.Equal(2, a.Streams.Count);
-        Assert.All(a.Daten!.Srtp.Values, s => Assert.False(s.Entschluesselt));
-        Assert.All(a.Streams, s => Assert.False(s.Spielbar || s.PegelBekannt));
-        Assert.Empty(a.WavSchreiben(Ordner()));
     }
 
     [Fact]
