@@ -401,9 +401,9 @@ public sealed class Streamauswertung
                 var seq = ueberlauf + p.Seq;
                 // Handles a late packet from before the wrap that arrives after it, such as 61500
                 // after 3. It is moved back into the previous cycle so it is not counted 65536
-                // ahead.
+                // ahead, and the wrap check goes on from 3, so the wrap is not counted again.
                 if (letzteSeq >= 0 && p.Seq > 61440 && letzteSeq < 4096) seq -= 65536;
-                letzteSeq = p.Seq;
+                else letzteSeq = p.Seq;
 
                 // The second's packet count includes duplicates, which are counted before being
                 // skipped.

@@ -64,7 +64,8 @@ public abstract class Tondecoder : IDisposable
             "G729" => Wiresharkcodecs.Bcg729() ? new G729Decoder() : null,
             "G722" => new G722Decoder(),
             "GSM" => Wiresharkcodecs.Spandsp() ? new GsmDecoder() : null,
-            var g when g.StartsWith("G726") => Wiresharkcodecs.Spandsp() ? new G726Decoder(G726Rate(g)) : null,
+            // AAL2 packs the codewords from the other end of each byte than RTP does.
+            var g when g.StartsWith("G726") => Wiresharkcodecs.Spandsp() ? new G726Decoder(G726Rate(g), codec.Trim().StartsWith("AAL2-", StringComparison.OrdinalIgnoreCase)) : null,
             "ILBC" => Wiresharkcodecs.Ilbc() ? new IlbcDecoder(fmtp) : null,
             "AMR" => Wiresharkcodecs.Amr() ? new AmrDecoder(fmtp) : null,
             _ => null
@@ -213,10 +214,11 @@ public abstract class Tondecoder : IDisposable
     {
         private readonly int _bitrate;
         private IntPtr _z;
-        public G726Decoder(int bitrate)
+        public G726Decoder(int bitrate, bool aal2)
         {
             _bitrate = bitrate;
-            _z = Wiresharkcodecs.g726_init(IntPtr.Zero, bitrate, 0, 2);
+            // Packing 1 fills each byte from its high bits (AAL2), 2 from its low bits (RTP).
+            _z = Wiresharkcodecs.g726_init(IntPtr.Zero, bitrate, 0, aal2 ? 1 : 2);
         }
         public override int Rate => 8000;
         public override string Name => $"G.726-{_bitrate / 1000}";

@@ -14,7 +14,7 @@ public class AnrufanalyseTests
     private static string Ordner() => Path.Combine(Path.GetTempPath(), "altavel-" + Guid.NewGuid().ToString("N"));
 
     /// <summary>Ein Anruf von 10.0.0.1 an 10.0.0.10, zwei Sekunden Ton in beide Richtungen im gegebenen Codec.</summary>
-    internal static Dateibericht Anruf(int pt, string rtpmap, Func<int, byte[]> rahmen, bool mitTon = true, string zusatz = "")
+    internal static Dateibericht Anruf(int pt, string rtpmap, Func<int, byte[]> rahmen, bool mitTon = true, string zusatz = "", Func<int, int>? folge = null, double schluss = 104)
     {
         string Sdp(string ip, int port) => $"v=0\r\no=- 1 1 IN IP4 {ip}\r\ns=-\r\nc=IN IP4 {ip}\r\nt=0 0\r\nm=audio {port} RTP/AVP {pt}\r\na=rtpmap:{pt} {rtpmap}\r\n{zusatz}";
         string Nachricht(string kopf, string cseq, string? sdp = null) =>
@@ -29,13 +29,13 @@ public class AnrufanalyseTests
             {
                 var rtp = new byte[12];
                 rtp[0] = 0x80; rtp[1] = (byte)pt;
-                BinaryPrimitives.WriteUInt16BigEndian(rtp.AsSpan(2), (ushort)i);
+                BinaryPrimitives.WriteUInt16BigEndian(rtp.AsSpan(2), (ushort)(folge?.Invoke(i) ?? i));
                 BinaryPrimitives.WriteUInt32BigEndian(rtp.AsSpan(4), (uint)(160 * i));
                 BinaryPrimitives.WriteUInt32BigEndian(rtp.AsSpan(8), ssrc);
                 bau.Udp(101.1 + 0.02 * i, von, vp, nach, np, [.. rtp, .. rahmen(i)]);
             }
         }
-        bau.Udp(104, "10.0.0.1", 5060, "10.0.0.10", 5060, System.Text.Encoding.ASCII.GetBytes(Nachricht("BYE sip:0449998877@10.0.0.10 SIP/2.0", "2 BYE")));
+        bau.Udp(schluss, "10.0.0.1", 5060, "10.0.0.10", 5060, System.Text.Encoding.ASCII.GetBytes(Nachricht("BYE sip:0449998877@10.0.0.10 SIP/2.0", "2 BYE")));
         var datei = Ordner() + ".pcap";
         File.WriteAllBytes(datei, bau.Pcap());
         return Anrufliste.Lesen([datei]);
@@ -137,27 +137,43 @@ public class AnrufanalyseTests
     }
 
     [Fact]
+    public void Ein_spaetes_Paket_von_vor_dem_Ueberlauf_der_Folgenummer_zaehlt_keinen_Verlust()
+    {
+        // 65534, 0, 65535, 1: the packet from before the wrap arrives after it.
+        var b = Anruf(8, "PCMA/8000", _ => new byte[160], folge: i => (65530 + (i == 5 ? 6 : i == 6 ? 5 : i)) % 65536);
+
+        var a = Anrufanalyse.Erstellen(b.Anrufe[0].Treffer, b.Mitschnitte);
+
+        var s = a.Streams.Single(s => s.Rolle == Streamrolle.KundeZumServer);
+        Assert.Equal((100, 0, 1), (s.Erwartet, s.Verloren, s.Vertauscht));
+    }
+
+    [Fact]
     public void Langsame_Dns_Antwort_vor_dem_Invite_gibt_langsamen_Rufaufbau()
     {
-        byte[] Dns(bool antwort) => [0x12, 0x34, (byte)(antwort ? 0x81 : 0x01), 0, 0, 1, 0, (byte)(antwort ? 1 : 0), 0, 0, 0, 0,
-            .. "sip.anbieter.test".Split('.').SelectMany(t => new[] { (byte)t.Length }.Concat(System.Text.Encoding.ASCII.GetBytes(t))), 0, 0, 1, 0, 1,
+        byte[] Dns(bool antwort, byte typ) => [0x12, 0x34, (byte)(antwort ? 0x81 : 0x01), 0, 0, 1, 0, (byte)(antwort ? 1 : 0), 0, 0, 0, 0,
+            .. "sip.anbieter.test".Split('.').SelectMany(t => new[] { (byte)t.Length }.Concat(System.Text.Encoding.ASCII.GetBytes(t))), 0, 0, typ, 0, 1,
             .. (antwort ? new byte[] { 0xC0, 12, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4, 10, 0, 0, 1 } : [])];
         string Nachricht(string kopf, string von, string an, string callId) =>
             $"{kopf}\nFrom: <sip:{von}>;tag=1\nTo: <sip:{an}>\nCall-ID: {callId}\nCSeq: 1 INVITE\nContent-Length: 0\n\n";
-        var bau = new Mitschnittbau()
-            .Udp(98.9, "10.0.0.2", 5060, "10.0.0.10", 5060, Nachricht("INVITE sip:0449998877@10.0.0.10 SIP/2.0", "201@10.0.0.2", "0449998877@10.0.0.10", "intern"))
-            .Udp(99, "10.0.0.10", 40000, "10.0.0.53", 53, Dns(false))
-            .Udp(100.48, "10.0.0.53", 53, "10.0.0.10", 40000, Dns(true))
-            .Udp(100.5, "10.0.0.10", 5060, "10.0.0.1", 5060, Nachricht("INVITE sip:0449998877@sip.anbieter.test SIP/2.0", "0441112233@10.0.0.10", "0449998877@sip.anbieter.test", "extern"))
-            .Udp(101, "10.0.0.1", 5060, "10.0.0.10", 5060, Nachricht("SIP/2.0 200 OK", "0441112233@10.0.0.10", "0449998877@sip.anbieter.test", "extern"))
-            .Udp(101.1, "10.0.0.10", 5060, "10.0.0.2", 5060, Nachricht("SIP/2.0 200 OK", "201@10.0.0.2", "0449998877@10.0.0.10", "intern"));
-        var datei = Ordner() + ".pcap";
-        File.WriteAllBytes(datei, bau.Pcap());
-        var b = Anrufliste.Lesen([datei]);
+        string Messung(params (double Zeit, bool Antwort, byte Typ)[] dns)
+        {
+            var bau = new Mitschnittbau()
+                .Udp(98.9, "10.0.0.2", 5060, "10.0.0.10", 5060, Nachricht("INVITE sip:0449998877@10.0.0.10 SIP/2.0", "201@10.0.0.2", "0449998877@10.0.0.10", "intern"));
+            foreach (var (zeit, antwort, typ) in dns)
+                bau = antwort ? bau.Udp(zeit, "10.0.0.53", 53, "10.0.0.10", 40000, Dns(true, typ)) : bau.Udp(zeit, "10.0.0.10", 40000, "10.0.0.53", 53, Dns(false, typ));
+            bau.Udp(100.5, "10.0.0.10", 5060, "10.0.0.1", 5060, Nachricht("INVITE sip:0449998877@sip.anbieter.test SIP/2.0", "0441112233@10.0.0.10", "0449998877@sip.anbieter.test", "extern"))
+                .Udp(101, "10.0.0.1", 5060, "10.0.0.10", 5060, Nachricht("SIP/2.0 200 OK", "0441112233@10.0.0.10", "0449998877@sip.anbieter.test", "extern"))
+                .Udp(101.1, "10.0.0.10", 5060, "10.0.0.2", 5060, Nachricht("SIP/2.0 200 OK", "201@10.0.0.2", "0449998877@10.0.0.10", "intern"));
+            var datei = Ordner() + ".pcap";
+            File.WriteAllBytes(datei, bau.Pcap());
+            var b = Anrufliste.Lesen([datei]);
+            var a = Anrufanalyse.Erstellen(Assert.Single(b.Anrufe).Treffer, b.Mitschnitte);
+            return Assert.Single(a.Befunde, f => f.Titel == "Langsamer Rufaufbau").Messung;
+        }
 
-        var a = Anrufanalyse.Erstellen(Assert.Single(b.Anrufe).Treffer, b.Mitschnitte);
-
-        var f = Assert.Single(a.Befunde, f => f.Titel == "Langsamer Rufaufbau");
-        Assert.StartsWith("1.500 ms DNS vor dem INVITE, 1 Abfragen, 0 ohne Antwort", f.Messung);
+        Assert.StartsWith("1.500 ms DNS vor dem INVITE, 1 Abfragen, 0 ohne Antwort", Messung((99, false, 1), (100.48, true, 1)));
+        // A query and its answer with the same time stamp count once; before them an AAAA query got no answer.
+        Assert.StartsWith("1.500 ms DNS vor dem INVITE, 2 Abfragen, 1 ohne Antwort", Messung((99, false, 28), (100.49, false, 1), (100.49, true, 1)));
     }
 }

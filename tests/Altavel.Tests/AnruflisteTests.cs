@@ -58,6 +58,19 @@ public class AnruflisteTests
     }
 
     [Fact]
+    public void Webrtc_Gespraech_aus_Mitschnitten_deren_Namen_sich_nur_in_der_Schreibweise_unterscheiden()
+    {
+        var beginn = new DateTime(2025, 12, 17, 9, 5, 0);
+        var strom = new RtpStream { Source = "192.0.2.5", SourcePort = "50000", Destination = "10.0.0.10", DestinationPort = "3478", File = "Mitschnitt.pcap",
+            Webrtc = "WebRTC", Start = beginn, End = beginn.AddSeconds(20) };
+
+        var (treffer, mitglieder) = Assert.Single(Webrtcanrufe.Bilden([strom], ["/a/Mitschnitt.pcap", "/b/mitschnitt.PCAP"]));
+
+        Assert.Equal(["/a/Mitschnitt.pcap"], treffer.Mitschnitte);
+        Assert.Equal("10.0.0.10", treffer.Server);
+    }
+
+    [Fact]
     public void Richtungsverlauf_zeigt_den_Abschnitt_mit_Verlust_und_seinen_Anruf()
     {
         var b = Anrufliste.Lesen(Beispiel.Pfade);

@@ -80,6 +80,29 @@ public class MitschnittTests
     }
 
     [Fact]
+    public void Sip_ueber_Websocket_gepackt_mit_Verweisen_auf_fruehere_Nachrichten()
+    {
+        var strom = new List<byte>(Encoding.ASCII.GetBytes("GET /sip HTTP/1.1\r\nHost: 10.0.0.10\r\nUpgrade: websocket\r\nSec-WebSocket-Extensions: permessage-deflate\r\n\r\n"));
+        using var gepackt = new MemoryStream();
+        using var packer = new DeflateStream(gepackt, CompressionLevel.Optimal, true);
+        foreach (var cseq in new[] { 1, 2 })
+        {
+            // One packer for both messages: the second refers back to the text of the first.
+            var vorher = (int)gepackt.Length;
+            packer.Write(Encoding.UTF8.GetBytes(Invite.Replace("\n", "\r\n").Replace("CSeq: 1", $"CSeq: {cseq}")));
+            packer.Flush();
+            var teil = gepackt.ToArray()[vorher..^4];
+            strom.AddRange([0xC1, 126, (byte)(teil.Length >> 8), (byte)teil.Length, .. teil]);
+        }
+        var bau = new Mitschnittbau().Tcp(1, "203.0.113.5", 40000, "10.0.0.10", 8080, 100, [.. strom]);
+
+        var n = Mitschnittleser.SipNachrichten(Datei(bau.Pcap(), ".pcap"));
+
+        Assert.Equal(["1 INVITE", "2 INVITE"], n.Select(x => x.CSeq));
+        Assert.All(n, x => Assert.True(x.Websocket));
+    }
+
+    [Fact]
     public void Gzip_abgeschnittener_Schluss_und_fremde_Nutzlast()
     {
         var bau = new Mitschnittbau()

@@ -93,11 +93,13 @@ public class UebersichtTests
     public void Eigene_Nummern_aus_Csv_benennen_die_Nummer_und_finden_den_Anruf()
     {
         var land = Rufnummer.LandVon("CH");
-        var eintraege = Rufnummernverzeichnis.AusCsv("Nummer;Name\n+41 44 555 00 00;Zentrale\n044 555 01 01;\"Kunde Meier\"\n", land);
-        Assert.Equal(["Zentrale", "Kunde Meier"], eintraege.Select(e => e.Name));
+        var eintraege = Rufnummernverzeichnis.AusCsv("Nummer;Name\n+41 44 555 00 00;Zentrale\n044 555 01 01;\"Kunde Meier\"\n044-555-01-02;Kunde Huber\n", land);
+        Assert.Equal(["Zentrale", "Kunde Meier", "Kunde Huber"], eintraege.Select(e => e.Name));
         var verzeichnis = new Rufnummernverzeichnis(eintraege, land);
 
         Assert.Contains("Zentrale", Rufnummer.AnzeigeMitName("+41445550000", land, verzeichnis));
+        // Hyphens between the groups of one number make no range.
+        Assert.Contains("Kunde Huber", Rufnummer.AnzeigeMitName("+41445550102", land, verzeichnis));
         var b = Anrufliste.Lesen(Beispiel.Pfade);
         var meier = verzeichnis.NachName("meier").Single();
         Assert.Equal(["+41445550101"], b.Anrufe.Where(a => Rufnummernuebersicht.Beruehrt(a, meier, verzeichnis)).Select(a => a.Von));

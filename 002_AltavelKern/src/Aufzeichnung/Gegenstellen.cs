@@ -46,19 +46,21 @@ public sealed class Gegenstellen
     private string Liste => Path.Combine(_ordner, "gekoppelt.json");
     private string Offen => Path.Combine(_ordner, "kopplung.dat");
 
-    public List<Gegenstelle> Alle()
+    /// <param name="zumSchreiben">Die Liste wird gelesen, um sie zurückzuschreiben.</param>
+    public List<Gegenstelle> Alle(bool zumSchreiben = false)
     {
         lock (_sperre)
         {
             try
             {
                 // A missing or unreadable list yields an empty list, which means "no peers known",
-                // not an error.
+                // not an error; read to be written back, a file that cannot be read throws, so the
+                // peers in it are not overwritten.
                 return File.Exists(Liste)
                   ? JsonSerializer.Deserialize<List<Gegenstelle>>(File.ReadAllText(Liste)) ?? []
                   : [];
             }
-            catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is JsonException || (!zumSchreiben && ex is IOException or UnauthorizedAccessException))
             { return []; }
         }
     }
@@ -75,7 +77,7 @@ public sealed class Gegenstellen
     {
         lock (_sperre)
         {
-            var l = Alle();
+            var l = Alle(zumSchreiben: true);
             // Pairing again replaces the name and the timestamp.
             l.RemoveAll(g => g.Fingerabdruck == fingerabdruck);
             l.Add(new Gegenstelle { Fingerabdruck = fingerabdruck, Name = name, Seit = jetzt });
@@ -87,7 +89,7 @@ public sealed class Gegenstellen
     {
         lock (_sperre)
         {
-            var l = Alle();
+            var l = Alle(zumSchreiben: true);
             // Written only when something was actually removed.
             if (l.RemoveAll(g => g.Fingerabdruck == fingerabdruck) > 0) Speichern(l);
         }

@@ -22,6 +22,12 @@ public sealed class Websocket
     /// FIN bit arrives.
     /// </summary>
     private readonly List<byte> _nachricht = new();
+    /// <summary>
+    /// The inflater and the packed bytes it reads live across messages: with context takeover a
+    /// message may refer back to the text of earlier ones.
+    /// </summary>
+    private readonly MemoryStream _gepackt = new();
+    private DeflateStream? _zieh;
     private bool _kopfFertig;
     private bool _aus;
     private bool _komprimiert;
@@ -146,7 +152,7 @@ public sealed class Websocket
     }
 
     /// <summary>permessage-deflate: der Rumpf wird hinten um den unkomprimierten Leerblock ergaenzt.</summary>
-    private static byte[]? Entpacken(byte[] d)
+    private byte[]? Entpacken(byte[] d)
     {
         try
         {
@@ -156,20 +162,29 @@ public sealed class Websocket
             // The sender strips the trailing 00 00 FF FF; putting it back ends the final deflate
             // block so DeflateStream can read it to the end.
             mit[o++] = 0x00; mit[o++] = 0x00; mit[o++] = 0xff; mit[o++] = 0xff;
-            using var eingang = new MemoryStream(mit);
-            using var zieh = new DeflateStream(eingang, CompressionMode.Decompress);
+            // The inflater has taken every earlier byte, so the packed buffer starts afresh.
+            _gepackt.SetLength(0);
+            _gepackt.Write(mit);
             using var aus = new MemoryStream();
             var stueck = new byte[8192];
-            int n;
-            while ((n = zieh.Read(stueck, 0, stueck.Length)) > 0)
+            _zieh ??= new DeflateStream(_gepackt, CompressionMode.Decompress, true);
+            for (var versuch = 0; versuch < 2 && aus.Length == 0; versuch++)
             {
-                aus.Write(stueck, 0, n);
-                // The limit is checked while unpacking, so a small packed message cannot expand
-                // without bound.
-                if (aus.Length > Hoechstens) return null; // zu gross
+                // A sender may end a message with a final block, after which the inflater reads
+                // nothing more; a fresh one then reads the message again from its start.
+                if (versuch > 0) _zieh = new DeflateStream(_gepackt, CompressionMode.Decompress, true);
+                _gepackt.Position = 0;
+                int n;
+                while ((n = _zieh.Read(stueck, 0, stueck.Length)) > 0)
+                {
+                    aus.Write(stueck, 0, n);
+                    // The limit is checked while unpacking, so a small packed message cannot expand
+                    // without bound.
+                    if (aus.Length > Hoechstens) { _zieh = null; return null; } // zu gross
+                }
             }
             return aus.ToArray();
         }
-        catch (InvalidDataException) { return null; }
+        catch (InvalidDataException) { _zieh = null; return null; }
     }
 }

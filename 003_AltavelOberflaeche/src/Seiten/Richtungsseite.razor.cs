@@ -299,7 +299,7 @@ public class Richtungsseite : ComponentBase, IDisposable
                 builder.AddAttribute(136, "class", "rechts");
                 // Unanswered calls show a dash instead of a duration.
                 builder.AddContent(137, anruf.Angenommen
-                    ? TimeSpan.FromSeconds(anruf.Dauer).ToString(@"m\:ss")
+                    ? TimeSpan.FromSeconds(anruf.Dauer).ToString(anruf.Dauer >= 3600 ? @"h\:mm\:ss" : @"m\:ss")
                     : "–");
                 builder.CloseElement();
                 builder.AddMarkupContent(138, "\n                            ");
