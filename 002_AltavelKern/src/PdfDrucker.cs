@@ -88,6 +88,8 @@ namespace Altavel.Kern
 
                     return false;
                 }
+                // The PDF is there; a browser still running would keep its profile folder locked.
+                try { if (!p.HasExited) p.Kill(true); } catch (InvalidOperationException) { }
             } catch (Exception)
             {
                 return false;

@@ -18,8 +18,8 @@ public static partial class Q850
         if (string.IsNullOrEmpty(reason)) return null;
         // Only the first match counts, so a reason with several causes yields the earliest one.
         var m = UrsacheRe().Match(reason);
-        return m.Success
-            ? int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)
+        return m.Success && int.TryParse(m.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var ursache)
+            ? ursache
             : null;
     }
 

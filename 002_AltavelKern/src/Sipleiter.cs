@@ -25,7 +25,7 @@ public sealed class Sipleiter
         // Falls back to the per-leg dialog packets when the capture data holds no message for any
         // known Call-ID.
         if (nachrichten.Count == 0)
-            nachrichten = a.Beine.SelectMany(b => b.Dialog.Messages).Select(AusPaket).ToList();
+            nachrichten = a.Beine.SelectMany(b => b.Dialog.Messages).Where(p => p.Timestamp is not null).Select(AusPaket).ToList();
         // Frame number breaks ties between messages with equal timestamps, keeping capture order
         // within the same instant.
         nachrichten = nachrichten.OrderBy(n => n.Epoche).ThenBy(n => n.Rahmen).ToList();

@@ -146,7 +146,7 @@ public static class TraceEngine
             {
                 // This takes the latest End in the whole chain, not the End of the last element.
                 // Overlapping fragments would otherwise open a gap that does not exist.
-                var zuletzt = kette?.Max(x => x.End ?? DateTime.MinValue);
+                var zuletzt = kette?.Max(x => x.End);
                 // A fragment with no Start, or a chain with no End at all, is always joined. A gap
                 // of exactly 30 s still joins.
                 if (kette != null && (s.Start == null || zuletzt == null || (s.Start.Value - zuletzt.Value).TotalSeconds <= 30)) kette.Add(s);

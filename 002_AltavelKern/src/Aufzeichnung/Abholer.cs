@@ -359,7 +359,7 @@ public sealed class Abholer
         }
         // After a restart, offers are not restored from disk. This re-creates them for pending
         // installer pairings.
-        foreach (var k in kommend.Where(k => k.Item4 && !_angebote.ContainsKey(k.Item1.Kennung))) InstallerAnbieten(StandVon(k.Item1), k.Item2);
+        foreach (var k in kommend.Where(k => { lock (_sperre) return k.Item4 && !_angebote.ContainsKey(k.Item1.Kennung); })) InstallerAnbieten(StandVon(k.Item1), k.Item2);
         foreach (var k in kommend) await KoppelnVersuchenAsync(k.Item1, k.Item2, abbruch);
         lock (_sperre) gekoppelt = Rechner.ToList();
         foreach (var r in gekoppelt)
@@ -437,10 +437,8 @@ public sealed class Abholer
         Rechner? r;
         lock (_sperre) r = Rechner.FirstOrDefault(x => x.Kennung == kennung);
         if (r is null) return "Rechner nicht gekoppelt";
-        // A fresh status is fetched only if none is known yet, because the update requires the
-        // remote version.
-        if (StandVon(r).Stand is null)
-            Merken(r, await Netz.SendenAsync(r.Adresse, r.Port, _ausweis, r.Fingerabdruck, new Netzanfrage { Befehl = "Stand" }, null, null, abbruch));
+        // A fresh status is fetched first, because the update decides by the remote version.
+        Merken(r, await Netz.SendenAsync(r.Adresse, r.Port, _ausweis, r.Fingerabdruck, new Netzanfrage { Befehl = "Stand" }, null, null, abbruch));
         return await AktualisierenAsync(r, knopf: true, abbruch);
     }
 

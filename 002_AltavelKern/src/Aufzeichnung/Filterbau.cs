@@ -45,6 +45,9 @@ public static class Filterbau
                 if (!IPAddress.TryParse(a[0], out var ip) || !int.TryParse(a[1], out var länge)
                      || länge < 0 || länge > (ip.AddressFamily == AddressFamily.InterNetwork ? 32 : 128))
                     throw new FormatException(s);
+                // The capture filter refuses a network whose address has host bits set.
+                IpBereich.AlsZahl(ip, out _, out var zahl);
+                if (IpBereich.TryLesen(s, out var netz) && netz.Von != zahl) throw new FormatException(s);
                 teile.Add($"net {s}");
             }
             else if (IPAddress.TryParse(s, out _))

@@ -348,10 +348,11 @@ public sealed class PktMonAufnahme : IAufnahme
         if (!Werkzeuge.PktMon) return Fehler = "PktMon gibt es auf diesem Windows nicht";
         var (kode, ausgabe) = Rufen("filter list");
         if (kode != 0) return Fehler = "PktMon: " + ausgabe;
-        // Never touch foreign filters — but ours may be left over from an earlier run.
+        // Never touch foreign filters — but ours may be left over from an earlier run, so only the
+        // lines of other filters count.
+        var fremd = string.Join('\n', ausgabe.Split('\n').Where(z => !z.Contains(FilterName, StringComparison.Ordinal)));
         if (ausgabe.Contains("filter", StringComparison.OrdinalIgnoreCase)
-            && !ausgabe.Contains(FilterName, StringComparison.Ordinal)
-            && System.Text.RegularExpressions.Regex.IsMatch(ausgabe, @"\d+\.\d+\.\d+\.\d+|\b\d{2,5}\b"))
+            && System.Text.RegularExpressions.Regex.IsMatch(fremd, @"\d+\.\d+\.\d+\.\d+|\b\d{2,5}\b"))
             return Fehler = "PktMon hat schon fremde Filter — nicht angefasst";
         Rufen("filter remove");
         foreach (var zeile in Filterbefehle(_a))
@@ -399,7 +400,7 @@ public sealed class PktMonAufnahme : IAufnahme
         // Rolling is done here by polling, so a file can overrun its time or size by up to one
         // Pruefen interval.
         var zulang = jetzt - _seit >= TimeSpan.FromMinutes(Math.Max(1, _a.TeilenMinuten));
-        var zuMb = File.Exists(_etl) && new FileInfo(_etl).Length >= _a.TeilenMb * 1_000_000L;
+        var zuMb = File.Exists(_etl) && new FileInfo(_etl).Length >= Math.Max(1, _a.TeilenMb) * 1_000_000L;
         if (!zulang && !zuMb) return;
         Abschliessen();
         Abschnitt();

@@ -16,14 +16,16 @@ public sealed record Rohrahmen(int Nummer, long Ticks, int Linktyp, byte[] Daten
     /// sieben Stellen, das Ganze als Zahl zurückgelesen.</summary>
     public static double Epochenzeit(long ticks)
     {
-        // Floors toward negative values so the fraction stays non-negative; e.g. -1 tick gives
-        // second -1 and fraction 9999999.
-        var (sek, rest) = Math.DivRem(ticks - UnixTicks, 10_000_000);
-        if (rest < 0) { sek--; rest += 10_000_000; }
+        // Before the epoch the sign comes first and both parts are written as magnitudes; e.g. -1
+        // tick gives -0.0000001.
+        var (sek, rest) = Math.DivRem(Math.Abs(ticks - UnixTicks), 10_000_000);
         // Text round-trip yields the double closest to the decimal value, e.g. 1.0000001 s, rather
         // than the result of floating division.
         Span<char> puffer = stackalloc char[32];
-        sek.TryFormat(puffer, out var a, provider: CultureInfo.InvariantCulture);
+        var a = 0;
+        if (ticks < UnixTicks) puffer[a++] = '-';
+        sek.TryFormat(puffer[a..], out var ziffern, provider: CultureInfo.InvariantCulture);
+        a += ziffern;
         puffer[a++] = '.';
         rest.TryFormat(puffer[a..], out var b, "D7", CultureInfo.InvariantCulture);
         return double.Parse(puffer[..(a + b)], NumberStyles.Float, CultureInfo.InvariantCulture);

@@ -74,11 +74,11 @@ public sealed class TcpStroeme
         if (-ablauf >= d.Length) yield break;
         var neu = new List<byte>();
         Anhaengen(s, d[-ablauf..], neu);
-        // Voraus is sorted by sequence number, so held segments are drained in order until the
-        // first one that still leaves a gap.
+        // Held segments are drained nearest first, measured from Erwartet so a wrap past 2^32
+        // keeps their order, until the first one that still leaves a gap.
         while (s.Voraus.Count > 0)
         {
-            var (f, teil) = s.Voraus.First();
+            var (f, teil) = s.Voraus.MinBy(v => (int)(v.Key - s.Erwartet));
             int ueber = (int)(f - s.Erwartet);
             if (ueber > 0) break;
             s.Voraus.Remove(f);

@@ -70,7 +70,8 @@ public sealed partial class Zustand
         }
         finally
         {
-            Liest = false;
+            // A read cancelled by a newer one leaves the flag to that read.
+            if (_abbruch?.Token == token) Liest = false;
             Melden();
         }
     }

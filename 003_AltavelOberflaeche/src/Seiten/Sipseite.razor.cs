@@ -136,7 +136,7 @@ public class Sipseite : ComponentBase, IDisposable
                     __builder.AddAttribute(44, "class", "zeit");
                     // The time format follows the interface language; both formats keep
                     // milliseconds.
-                    __builder.AddContent(45, sprosse.Zeit.ToString(Sprache.IstEnglisch ? "h:mm:ss.fff" : "HH:mm:ss.fff", Sprache.Kultur));
+                    __builder.AddContent(45, sprosse.Zeit.ToString(Sprache.IstEnglisch ? "h:mm:ss.fff tt" : "HH:mm:ss.fff", Sprache.Kultur));
                     __builder.CloseElement();
                     __builder.AddMarkupContent(46, "\n                        ");
                     __builder.OpenElement(47, "text");
