@@ -61,6 +61,12 @@ public class ArbeitsplatzTests
         Assert.Equal(2, geholt.Length);
         Assert.All(geholt, f => Assert.StartsWith($"chrome_{platz.Kurz}_", Path.GetFileName(f)));
 
+        // While the list of workstations cannot be read, a delivery fails and the list keeps its figures.
+        File.WriteAllText(Path.Combine(chrome, "chrome_20261213-092500.txt"), "{}");
+        using (File.Open(Path.Combine(serverOrdner, "Arbeitsplaetze", "arbeitsplaetze.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            await Lauf.LiefernAsync(apOrdner, apAusweis, ap, CancellationToken.None);
+        Assert.Equal((2, 1), (Assert.Single(seite.Stand().Arbeitsplaetze).Anrufe, sammel.Code(DateTime.UtcNow)!.Rest));
+
         // Removed: the next file no longer arrives.
         Assert.True((await pc.WeiterleitenAsync(r.Kennung, new Dienstanfrage { Befehl = "ArbeitsplatzEntfernen", Kennung = platz.Fingerabdruck })).Ok);
         File.WriteAllText(Path.Combine(chrome, "chrome_20261213-093000.txt"), "{}");

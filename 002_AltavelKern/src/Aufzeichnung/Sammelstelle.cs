@@ -25,9 +25,10 @@ public sealed class Sammelstelle(string ordner)
     private string Offen => Path.Combine(ordner, "sammelcode.json");
     private string Ausgetragen => Path.Combine(ordner, "ausgetragen.json");
 
-    public List<Arbeitsplatz> Alle()
+    /// <param name="zumSchreiben">Die Liste wird gelesen, um sie zurückzuschreiben.</param>
+    public List<Arbeitsplatz> Alle(bool zumSchreiben = false)
     {
-        lock (_sperre) return Lesen<List<Arbeitsplatz>>(Liste) ?? [];
+        lock (_sperre) return Lesen<List<Arbeitsplatz>>(Liste, zumSchreiben) ?? [];
     }
 
     /// <summary>Der offene Sammelcode; null, wenn keiner gilt oder alle Plätze vergeben sind.</summary>
@@ -68,10 +69,10 @@ public sealed class Sammelstelle(string ordner)
     {
         lock (_sperre)
         {
-            var alle = Alle();
+            var alle = Alle(zumSchreiben: true);
             if (fingerabdruck is null || alle.RemoveAll(a => a.Fingerabdruck == fingerabdruck) == 0) return;
             Schreiben(Liste, alle);
-            Schreiben(Ausgetragen, (Lesen<List<string>>(Ausgetragen) ?? []).Append(fingerabdruck).ToList());
+            Schreiben(Ausgetragen, (Lesen<List<string>>(Ausgetragen, zumSchreiben: true) ?? []).Append(fingerabdruck).ToList());
         }
     }
 
@@ -124,7 +125,7 @@ public sealed class Sammelstelle(string ordner)
 
         lock (_sperre)
         {
-            var alle = Alle();
+            var alle = Alle(zumSchreiben: true);
             var ap = alle.FirstOrDefault(x => x.Fingerabdruck == pc);
             if (ap is null)
             {
@@ -147,10 +148,12 @@ public sealed class Sammelstelle(string ordner)
         return new Netzantwort { Ok = true };
     }
 
-    private static T? Lesen<T>(string pfad) where T : class
+    private static T? Lesen<T>(string pfad, bool zumSchreiben = false) where T : class
     {
         try { return File.Exists(pfad) ? JsonSerializer.Deserialize<T>(File.ReadAllText(pfad)) : null; }
-        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { return null; }
+        // Read to be written back, a file that cannot be read throws, so what it holds is not
+        // overwritten.
+        catch (Exception e) when (e is JsonException || (!zumSchreiben && e is IOException or UnauthorizedAccessException)) { return null; }
     }
 
     private static void Schreiben<T>(string pfad, T wert)
