@@ -103,7 +103,8 @@ public sealed class Rufnummernverzeichnis
         }
         var komma = text.LastIndexOf('-');
         // Am letzten Bindestrich: links eine Nummer mit mindestens sieben Ziffern,
-        // rechts nur Ziffern. A hyphen before it marks groups of one number, not a range.
+        // rechts nur Ziffern.
+        // A hyphen before it marks the groups of one number, not a range.
         if (komma > 0 && text.IndexOf('-') == komma
             && text[..komma].Count(char.IsDigit) >= 7
             && text[(komma + 1)..].Trim() is var rechts && rechts.All(char.IsDigit) && rechts.Length > 0)

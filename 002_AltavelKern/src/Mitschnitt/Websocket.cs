@@ -23,8 +23,8 @@ public sealed class Websocket
     /// </summary>
     private readonly List<byte> _nachricht = new();
     /// <summary>
-    /// The inflater and the packed bytes it reads live across messages: with context takeover a
-    /// message may refer back to the text of earlier ones.
+    /// Entpacker und gepackte Bytes bleiben ueber die Nachrichten hinweg: mit Kontextuebernahme
+    /// verweist eine Nachricht auf den Text frueherer.
     /// </summary>
     private readonly MemoryStream _gepackt = new();
     private DeflateStream? _zieh;
