@@ -219,11 +219,11 @@ public sealed class Streamauswertung
             var strecke = Bein?.Strecke is { } st ? Anzeigename(st) : Sprache.T(IstAgent ? "Nebenstelle" : "Anbieter");
             if (Bein is { Gegenseite.Length: > 0 } b)
                 return AmServerGemessen
-                    ? Sprache.T("Strecke {0} → {1}", new object[] { strecke, b.Gegenseite })
-                    : Sprache.T("Strecke {0} → {1}", new object[] { b.Gegenseite, strecke });
+                    ? Sprache.T("Strecke {0} → {1}", strecke, b.Gegenseite)
+                    : Sprache.T("Strecke {0} → {1}", b.Gegenseite, strecke);
             return AmServerGemessen
-                ? Sprache.T("Strecke {0} → Telefonieserver", new object[] { strecke })
-                : Sprache.T("Strecke Telefonieserver → {0}", new object[] { strecke });
+                ? Sprache.T("Strecke {0} → Telefonieserver", strecke)
+                : Sprache.T("Strecke Telefonieserver → {0}", strecke);
         }
     }
 

@@ -42,8 +42,8 @@ public static class Filterbau
             if (s.Contains('/'))
             {
                 var a = s.Split('/', 2);
-                if (!IPAddress.TryParse(a[0], out var ip) || !int.TryParse(a[1], out var länge)
-                     || länge < 0 || länge > (ip.AddressFamily == AddressFamily.InterNetwork ? 32 : 128))
+                if (!IPAddress.TryParse(a[0], out var ip) || !int.TryParse(a[1], out var laenge)
+                     || laenge < 0 || laenge > (ip.AddressFamily == AddressFamily.InterNetwork ? 32 : 128))
                     throw new FormatException(s);
                 // The capture filter refuses a network whose address has host bits set.
                 IpBereich.AlsZahl(ip, out _, out var zahl);

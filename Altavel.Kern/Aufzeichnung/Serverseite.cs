@@ -20,7 +20,7 @@ public sealed partial class Serverseite(Aufzeichner auf, Gegenstellen gegen, str
 
     /// <summary>Prüfsummen der angebotenen Dateien, damit nicht jede Anfrage sie neu rechnet. Größe und Stempel zeigen,
     /// ob sich eine Datei seither geändert hat.</summary>
-    private readonly Dictionary<string, (long Bytes, DateTime Stempel, string Prüfsumme)> _pruefsummen = [];
+    private readonly Dictionary<string, (long Bytes, DateTime Stempel, string Pruefsumme)> _pruefsummen = [];
 
     public Fernupdate? Update { get; set; }
     public Sammelstelle? Sammel { get; set; }
@@ -171,7 +171,7 @@ public sealed partial class Serverseite(Aufzeichner auf, Gegenstellen gegen, str
         {
             if (_pruefsummen.TryGetValue(pfad, out var vorhanden) && vorhanden.Bytes == info.Length && vorhanden.Stempel == info.LastWriteTimeUtc)
             {
-                return vorhanden.Prüfsumme;
+                return vorhanden.Pruefsumme;
             }
         }
 
@@ -179,11 +179,11 @@ public sealed partial class Serverseite(Aufzeichner auf, Gegenstellen gegen, str
         // write wins.
         using var strom = new FileStream(pfad, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 65536);
         var je = SHA256.HashData(strom);
-        var prüfsumme = Convert.ToHexString(je);
+        var pruefsumme = Convert.ToHexString(je);
         lock (_pruefsummen)
         {
-            _pruefsummen[pfad] = (info.Length, info.LastWriteTimeUtc, prüfsumme);
+            _pruefsummen[pfad] = (info.Length, info.LastWriteTimeUtc, pruefsumme);
         }
-        return prüfsumme;
+        return pruefsumme;
     }
 }

@@ -27,7 +27,7 @@ public sealed class Websocket
     /// verweist eine Nachricht auf den Text frueherer.
     /// </summary>
     private readonly MemoryStream _gepackt = new();
-    private DeflateStream? _zieh;
+    private DeflateStream? _entpacker;
     private bool _kopfFertig;
     private bool _aus;
     private bool _komprimiert;
@@ -167,24 +167,24 @@ public sealed class Websocket
             _gepackt.Write(mit);
             using var aus = new MemoryStream();
             var stueck = new byte[8192];
-            _zieh ??= new DeflateStream(_gepackt, CompressionMode.Decompress, true);
+            _entpacker ??= new DeflateStream(_gepackt, CompressionMode.Decompress, true);
             for (var versuch = 0; versuch < 2 && aus.Length == 0; versuch++)
             {
                 // A sender may end a message with a final block, after which the inflater reads
                 // nothing more; a fresh one then reads the message again from its start.
-                if (versuch > 0) _zieh = new DeflateStream(_gepackt, CompressionMode.Decompress, true);
+                if (versuch > 0) _entpacker = new DeflateStream(_gepackt, CompressionMode.Decompress, true);
                 _gepackt.Position = 0;
                 int n;
-                while ((n = _zieh.Read(stueck, 0, stueck.Length)) > 0)
+                while ((n = _entpacker.Read(stueck, 0, stueck.Length)) > 0)
                 {
                     aus.Write(stueck, 0, n);
                     // The limit is checked while unpacking, so a small packed message cannot expand
                     // without bound.
-                    if (aus.Length > Hoechstens) { _zieh = null; return null; } // zu gross
+                    if (aus.Length > Hoechstens) { _entpacker = null; return null; } // zu gross
                 }
             }
             return aus.ToArray();
         }
-        catch (InvalidDataException) { _zieh = null; return null; }
+        catch (InvalidDataException) { _entpacker = null; return null; }
     }
 }

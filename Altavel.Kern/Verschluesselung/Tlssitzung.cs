@@ -140,13 +140,13 @@ public sealed class Tlssitzung
             }
             case 20 when _tls13:
                 // After the Finished the traffic key of this direction applies.
-                Dreizehn(r, vomClient ? Keylog()?.ClientVerkehr : Keylog()?.ServerVerkehr);
+                Tls13Schluessel(r, vomClient ? Keylog()?.ClientVerkehr : Keylog()?.ServerVerkehr);
                 break;
             case 24 when _tls13 && r.Geheimnis is { } alt:
             {
                 // KeyUpdate: the next traffic key of this direction.
                 var hash = Info.Verfahren!.Hash;
-                Dreizehn(r, Tlsableitung.ExpandLabel(hash, alt, "traffic upd", alt.Length));
+                Tls13Schluessel(r, Tlsableitung.ExpandLabel(hash, alt, "traffic upd", alt.Length));
                 break;
             }
         }
@@ -166,8 +166,8 @@ public sealed class Tlssitzung
         {
             Info.Version = 0x0304;
             var e = Keylog();
-            Dreizehn(_client, e?.ClientHandshake);
-            Dreizehn(_server, e?.ServerHandshake);
+            Tls13Schluessel(_client, e?.ClientHandshake);
+            Tls13Schluessel(_server, e?.ServerHandshake);
             return;
         }
         // The same session ID as in the ClientHello: the session is resumed.
@@ -286,7 +286,7 @@ public sealed class Tlssitzung
     }
 
     /// <summary>TLS 1.3: Schlüssel und IV aus einem Verkehrsgeheimnis.</summary>
-    private void Dreizehn(Richtung r, byte[]? geheimnis)
+    private void Tls13Schluessel(Richtung r, byte[]? geheimnis)
     {
         r.Verschluesselt = true;
         r.Folge = 0;
