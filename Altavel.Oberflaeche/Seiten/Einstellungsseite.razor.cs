@@ -116,21 +116,21 @@ public class Einstellungsseite : ComponentBase, IDisposable
             builder.OpenElement(51, "select");
             // The enum is passed as object so it is rendered as its name, which matches the option
             // values and is what Enum.Parse reads back.
-            builder.AddAttribute(52, "value", (object)netz.Rolle);
+            builder.AddAttribute(52, "value", netz.Rolle);
             builder.AddAttribute(53, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                 (ChangeEventArgs e) => Z.NetzAendern(netz, null, null, Enum.Parse<Netzrolle>(e.Value?.ToString() ?? "EigenesNetz"))));
             builder.OpenElement(54, "option");
-            builder.AddAttribute(55, "value", (object)Netzrolle.EigenesSystem);
+            builder.AddAttribute(55, "value", Netzrolle.EigenesSystem);
             builder.AddContent(56, Sprache.T("Eigenes System"));
             builder.CloseElement();
             builder.AddMarkupContent(57, "\n                    ");
             builder.OpenElement(58, "option");
-            builder.AddAttribute(59, "value", (object)Netzrolle.EigenesNetz);
+            builder.AddAttribute(59, "value", Netzrolle.EigenesNetz);
             builder.AddContent(60, Sprache.T("Eigenes Netz"));
             builder.CloseElement();
             builder.AddMarkupContent(61, "\n                    ");
             builder.OpenElement(62, "option");
-            builder.AddAttribute(63, "value", (object)Netzrolle.Anbieter);
+            builder.AddAttribute(63, "value", Netzrolle.Anbieter);
             builder.AddContent(64, Sprache.T("Anbieter"));
             builder.CloseElement();
             builder.CloseElement();
@@ -152,7 +152,7 @@ public class Einstellungsseite : ComponentBase, IDisposable
             builder.AddAttribute(72, "class", "knopf vorschlag breit");
             builder.AddAttribute(73, "title", Sprache.T("Die Adresse in den meisten Gesprächen des geöffneten Mitschnitts"));
             builder.AddAttribute(74, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Z.VorschlagUebernehmen));
-            builder.AddContent(75, Sprache.T("+ {0} als eigenes System", new object[] { bild.Vorschlag }));
+            builder.AddContent(75, Sprache.T("+ {0} als eigenes System", bild.Vorschlag));
             builder.CloseElement();
         }
         builder.OpenElement(76, "button");
@@ -241,7 +241,7 @@ public class Einstellungsseite : ComponentBase, IDisposable
             // The count is grouped with the UI culture, so for example 12345 is shown with that
             // culture's thousands separator.
             builder.AddContent(127, treffer is int anzahl
-                ? Sprache.T("{0} Anrufe", new object[] { anzahl.ToString("N0", Sprache.Kultur) })
+                ? Sprache.T("{0} Anrufe", anzahl.ToString("N0", Sprache.Kultur))
                 : "");
             builder.CloseElement();
             builder.AddMarkupContent(128, "\n                ");
@@ -369,7 +369,7 @@ public class Einstellungsseite : ComponentBase, IDisposable
             // is in progress.
             builder.AddAttribute(211, "disabled", Z.Liest);
             builder.AddAttribute(212, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Z.AktualisierenAsync));
-            builder.AddContent(213, Sprache.T("Update {0}", new object[] { neuerung.Version }));
+            builder.AddContent(213, Sprache.T("Update {0}", neuerung.Version));
             builder.CloseElement();
             builder.CloseElement();
         }
