@@ -1,6 +1,4 @@
-using System.CodeDom.Compiler;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using Microsoft.AspNetCore.Components.WebView.Wpf;
