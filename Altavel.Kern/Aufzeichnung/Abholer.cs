@@ -100,7 +100,7 @@ public sealed class Abholer
     /// <summary>Merkt sich den Rechner als kommend und liefert seinen Stand.</summary>
     public Rechnerstand KopplungBeginnen(string name, string adresse, int port, string code, bool installer = false)
     {
-        var r = new Rechner { Name = name.Trim(), Adresse = adresse.Trim(), Port = port > 0 ? port : 47823 };
+        var r = new Rechner { Name = name.Trim(), Adresse = adresse.Trim(), Port = port > 0 ? port : Netz.Port };
         var st = new Rechnerstand { Rechner = r, Koppelt = true, KopplungBis = _uhr() + Kopplungscode.Gueltig, Eingang = EingangVon(r) };
         lock (_sperre)
         {

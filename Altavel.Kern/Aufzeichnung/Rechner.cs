@@ -20,7 +20,7 @@ public sealed class Rechner
     /// <summary>
     /// Default port for entries that do not state their own.
     /// </summary>
-    public int Port { get; set; } = 47823;
+    public int Port { get; set; } = Netz.Port;
 
     /// <summary>Der Fingerabdruck, der den Rechner ausweist.</summary>
     public string Fingerabdruck { get; set; } = "";

@@ -21,7 +21,7 @@ public static partial class Serverinstaller
         if (n.Length > 40) n = n[..40];
         // 47823 is the default port and is left out; "Box", "ABCD-EFGH-JKMN", 5000 gives
         // "Altavel-Server-Box-ABCD-EFGH-JKMN-p5000.exe".
-        return $"Altavel-Server-{(n.Length > 0 ? n : "Server")}-{code}{(port != 47823 ? $"-p{port}" : "")}.exe";
+        return $"Altavel-Server-{(n.Length > 0 ? n : "Server")}-{code}{(port != Netz.Port ? $"-p{port}" : "")}.exe";
     }
 
     /// <summary>Code und Port aus dem Namen einer Datei; null, wenn es keine Serverdatei ist.</summary>
