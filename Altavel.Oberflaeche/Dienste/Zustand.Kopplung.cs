@@ -17,7 +17,7 @@ public sealed partial class Zustand
     {
         public string Rechner { get; set; } = "";
         public string Adresse { get; set; } = "";
-        public int Port { get; set; } = 47823;
+        public int Port { get; set; } = Netz.Port;
         /// <summary>Der Sammelcode für die Kopplung der Arbeitsplätze.</summary>
         public string? Code { get; set; }
         /// <summary>Gültig bis — UTC.</summary>
@@ -31,13 +31,13 @@ public sealed partial class Zustand
     {
         public string Name { get; set; } = "";
         public string Adresse { get; set; } = "";
-        public int Port { get; set; } = 47823;
+        public int Port { get; set; } = Netz.Port;
         public string Code { get; set; } = "";
         /// <summary>Der gespeicherte Server-Installer, falls einer angelegt wurde.</summary>
         public string? Installer { get; set; }
         public bool Laeuft { get; set; }
 
-        public string Befehl => $"Altavel.Agent.exe --einrichten --koppeln {Code}{(Port != 47823 ? $" --port {Port}" : "")}";
+        public string Befehl => $"Altavel.Agent.exe --einrichten --koppeln {Code}{(Port != Netz.Port ? $" --port {Port}" : "")}";
     }
 
     public int GekoppelteRechner => Rechnerliste.Count(r => !r.Koppelt);

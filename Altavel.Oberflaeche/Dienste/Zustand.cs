@@ -566,7 +566,7 @@ public sealed partial class Zustand
     }
 
     /// <summary>Der stille Aufruf des Setups für das Ausrollen auf Arbeitsplätze.</summary>
-    public static string StillBefehl(Arbeitsplatzangabe a) => $"Altavel-Setup.exe /VERYSILENT /TYPE=arbeitsplatz /SAMMLER={a.Adresse.Trim()}{(a.Port != 47823 ? $":{a.Port}" : "")} /KOPPELN={a.Code}";
+    public static string StillBefehl(Arbeitsplatzangabe a) => $"Altavel-Setup.exe /VERYSILENT /TYPE=arbeitsplatz /SAMMLER={a.Adresse.Trim()}{(a.Port != Netz.Port ? $":{a.Port}" : "")} /KOPPELN={a.Code}";
 
     public async Task ArbeitsplatzEntfernenAsync(Rechnerstand r, Arbeitsplatz ap)
     {
