@@ -178,43 +178,43 @@ public static class Anrufliste
     {
         // The list is copied because entries are replaced and removed inside the loop; only
         // statistics with their own captured signalling can be matched.
-        foreach (var beka in anrufe.Where(z => z.Art == Anrufart.Chromestatistik && z.Statistik is not null
+        foreach (var chromezeile in anrufe.Where(z => z.Art == Anrufart.Chromestatistik && z.Statistik is not null
                                       && z.Treffer.Extern.Messages.Count > 0).ToList())
         {
             // Zuerst über die Call-ID, sonst über ein Gesprächsende innerhalb von
             // anderthalb Sekunden.
-            var cd = beka.Treffer.Extern;
-            var schilf = anrufe.FirstOrDefault(z => z.Art == Anrufart.Signalisierung && z.Statistik is null
+            var cd = chromezeile.Treffer.Extern;
+            var sipzeile = anrufe.FirstOrDefault(z => z.Art == Anrufart.Signalisierung && z.Statistik is null
                                       && Anrufliste.Dialoge(z).Any(d => d.CallId == cd.CallId));
             // A distance of 0 marks a match through the Call-ID; a match by end time stores the
             // actual gap in seconds.
-            double? abstand = schilf is not null ? 0 : null;
-            if (schilf is null && beka.Treffer.Ende is { } ende)
+            double? abstand = sipzeile is not null ? 0 : null;
+            if (sipzeile is null && chromezeile.Treffer.Ende is { } ende)
             {
                 // The fallback takes only calls without an agent, so a signalling call never
                 // receives a second statistics dialog; of several candidates within 1.5 s the
                 // closest end wins.
-                schilf = anrufe.Where(z => z.Art == Anrufart.Signalisierung && z.Statistik is null
+                sipzeile = anrufe.Where(z => z.Art == Anrufart.Signalisierung && z.Statistik is null
                     && z.Treffer.Agent is null
                     && z.Treffer.Ende is { } e && Math.Abs((e - ende).TotalSeconds) <= 1.5)
                     .OrderBy(z => Math.Abs((z.Treffer.Ende!.Value - ende).TotalSeconds)).FirstOrDefault();
-                if (schilf?.Treffer.Ende is { } zostand)
-                    abstand = Math.Abs((zostand - ende).TotalSeconds);
+                if (sipzeile?.Treffer.Ende is { } sipEnde)
+                    abstand = Math.Abs((sipEnde - ende).TotalSeconds);
             }
-            if (schilf is null) continue;
+            if (sipzeile is null) continue;
             // Fehlt der Dialog der Statistik unter den Beinen, kommt er als Agent hinzu.
-            var ohneSchlusselo = !Anrufliste.Dialoge(schilf).Any(d => d.CallId == cd.CallId);
+            var dialogFehlt = !Anrufliste.Dialoge(sipzeile).Any(d => d.CallId == cd.CallId);
             // The agent is set on the shared match object, so the change is visible through every
             // reference to it, including the old line.
-            if (ohneSchlusselo)
-                schilf.Treffer.Agent = cd;
-            if (ohneSchlusselo)
-                schilf.Treffer.AgentEndabstand = abstand;
+            if (dialogFehlt)
+                sipzeile.Treffer.Agent = cd;
+            if (dialogFehlt)
+                sipzeile.Treffer.AgentEndabstand = abstand;
             // Anrufzeile is a record; the line is replaced by a copy with the statistics attached,
             // and the leg count grows by one only when the agent was added.
-            anrufe[anrufe.IndexOf(schilf)] = schilf with { Statistik = beka.Statistik,
-                Beine = schilf.Beine + (ohneSchlusselo ? 1 : 0) };
-            anrufe.Remove(beka);
+            anrufe[anrufe.IndexOf(sipzeile)] = sipzeile with { Statistik = chromezeile.Statistik,
+                Beine = sipzeile.Beine + (dialogFehlt ? 1 : 0) };
+            anrufe.Remove(chromezeile);
         }
     }
 

@@ -110,12 +110,12 @@ public sealed class Rufaufbau
         string host = Host(invites[0].ToAddr);
 
         // Zum Anruf gehören Abfragen nach seinem Host; ohne Host nur SRV- und NAPTR-Abfragen.
-        bool Deich(DnsPaket d) => host.Length > 0
+        bool ZumAnruf(DnsPaket d) => host.Length > 0
             ? d.Name.Equals(host, StringComparison.OrdinalIgnoreCase) || d.Name.EndsWith("." + host, StringComparison.OrdinalIgnoreCase)
             : d.Typ is 33 or 35;
 
-        List<DnsPaket> an  = dns.Where(d => !d.Antwort && d.Quelle == server && Deich(d)).OrderBy(d => d.Zeit).ToList();
-        List<DnsPaket> von = dns.Where(d =>  d.Antwort && d.Ziel == server && Deich(d)).OrderBy(d => d.Zeit).ToList();
+        List<DnsPaket> an  = dns.Where(d => !d.Antwort && d.Quelle == server && ZumAnruf(d)).OrderBy(d => d.Zeit).ToList();
+        List<DnsPaket> von = dns.Where(d =>  d.Antwort && d.Ziel == server && ZumAnruf(d)).OrderBy(d => d.Zeit).ToList();
 
         // Die Antwort auf eine Abfrage: derselbe Name und Typ, vom befragten Server, binnen fünf Sekunden.
         DnsPaket? Antwort(DnsPaket f) => von.FirstOrDefault(x => x.Name == f.Name && x.Typ == f.Typ
@@ -129,51 +129,51 @@ public sealed class Rufaufbau
             DateTime klingeln = inv.Timestamp!.Value;
             // Each attempt searches no further back than 6 s, and never before the previous
             // attempt's challenge or INVITE, so one query is not counted for two attempts.
-            DateTime von_    = grenze > klingeln.AddSeconds(-6) ? grenze : klingeln.AddSeconds(-6);
-            List<(DnsPaket, DnsPaket?)> worte = new();
+            DateTime anfang = grenze > klingeln.AddSeconds(-6) ? grenze : klingeln.AddSeconds(-6);
+            List<(DnsPaket, DnsPaket?)> paare = new();
 
             DateTime bis = klingeln;
             // The chain is walked backwards from the INVITE; each step takes a new answer or moves
             // bis to an earlier query, so the loop ends at the window start or when nothing earlier
             // matches.
-            while (bis > von_)
+            while (bis > anfang)
             {
                 // An answer counts only if it arrived at most 25 ms before the current point,
                 // which links each step tightly to what it triggered.
                 // An answer already taken is skipped, so a query and answer in the same millisecond
                 // cannot be found again and again.
-                var vorf = von.LastOrDefault(x => x.Zeit <= bis && (bis - x.Zeit).TotalMilliseconds <= 25 && !worte.Any(w => w.Item2 == x));
-                DnsPaket? frag = vorf is null ? null : an.LastOrDefault(x =>
-                    x.Name == vorf.Name && x.Typ == vorf.Typ && x.Ziel == vorf.Quelle
-                    && x.Zeit <= vorf.Zeit && x.Zeit >= von_);
-                if (frag is null)
+                var antwort = von.LastOrDefault(x => x.Zeit <= bis && (bis - x.Zeit).TotalMilliseconds <= 25 && !paare.Any(w => w.Item2 == x));
+                DnsPaket? abfrage = antwort is null ? null : an.LastOrDefault(x =>
+                    x.Name == antwort.Name && x.Typ == antwort.Typ && x.Ziel == antwort.Quelle
+                    && x.Zeit <= antwort.Zeit && x.Zeit >= anfang);
+                if (abfrage is null)
                 {
                     // Sonst die letzte Abfrage davor, die gar keine Antwort bekam.
-                    DnsPaket? abfrag = an.LastOrDefault(x => x.Zeit < bis && x.Zeit >= von_
+                    DnsPaket? unbeantwortet = an.LastOrDefault(x => x.Zeit < bis && x.Zeit >= anfang
                         && Antwort(x) is null && (bis - x.Zeit).TotalSeconds <= 6);
-                    if (abfrag is null) break;
+                    if (unbeantwortet is null) break;
                     // Inserting at the front keeps the list in time order although it is built
                     // backwards.
-                    worte.Insert(0, (abfrag, null));
-                    bis = abfrag.Zeit;
+                    paare.Insert(0, (unbeantwortet, null));
+                    bis = unbeantwortet.Zeit;
                 }
                 else
                 {
-                    worte.Insert(0, (frag, vorf));
-                    bis = frag.Zeit;
+                    paare.Insert(0, (abfrage, antwort));
+                    bis = abfrage.Zeit;
                 }
             }
 
             // Die Aufforderung zur Anmeldung (401/407) zu diesem Versuch, falls es eine gab.
-            DateTime? bitte = kunde.Messages
+            DateTime? anmeldung = kunde.Messages
                 .Where(m => (m.StatusCode == "401" || m.StatusCode == "407")
                     && Seq(m.CSeq) == Seq(inv.CSeq))
                 .Min(m => m.Timestamp);
 
-            r.Versuche.Add(new Versuch(klingeln, Seq(inv.CSeq), worte, bitte));
+            r.Versuche.Add(new Versuch(klingeln, Seq(inv.CSeq), paare, anmeldung));
             // The next attempt's window starts at this challenge, or at this INVITE when there was
             // none.
-            grenze = bitte ?? klingeln;
+            grenze = anmeldung ?? klingeln;
         }
         return r;
     }

@@ -71,8 +71,8 @@ public static class Rufnummer
     {
         if (string.IsNullOrWhiteSpace(roh)) return "";
         var text = roh.Trim();
-        var vonwegen = text.IndexOf('@');
-        if (vonwegen >= 0) text = text[..vonwegen];
+        var at = text.IndexOf('@');
+        if (at >= 0) text = text[..at];
         var plus = text.StartsWith('+');
         var ziffern = new string(text.Where(char.IsDigit).ToArray());
         // Fewer than seven digits is taken as an extension or short code such as 100, and it is

@@ -42,7 +42,7 @@ public static class TraceEngine
         if (!m.Success) return null;
         return DateTime.TryParseExact(
             m.Value, "yyyyMMddHHmmss", CultureInfo.InvariantCulture,
-            DateTimeStyles.None, out var dt) ? dt : (DateTime?)null;
+            DateTimeStyles.None, out var dt) ? dt : null;
     }
 
     /// <summary>

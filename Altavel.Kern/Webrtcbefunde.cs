@@ -27,7 +27,7 @@ public static class Webrtcbefunde
                 // Seconds with any loss; their count appears in the text, and two or more seconds
                 // losing three or more packets turn the title into burst loss.
                 var stellen = s.Verlauf.Where(x => x.Verloren > 0).ToList();
-                var b2 = new Befund
+                var befund = new Befund
                 {
                     Schwere = s.VerlustProzent >= 3 ? Schwere.Fehler : Schwere.Warnung,
                     Stream = strom, Ort = richtung,
@@ -39,8 +39,8 @@ public static class Webrtcbefunde
                 };
                 // Keeps the ten worst seconds by loss, then sorts them back into time order for
                 // display.
-                b2.Zeitpunkte.AddRange(stellen.OrderByDescending(x => x.Verloren).Take(10).Select(x => x.Zeit).Order());
-                b.Add(b2);
+                befund.Zeitpunkte.AddRange(stellen.OrderByDescending(x => x.Verloren).Take(10).Select(x => x.Zeit).Order());
+                b.Add(befund);
             }
 
             if (s.IstTon)
@@ -129,7 +129,7 @@ public static class Webrtcbefunde
             // A single failed state anywhere makes the whole finding an error and the text says
             // the connection did not recover.
             var hart = v.Zustaende.Any(z => z.Item2 == "failed");
-            var b2 = new Befund
+            var befund = new Befund
             {
                 Schwere = hart ? Schwere.Fehler : Schwere.Warnung,
                 Ort = Sprache.T("Verbindung"), Titel = Sprache.T("Verbindung unterbrochen"),
@@ -138,8 +138,8 @@ public static class Webrtcbefunde
                     : Sprache.T("Die Verbindung brach {0}× kurz ab und fing sich wieder.", abbruch.Count),
                 Ursache = Sprache.T("Wechsel des Netzes (WLAN ↔ LAN, Funkloch), Router oder VPN, der kurz trennt.")
             };
-            b2.Zeitpunkte.AddRange(abbruch.Select(z => z.Item1));
-            b.Add(b2);
+            befund.Zeitpunkte.AddRange(abbruch.Select(z => z.Item1));
+            b.Add(befund);
         }
 
         // TCP or TLS transport takes precedence; the relay note is only given for UDP-like
@@ -161,7 +161,7 @@ public static class Webrtcbefunde
 
         // Relies on Schwere ordering Hinweis below Warnung below Fehler; the stable sort keeps
         // creation order within one severity.
-        return b.OrderByDescending(b2 => b2.Schwere).ToList();
+        return b.OrderByDescending(befund => befund.Schwere).ToList();
     }
 
     /// <summary>Das Urteil in einem Satz: ziemlich gut, oder was davon tatsächlich nicht.</summary>

@@ -241,18 +241,18 @@ public static class Webrtcstatistik
 
                 // Zeitspanne der Verbindung und Ereignisverlauf
                 // (onconnectionstatechange, oniceconnectionstatechange).
-                if (zeit is { } zz)
-                    zeiten[kennung] = zeiten.TryGetValue(kennung, out var alt2)
-                        ? (zz < alt2.von ? zz : alt2.von, zz > alt2.bis ? zz : alt2.bis)
-                        : (zz, zz);
+                if (zeit is { } zeitpunkt)
+                    zeiten[kennung] = zeiten.TryGetValue(kennung, out var bisher)
+                        ? (zeitpunkt < bisher.von ? zeitpunkt : bisher.von, zeitpunkt > bisher.bis ? zeitpunkt : bisher.bis)
+                        : (zeitpunkt, zeitpunkt);
                 // State changes are kept only when they have a time. The connection span above has
                 // already been updated before this check.
                 if (typ is "onconnectionstatechange" or "oniceconnectionstatechange" &&
-                    abruf.ValueKind == JsonValueKind.String && zeit is { } zz2)
+                    abruf.ValueKind == JsonValueKind.String && zeit is { } gemeldet)
                 {
                     if (!ereignisJeVerbindung.TryGetValue(kennung, out var liste))
                         ereignisJeVerbindung[kennung] = liste = [];
-                    liste.Add((zz2, abruf.GetString() ?? ""));
+                    liste.Add((gemeldet, abruf.GetString() ?? ""));
                     continue;
                 }
                 if (typ is "setLocalDescription" or "setRemoteDescription" &&
@@ -260,10 +260,10 @@ public static class Webrtcstatistik
                     abruf.TryGetProperty("sdp", out var sdpEl) &&
                     sdpEl.ValueKind == JsonValueKind.String)
                 {
-                    if (!ufragJeVerbindung.TryGetValue(kennung, out var geflickt))
-                        ufragJeVerbindung[kennung] = geflickt = new HashSet<string>(StringComparer.Ordinal);
+                    if (!ufragJeVerbindung.TryGetValue(kennung, out var ufrags))
+                        ufragJeVerbindung[kennung] = ufrags = new HashSet<string>(StringComparer.Ordinal);
                     foreach (var f in IceUfrags(sdpEl.GetString() ?? ""))
-                        geflickt.Add(f);
+                        ufrags.Add(f);
                     continue;
                 }
                 // The entry type is compared without regard to case, so both getstats and getStats
@@ -295,8 +295,8 @@ public static class Webrtcstatistik
                     // A report timestamp of 0 is replaced by the query timestamp, so the
                     // per-second history still has a real time. This runs after the merge, so a
                     // later non-zero timestamp for the report still overwrites it.
-                    if (b.TryGetValue("timestamp", out var z4) &&
-                        z4.ValueKind == JsonValueKind.Number && z4.GetDouble() == 0 &&
+                    if (b.TryGetValue("timestamp", out var stempel) &&
+                        stempel.ValueKind == JsonValueKind.Number && stempel.GetDouble() == 0 &&
                         rundenZeit is { } ms)
                         b["timestamp"] = JsonSerializer.SerializeToElement(ms);
                 }
@@ -312,8 +312,8 @@ public static class Webrtcstatistik
                 {
                     if (!verbindungsRohBerichte.TryGetValue(bericht, out var reihen))
                         verbindungsRohBerichte[bericht] = reihen = new Dictionary<string, Reihe>(StringComparer.Ordinal);
-                    var typBericht = werte.TryGetValue("type", out var ty0) && ty0.ValueKind == JsonValueKind.String
-                        ? ty0.GetString() ?? "" : "";
+                    var typBericht = werte.TryGetValue("type", out var typWert) && typWert.ValueKind == JsonValueKind.String
+                        ? typWert.GetString() ?? "" : "";
                     foreach (var (eigenschaft, wert) in werte)
                     {
                         if (!reihen.TryGetValue(eigenschaft, out var r))
@@ -331,9 +331,9 @@ public static class Webrtcstatistik
         foreach (var (kennung, berichte) in berichtRohJeVerbindung)
         {
             var v = new Webrtcverbindung { Kennung = kennung, Url = url, Benutzer = benutzer, Rechner = rechner };
-            if (zeiten.TryGetValue(kennung, out var z6)) { v.Beginn = z6.von; v.Ende = z6.bis; }
-            if (ufragJeVerbindung.TryGetValue(kennung, out var ufr))
-                v.Ufrags.UnionWith(ufr);
+            if (zeiten.TryGetValue(kennung, out var spanne)) { v.Beginn = spanne.von; v.Ende = spanne.bis; }
+            if (ufragJeVerbindung.TryGetValue(kennung, out var ufrags))
+                v.Ufrags.UnionWith(ufrags);
             if (ereignisJeVerbindung.TryGetValue(kennung, out var er))
                 v.Zustaende.AddRange(er);
             Auswerten(v, berichte);
@@ -419,12 +419,12 @@ public static class Webrtcstatistik
                 // overlaps the connection span widened by 5 s on each side. With two or more
                 // candidates nothing is assigned rather than guessing. Example: a connection from
                 // 10:00:00 to 10:05:00 accepts a call whose messages span 10:05:04 to 10:06:00.
-                var in_fenster = jeAufruf.Where(x =>
+                var imFenster = jeAufruf.Where(x =>
                     !vergeben.Contains(x.Key) &&
                     x.Any(n => n.Methode == "INVITE") &&
                     x.Min(n => n.Epoche) <= Epoche(e) + 5 &&
                     x.Max(n => n.Epoche) >= Epoche(b) - 5).ToList();
-                if (in_fenster.Count == 1) treffer = in_fenster[0];
+                if (imFenster.Count == 1) treffer = imFenster[0];
             }
             if (treffer is null) continue;
             vergeben.Add(treffer.Key);
@@ -517,13 +517,13 @@ public static class Webrtcstatistik
         if (b is null || !b.TryGetValue(eig, out var reihe) || reihe.Zeiten.Count != reihe.Werte.Count) return s;
         for (var i = 0; i < reihe.Werte.Count; i++)
         {
-            if (reihe.Zeiten[i] is not { } zz) continue;
+            if (reihe.Zeiten[i] is not { } zeitpunkt) continue;
             var w = reihe.Werte[i];
             double? zahl = w.ValueKind == JsonValueKind.Number ? w.GetDouble()
                 : w.ValueKind == JsonValueKind.String &&
                   double.TryParse(w.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var t) ? t : null;
-            if (zahl is { } b2)
-                s[new DateTimeOffset(zz).ToUnixTimeSeconds()] = b2;
+            if (zahl is { } wert)
+                s[new DateTimeOffset(zeitpunkt).ToUnixTimeSeconds()] = wert;
         }
         return s;
     }
@@ -615,7 +615,7 @@ public static class Webrtcstatistik
         {
             var rtts = Zahlen(p, "currentRoundTripTime").Where(x => x > 0).ToList();
             if (rtts.Count > 0) rttMs = rtts.Average() * 1000;
-            if (berichte.TryGetValue(Text(p, "localCandidateId"), out var loka)) { v.Lokal = Kandidat(loka); v.Kandidatenart = Text(loka, "candidateType"); v.Protokoll = Text(loka, "protocol"); }
+            if (berichte.TryGetValue(Text(p, "localCandidateId"), out var lokal)) { v.Lokal = Kandidat(lokal); v.Kandidatenart = Text(lokal, "candidateType"); v.Protokoll = Text(lokal, "protocol"); }
             // A relay remote candidate overrides the local candidate type, so the connection
             // counts as relayed when either side uses a relay.
             if (berichte.TryGetValue(Text(p, "remoteCandidateId"), out var fern)) { v.Fern = Kandidat(fern); if (Text(fern, "candidateType") == "relay") v.Kandidatenart = "relay"; }

@@ -214,9 +214,9 @@ public sealed class Abholer
         var st = StandVon(r);
         // The first request uses no expected fingerprint. It only learns which certificate the
         // server presents, so that the proof can be bound to it.
-        var fueher = await Netz.SendenAsync(r.Adresse, r.Port, _ausweis, null, new Netzanfrage { Befehl = "Stand" }, null, null, abbruch);
-        var server = fueher.ServerFingerabdruck;
-        if (server is null) { st.Fehler = fueher.Fehler ?? "Nicht erreichbar"; return false; }
+        var vorab = await Netz.SendenAsync(r.Adresse, r.Port, _ausweis, null, new Netzanfrage { Befehl = "Stand" }, null, null, abbruch);
+        var server = vorab.ServerFingerabdruck;
+        if (server is null) { st.Fehler = vorab.Fehler ?? "Nicht erreichbar"; return false; }
         st.Erreichbar = true;
         var ergebnis = await Netz.SendenAsync(r.Adresse, r.Port, _ausweis, server,
             new Netzanfrage
@@ -447,11 +447,11 @@ public sealed class Abholer
 
     public async Task RechnerAbholenAsync(Rechner r, CancellationToken abbruch)
     {
-        var st0 = await Netz.SendenAsync(r.Adresse, r.Port, _ausweis, r.Fingerabdruck, new Netzanfrage { Befehl = "Stand" }, null, null, abbruch);
-        Merken(r, st0);
+        var vorher = await Netz.SendenAsync(r.Adresse, r.Port, _ausweis, r.Fingerabdruck, new Netzanfrage { Befehl = "Stand" }, null, null, abbruch);
+        Merken(r, vorher);
         // Without a complete, successful status there is nothing to compare or fetch, so the
         // update check and cleanup are skipped as well.
-        if (st0.Antwort is not { Ok: true, Stand: { } stand, Dateien: { } dateien } ) return;
+        if (vorher.Antwort is not { Ok: true, Stand: { } stand, Dateien: { } dateien } ) return;
         await AktualisierenAsync(r, knopf: false, abbruch);
         var st = StandVon(r);
         // Oldest files first, so a cancelled or broken run has already secured the oldest

@@ -186,10 +186,10 @@ public sealed class Aufzeichner : IDisposable
             {
                 using var fs = new FileStream(pfad, FileMode.Open, FileAccess.Read,
                     FileShare.ReadWrite | FileShare.Delete);
-                var im_verzeichnis = dateien.FirstOrDefault(f =>
+                var imVerzeichnis = dateien.FirstOrDefault(f =>
                     string.Equals(f.FullName, pfad, StringComparison.OrdinalIgnoreCase))?.Length ?? 0;
                 // Only the growth beyond the listed length is added, so no file is counted twice.
-                st.Bytes += Math.Max(0, fs.Length - im_verzeichnis);
+                st.Bytes += Math.Max(0, fs.Length - imVerzeichnis);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
 
