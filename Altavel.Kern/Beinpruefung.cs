@@ -59,13 +59,13 @@ public static class Beinpruefung
                 if (wav.Length == 0) continue;
 
                 // 50 Fenster je Sekunde: Paket nach seiner Zeit auf eines abbilden
-                long fenstr = (long)Math.Floor(p.Zeit * 50);
+                long fensterNr = (long)Math.Floor(p.Zeit * 50);
                 double summe = 0;
                 foreach (short a in wav) summe += (double)a * a;
                 // Several packets can fall into one 20 ms window, so squared sums and sample
                 // counts are added up before averaging.
-                var v = fenster.GetValueOrDefault(fenstr);
-                fenster[fenstr] = (v.ss + summe, v.n + wav.Length);
+                var v = fenster.GetValueOrDefault(fensterNr);
+                fenster[fensterNr] = (v.ss + summe, v.n + wav.Length);
             }
         }
         finally
@@ -100,24 +100,24 @@ public static class Beinpruefung
         // 20 ms steps. Only the shift with the highest Pearson r is kept.
         for (int versatz = 0; versatz <= 20; versatz++)
         {
-            double sp0 = 0, ho0 = 0, spspv = 0, hoho = 0, spho = 0;
+            double summeS = 0, summeH = 0, quadrateS = 0, quadrateH = 0, produkte = 0;
             int n = 0, aktiv = 0;
             foreach (var (fenster, pegel) in sprecher)
             {
                 long anderes = fenster + versatz;
                 if (!hoerer.TryGetValue(anderes, out double p)) continue;
-                n++; sp0 += pegel; ho0 += p;
-                spspv += pegel * pegel; hoho += p * p; spho += pegel * p;
+                n++; summeS += pegel; summeH += p;
+                quadrateS += pegel * pegel; quadrateH += p * p; produkte += pegel * p;
                 if (pegel > -45) aktiv++;
             }
             // Fewer than 250 shared windows (5 s) gives no usable result at this shift.
             if (n < 250) continue;                      // unter 5 s taugt es nicht
 
-            double zaehler = spho - sp0 * ho0 / n;
-            double n0 = spspv - sp0 * sp0 / n, h0 = hoho - ho0 * ho0 / n;
+            double zaehler = produkte - summeS * summeH / n;
+            double streuungS = quadrateS - summeS * summeS / n, streuungH = quadrateH - summeH * summeH / n;
             // A curve with zero variance, such as one pinned at -60, gives r = 0 instead of
             // dividing by zero.
-            double r = n0 > 0 && h0 > 0 ? zaehler / Math.Sqrt(n0 * h0) : 0;
+            double r = streuungS > 0 && streuungH > 0 ? zaehler / Math.Sqrt(streuungS * streuungH) : 0;
             if (r > per.R) per = new Vergleich(r, versatz * 20, n, aktiv);
             else if (per.Fenster == 0) per = per with { Fenster = n, Aktiv = aktiv };
         }

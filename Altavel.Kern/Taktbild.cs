@@ -69,7 +69,7 @@ public sealed class Taktbild
                 }
             }
 
-            DateTime erste0 = s.Erstes!.Value, erste = erste0.AddMilliseconds(-erste0.Millisecond);
+            DateTime ersteGenau = s.Erstes!.Value, erste = ersteGenau.AddMilliseconds(-ersteGenau.Millisecond);
             for (int k = 0; k < b.Sekunden; k++)
             {
                 DateTime moment = start.AddSeconds(k);

@@ -20,10 +20,10 @@ public sealed class Dnsleser
         ushort nr = (ushort)(d[0] << 8 | d[1]);
         bool antwort = (d[2] & 0x80) != 0;
         int rcode = d[3] & 0x0F;
-        int fragenz = d[4] << 8 | d[5], antwortz2 = d[6] << 8 | d[7];
+        int fragen = d[4] << 8 | d[5], antworten = d[6] << 8 | d[7];
         int o = 12;
         string name = ""; int art = 0;
-        for (int i = 0; i < fragenz; i++)
+        for (int i = 0; i < fragen; i++)
         {
             string n = Name(d, ref o);
             // A truncated question aborts the whole packet.
@@ -33,8 +33,8 @@ public sealed class Dnsleser
         }
         // TTL aus der ersten Antwort.
         int? ttl = null;
-        int antwortz = d[8] << 8 | d[9];
-        if (antwort && antwortz2 + antwortz > 0)
+        int autoritaeten = d[8] << 8 | d[9];
+        if (antwort && antworten + autoritaeten > 0)
         {
             // Skips the first answer's name; TTL sits four bytes after it, behind type and class.
             Name(d, ref o);
@@ -52,7 +52,7 @@ public sealed class Dnsleser
         var zeit = Zeit.Aus(t.Epoche);
         if (zeit is null) return null;
         return new DnsPaket(zeit.Value, t.Quelle, t.Ziel, antwort, name, art, ms,
-            antwort ? rcode : null, ttl, antwortz2);
+            antwort ? rcode : null, ttl, antworten);
     }
 
     private static string Name(ReadOnlySpan<byte> d, ref int o)

@@ -58,8 +58,8 @@ public static class Medienleser
         // payload, otherwise the full length is kept.
         if ((d[0] & 0x20) != 0 && enden > kopf)
         {
-            int auff = d[enden - 1];
-            if (auff > 0 && auff <= enden - kopf) enden -= auff;
+            int fuellung = d[enden - 1];
+            if (fuellung > 0 && fuellung <= enden - kopf) enden -= fuellung;
         }
 
         int pt = d[1] & 0x7F;

@@ -111,19 +111,19 @@ public sealed class Zerleger
             // cleanup runs, and it only acts once 256 datagrams are open.
             if (b.Gesamt < 0) { Aufraeumen(r.Ticks); return null; }
             // geschlossene Kette ab Versatz Null?
-            int lueck = 0;
-            foreach (var (o, dten) in b.Teile)
+            int lueckenlosBis = 0;
+            foreach (var (o, teil) in b.Teile)
             {
                 // The pieces come in ascending order of offset; a gap at the front or in between
                 // means more is missing.
-                if (o > lueck) return null;
-                lueck = Math.Max(lueck, o + dten.Length);
+                if (o > lueckenlosBis) return null;
+                lueckenlosBis = Math.Max(lueckenlosBis, o + teil.Length);
             }
-            if (lueck < b.Gesamt) return null;
+            if (lueckenlosBis < b.Gesamt) return null;
             inhalt = new byte[b.Gesamt];
             // Overlapping pieces are copied in offset order, so the later one wins in the
             // overlapping part.
-            foreach (var (o, dten) in b.Teile) Array.Copy(dten, 0, inhalt, o, Math.Min(dten.Length, b.Gesamt - o));
+            foreach (var (o, teil) in b.Teile) Array.Copy(teil, 0, inhalt, o, Math.Min(teil.Length, b.Gesamt - o));
             _offen.Remove(schluessel);
             // The reassembled datagram is a new buffer with no IP header, so the transport header
             // starts at 0.

@@ -96,7 +96,7 @@ public sealed class Dtlssrtp(Schluesselbund? bund = null) {
         // is the server.
         if(h.Client.Length == 0) { h.Client = t.Ziel; h.Clientport = t.Zielport; h.Server = t.Quelle; h.Serverport = t.Quellport; h.Zeit = t.Epoche; }
 
-        ushort versiona = BinaryPrimitives.ReadUInt16BigEndian(r);
+        ushort version = BinaryPrimitives.ReadUInt16BigEndian(r);
         h.ServerRandom = r.Slice(2, 32).ToArray();
         int o = 34;
         if(!Ueberspringen(r, ref o, 1) || o + 3 > r.Length) return;
@@ -108,9 +108,9 @@ public sealed class Dtlssrtp(Schluesselbund? bund = null) {
             if(art == 14 && inhalt.Length >= 4) h.Gewaehlt = BinaryPrimitives.ReadUInt16BigEndian(inhalt[2..]);
             // Extension 43 (supported_versions) overrides the legacy version, which is how DTLS
             // 1.3 is recognised.
-            if(art == 43 && inhalt.Length >= 2) versiona = BinaryPrimitives.ReadUInt16BigEndian(inhalt);
+            if(art == 43 && inhalt.Length >= 2) version = BinaryPrimitives.ReadUInt16BigEndian(inhalt);
         }
-        h.Version = versiona switch { 0xFEFC => "DTLS 1.3", 0xFEFD => "DTLS 1.2", 0xFEFF => "DTLS 1.0", _ => $"0x{versiona:X4}" };
+        h.Version = version switch { 0xFEFC => "DTLS 1.3", 0xFEFD => "DTLS 1.2", 0xFEFF => "DTLS 1.0", _ => $"0x{version:X4}" };
         if(srtp is not null) Ableiten(h, srtp);
     }
 
@@ -123,8 +123,8 @@ public sealed class Dtlssrtp(Schluesselbund? bund = null) {
         // The flow is registered even when no key is known, before the keylog check returns.
         srtp.DtlsKennen(h.Client, h.Clientport, h.Server, h.Serverport);
         if(e is null) return;
-        foreach(ushort kidu in kandidaten.Distinct()) {
-            (Srtpangebot jetzt, Srtpangebot dann)? abgeleitet = Schluessel(h, e, kidu);
+        foreach(ushort profil in kandidaten.Distinct()) {
+            (Srtpangebot jetzt, Srtpangebot dann)? abgeleitet = Schluessel(h, e, profil);
             if(abgeleitet is not null) { srtp.DtlsLernen(h.Zeit, h.Client, abgeleitet.Value.jetzt, h.Server, abgeleitet.Value.dann); h.Schluessel = true; }
         }
     }
