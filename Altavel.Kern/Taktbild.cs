@@ -22,14 +22,14 @@ public sealed class Taktbild
     public static Taktbild Bauen(Anrufanalyse a)
     {
         Taktbild b = new Taktbild();
-        List<Streamauswertung> zuzeiten = a.Streams.Where(s => s.Erstes.HasValue && s.Letztes.HasValue).ToList();
-        if (zuzeiten.Count == 0) return b;
+        List<Streamauswertung> mitZeiten = a.Streams.Where(s => s.Erstes.HasValue && s.Letztes.HasValue).ToList();
+        if (mitZeiten.Count == 0) return b;
 
-        DateTime start = zuzeiten.Min(s => s.Erstes!.Value);
+        DateTime start = mitZeiten.Min(s => s.Erstes!.Value);
         // Dropping the milliseconds aligns every field to a whole second, matching the second keys
         // of the per-stream history; 12:00:05.730 becomes 12:00:05.
         start = start.AddMilliseconds(-start.Millisecond);
-        DateTime ende = zuzeiten.Max(s => s.Letztes!.Value);
+        DateTime ende = mitZeiten.Max(s => s.Letztes!.Value);
         b.Beginn = start;
         // The span is rounded up to whole seconds and held between 1 and 14400, so a stream of
         // zero length still gets one field and a very long one is capped at four hours of fields.
@@ -37,10 +37,10 @@ public sealed class Taktbild
 
         // Eine Sekunde "im Loch", als Sekundenanfang: zaehlt sonst als Verlust, ist aber selbst
         // eingetragen nichts. Sonst kippt es auf Rot, statt als Aufzeichnungsluecke zu gelten.
-        bool ImMitschnittLoch(DateTime @is) =>
-            a.Aufzeichnungsluecken.Any(l => @is.AddSeconds(1) > l.Von && @is <= l.Bis);
+        bool ImMitschnittLoch(DateTime sekunde) =>
+            a.Aufzeichnungsluecken.Any(l => sekunde.AddSeconds(1) > l.Von && sekunde <= l.Bis);
 
-        foreach (Streamauswertung s in zuzeiten)
+        foreach (Streamauswertung s in mitZeiten)
         {
             Taktreihe r = new Taktreihe { Stream = s };
             // Duplicate seconds in the history keep only their first entry, so ToDictionary cannot
